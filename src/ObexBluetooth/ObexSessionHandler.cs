@@ -1,0 +1,889 @@
+using Privitix.BlueTools;
+using Privitix.Protocols.Obex;
+using Privitix.Protocols.Obex.OBEXService;
+using ObexPacketCodec;
+using ObexTransfers;
+using System;
+using System.Collections;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using ObexHeaderId = ObexHeaders.ObexHeaderId;
+
+namespace ObexBluetooth {
+    
+    internal partial class ObexSessionHandler {
+        
+        internal event ObexErrorHandler ErrorOccurred {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                errorOccurred += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                errorOccurred -= value;
+            }
+        }
+        
+        internal event ObexRequestHandler Connecting {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                connecting += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                connecting -= value;
+            }
+        }
+        
+        internal event ObexRequestHandler Disconnecting {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                disconnecting += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                disconnecting -= value;
+            }
+        }
+        
+        internal event ObexRequestHandler Authorizing {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                authorizing += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                authorizing -= value;
+            }
+        }
+        
+        internal event ObexTransferHandler PutRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                putRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                putRequested -= value;
+            }
+        }
+        
+        internal event ObexTransferHandler GetRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                getRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                getRequested -= value;
+            }
+        }
+        
+        internal event ObexFolderHandler SetPathRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                setPathRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                setPathRequested -= value;
+            }
+        }
+        
+        internal event ObexItemHandler ItemRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                itemRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                itemRequested -= value;
+            }
+        }
+        
+        internal event ObexFolderHandler CreateFolderRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                createFolderRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                createFolderRequested -= value;
+            }
+        }
+        
+        internal event ObexListingHandler ListRequested {
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            add {
+                listRequested += value;
+            }
+            [MethodImpl (MethodImplOptions.Synchronized)]
+            remove {
+                listRequested -= value;
+            }
+        }
+
+        private const MessageType ContinueResponse = (MessageType)144;
+        
+        private const MessageType BadRequestResponse = (MessageType)192;
+        
+        private const MessageType NotImplementedResponse = (MessageType)209;
+        
+        private const ObexHeaderId FlagsHeader = (ObexHeaderId)48;
+        
+        private const ObexHeaderId VersionHeader = (ObexHeaderId)49;
+        
+        private const ObexHeaderId MaxPacketSizeHeader = (ObexHeaderId)50;
+
+        private ObexErrorHandler errorOccurred;
+        
+        private ObexRequestHandler connecting;
+        
+        private ObexRequestHandler disconnecting;
+        
+        private ObexRequestHandler authorizing;
+        
+        private ObexTransferHandler putRequested;
+        
+        private ObexTransferHandler getRequested;
+        
+        private ObexFolderHandler setPathRequested;
+        
+        private ObexItemHandler itemRequested;
+        
+        private ObexFolderHandler createFolderRequested;
+        
+        private ObexListingHandler listRequested;
+        
+        private ArrayList outgoingPackets = null;
+        
+        private ObexFile currentFile;
+        
+        private ObexStream transferStream;
+
+        private Stream stream = null;
+        
+        private Session session = null;
+        
+        private ObexSession obexSession = null;
+        
+        private RemoteDevice remoteDevice = null;
+
+        private ObexPacketBuilder currentPacket = null;
+        
+        private ushort clientPacketSize = 0;
+        
+        private int packetCount = 0;
+        
+        private bool running = false;
+        
+        private ushort maxPacketSize = 0;
+        
+        private object processLock = new object();
+        
+        private int bytesTransferred = 0;
+        
+        private bool verbose = false;
+        
+        private static byte[] folderListingType;
+        
+        private ObexServiceType serviceType;
+        
+        internal ObexSessionHandler(Session session, ObexFolder rootFolder, ObexServiceType obexServiceType) {
+            this.session = session;
+            this.remoteDevice = this.session.RemoteDevice;
+            this.obexSession = new ObexSession(rootFolder, this.remoteDevice);
+            this.stream = session.Stream;
+            this.transferStream = new ObexStream();
+            this.serviceType = obexServiceType;
+            this.outgoingPackets = new ArrayList();
+        }
+        
+        static ObexSessionHandler() {
+            ObexSessionHandler.folderListingType = new byte[] {
+                    120,
+                    45,
+                    111,
+                    98,
+                    101,
+                    120,
+                    47,
+                    102,
+                    111,
+                    108,
+                    100,
+                    101,
+                    114,
+                    45,
+                    108,
+                    105,
+                    115,
+                    116,
+                    105,
+                    110,
+                    103,
+                    0};
+        }
+        
+        private ushort GetClientPacketSize() {
+            ushort a = this.clientPacketSize;
+            return a;
+        }
+        
+        private void SetClientPacketSize(ushort a) {
+            this.clientPacketSize = a;
+        }
+        
+        internal int GetConnectionId() {
+            int a = this.obexSession.ConnectionID;
+            return a;
+        }
+        
+        internal Stream GetStream() {
+            Stream a = this.stream;
+            return a;
+        }
+        
+        internal void StartWorker() {
+            this.running = true;
+            ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Process);
+        }
+        
+        private void ProcessPackets() {
+            while (this.running) {
+                ObexPacketBuilder response;
+                try {
+                    this.stream = this.session.Stream;
+                    if (this.stream == null) {
+                        return;
+                    }
+                    this.currentPacket = new ObexPacketBuilder(this.stream, -1);
+                }
+                catch (ObjectDisposedException) {
+                    this.RaiseError(ErrorCode.StreamError, StringDecoder.Decode("TwBiAGoAZQBjAHQAIABEAGkAcwBwAG8AcwBlAGQAOgA=") +
+                                this.obexSession.RemoteDevice.Name + StringDecoder.Decode("IABiAHIAbwBrAGUAIAB0AGgAZQAgAG8AYgBlAHgAIABzAHQAcgBlAGEAbQA="));
+                    return;
+                }
+                catch (Exception ex) {
+                    Console.WriteLine(ex.Message);
+                }
+                if (this.currentPacket != null) {
+                    if (this.verbose) {
+                        Console.WriteLine(StringDecoder.Decode("UgBYADoAIAA=") + this.currentPacket.Opcode().ToString());
+                    }
+                    switch (this.currentPacket.Opcode()) {
+                        case MessageType.Shutdown:
+                            if (this.authorizing != null) {
+                                switch (this.authorizing(this.obexSession)) {
+                                    case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                                        if (this.verbose) {
+                                            Console.WriteLine(StringDecoder.Decode(""));
+                                        }
+                                        this.packetCount = 0;
+                                        if (this.transferStream != null) {
+                                            this.transferStream.Abort = true;
+                                        }
+                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                                        break;
+                                    case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                                        break;
+                                    default:
+                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                                        break;
+                                }
+                            }
+                            break;
+                        case MessageType.Ping:
+                            this.HandleConnect();
+                            break;
+                        case MessageType.Pong:
+                            this.HandleDisconnect();
+                            break;
+                        case MessageType.Hello:
+                            this.HandleSetPath();
+                            break;
+                        case MessageType.Goodbye:
+                            if (this.currentPacket.HasHeader(ObexHeaderId.Type)) {
+                                if (this.BytesEqual(this.currentPacket.GetHeaderBytes(ObexHeaderId.Type), ObexSessionHandler.folderListingType)) {
+                                    this.HandleFolderListing();
+                                }
+                                else {
+                                    this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                                }
+                            }
+                            else {
+                                this.HandlePutData();
+                            }
+                            break;
+                        case MessageType.Login:
+                            this.HandlePutData();
+                            break;
+                        case MessageType.Ack:
+                            this.HandlePutRequest();
+                            break;
+                        case MessageType.Nack:
+                            this.HandlePutRequest();
+                            break;
+                        case MessageType.Close:
+                            this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                            break;
+                        default:
+                            this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                            break;
+                    }
+                }
+                if (this.outgoingPackets.Count > 0 && this.stream != null) {
+                    try {
+                        response = ((ObexPacketBuilder)(this.outgoingPackets[0]));
+                        if (this.verbose) {
+                            Console.WriteLine(this.bytesTransferred.ToString() + StringDecoder.Decode(""));
+                        }
+                        if (this.verbose) {
+                            Console.WriteLine(StringDecoder.Decode("UABhAGMAawBhAGcAZQAgAG4AbwAgAA==") + this.packetCount.ToString());
+                        }
+                        if (this.verbose) {
+                            Console.WriteLine(StringDecoder.Decode("VABYADoAIAA=") + response.Opcode().ToString());
+                        }
+                        this.stream.Write(response.Build(), 0, response.Length());
+                        this.stream.Flush();
+                        this.outgoingPackets.RemoveAt(0);
+                    }
+                    catch {
+                        this.RaiseError(ErrorCode.StreamError, StringDecoder.Decode("UwB0AHIAZQBhAG0AIABuAG8AdAAgAG8AcABlAG4A"));
+                    }
+                }
+                else {
+                    if (this.stream == null) {
+                        this.RaiseError(ErrorCode.StreamError, StringDecoder.Decode("UwB0AHIAZQBhAG0AIABuAG8AdAAgAG8AcABlAG4A"));
+                    }
+                    else {
+                        this.RaiseError(ErrorCode.StreamError, StringDecoder.Decode("VQBuAGsAbgBvAHcAbgAgAHMAeQBzAHQAZQBtACAAZQByAHIAbwByAA=="));
+                    }
+                }
+            }
+        }
+        
+        private void HandleConnect() {
+            byte[] a = this.currentPacket.GetHeaderBytes(MaxPacketSizeHeader);
+            this.SetClientPacketSize(this.SwapUInt16(BitConverter.ToUInt16(a, 0)));
+            byte[] b;
+            ObexPacketBuilder packet;
+            bool i = ObexService.MaxBufferSize >= this.GetClientPacketSize();
+            if (!i) {
+                this.maxPacketSize = ObexService.MaxBufferSize;
+                this.obexSession.ClientBufferSize = ObexService.MaxBufferSize;
+            }
+            else {
+                this.maxPacketSize = this.GetClientPacketSize();
+                this.obexSession.ClientBufferSize = this.GetClientPacketSize();
+            }
+            if (this.connecting != null) {
+                Privitix.Protocols.Obex.OBEXService.Response x = this.connecting(this.obexSession);
+                switch (x) {
+                    case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                        b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Target);
+                        packet = new ObexPacketBuilder(MessageType.Subscribe);
+                        packet.SetHeaderBytes(VersionHeader, new byte[] {
+                                    16});
+                        packet.SetHeaderBytes(FlagsHeader, new byte[] {
+                                    0});
+                        packet.SetHeaderBytes(MaxPacketSizeHeader, BitConverter.GetBytes(
+                                    this.SwapUInt16(ObexService.MaxBufferSize)));
+                        if (this.serviceType == ObexServiceType.ObexFTP) {
+                            packet.SetHeaderBytes(ObexHeaderId.ConnectionId, BitConverter.GetBytes(this.obexSession.ConnectionID));
+                            packet.SetHeaderBytes(ObexHeaderId.Who, b);
+                        }
+                        this.outgoingPackets.Add(packet);
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        packet = new ObexPacketBuilder(MessageType.Response);
+                        packet.SetHeaderBytes(VersionHeader, new byte[] {
+                                    16});
+                        packet.SetHeaderBytes(FlagsHeader, new byte[] {
+                                    0});
+                        this.outgoingPackets.Add(packet);
+                        break;
+                }
+            }
+            else {
+                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                throw new NullReferenceException(StringDecoder.Decode(
+                            "TgBvACAAYwBvAG4AbgBlAGMAdABpAG8AbgAgAGgAYQBuAGQAbABlAHIAIABtAGUAdABoAG8AZAA="));
+            }
+        }
+        
+        private void HandleDisconnect() {
+            if (this.disconnecting != null) {
+                switch (this.disconnecting(this.obexSession)) {
+                    case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                        this.running = false;
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Shutdown));
+                        break;
+                    default:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                        this.running = false;
+                        break;
+                }
+            }
+        }
+        
+        private void HandleSetPath() {
+            byte[] a;
+            byte[] b;
+            UnicodeEncoding encoding;
+            string name;
+            ObexFolder folder;
+            if (this.setPathRequested != null && this.createFolderRequested != null) {
+                a = this.currentPacket.GetHeaderBytes(ObexHeaderId.SetPathFlags);
+                b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
+                byte flags = a[0];
+                switch (flags) {
+                    case 0:
+                        encoding = new UnicodeEncoding(true, false);
+                        name = encoding.GetString(b, 0, (b.Length - 1));
+                        if (!this.IsPlainName(name)) {
+                            this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                            break;
+                        }
+                        folder = new ObexFolder(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
+                        folder.ParrentFolder = this.obexSession.CurrentFolder;
+                        switch (this.createFolderRequested(this.obexSession, folder)) {
+                            case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
+                                ObexPacketBuilder created = new ObexPacketBuilder(MessageType.Subscribe);
+                                this.outgoingPackets.Add(created);
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                break;
+                            default:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                        }
+                        break;
+                    case 2:
+                        folder = null;
+                        if (b.Length > 0) {
+                            encoding = new UnicodeEncoding(true, false);
+                            name = encoding.GetString(b, 0, (b.Length - 1));
+                            if (!this.IsPlainName(name)) {
+                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                break;
+                            }
+                            folder = new ObexFolder(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
+                            folder.ParrentFolder = this.obexSession.CurrentFolder;
+                        }
+                        else {
+                            folder = ObexService.RootFolder;
+                        }
+                        switch (this.setPathRequested(this.obexSession, folder)) {
+                            case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
+                                ObexPacketBuilder changed = new ObexPacketBuilder(MessageType.Subscribe);
+                                this.outgoingPackets.Add(changed);
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                break;
+                            default:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                        }
+                        break;
+                    case 3:
+                        folder = null;
+                        if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
+                            encoding = new UnicodeEncoding(true, false);
+                            name = encoding.GetString(b, 0, b.Length);
+                            if (name.Length > 0) {
+                                folder = new ObexFolder(name, this.obexSession.CurrentFolder.ShortPath);
+                            }
+                            else {
+                                folder = new ObexFolder("", "");
+                            }
+                        }
+                        else {
+                            if (this.obexSession.CurrentFolder.ParrentFolder != null) {
+                                folder = this.obexSession.CurrentFolder.ParrentFolder;
+                            }
+                            else {
+                                folder = new ObexFolder("", "");
+                            }
+                        }
+                        switch (this.setPathRequested(this.obexSession, folder)) {
+                            case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
+                                ObexPacketBuilder movedUp = new ObexPacketBuilder(MessageType.Subscribe);
+                                this.outgoingPackets.Add(movedUp);
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                break;
+                            case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                break;
+                            default:
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                break;
+                        }
+                        break;
+                }
+            }
+        }
+        
+        private void HandleFolderListing() {
+            if (this.listRequested != null) {
+                ObexFolderContent a = new ObexFolderContent();
+                switch (this.listRequested(this.obexSession, a)) {
+                    case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                    case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
+                        this.transferStream = new ObexStream();
+                        this.transferStream.SetStreamOpen(false);
+                        UTF8Encoding at = new UTF8Encoding();
+                        try {
+                            byte[] av = at.GetBytes(a.ToXml().InnerXml);
+                            this.transferStream.Flush();
+                            this.transferStream.Write(av, 0, av.Length);
+                            this.transferStream.CloseStream();
+                        }
+                        catch (Exception) {
+                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                            break;
+                        }
+                        ObexPacketBuilder packet = new ObexPacketBuilder(ContinueResponse);
+                        packet.SetHeaderBytes(ObexHeaderId.Length,
+                                BitConverter.GetBytes(this.SwapUInt32(Convert.ToUInt32(this.transferStream.Length))));
+                        packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
+                                BitConverter.GetBytes(this.obexSession.ConnectionID));
+                        this.packetCount++;
+                        this.outgoingPackets.Add(packet);
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                        break;
+                    case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                        break;
+                    default:
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                        break;
+                }
+            }
+        }
+        
+        protected void HandlePutData() {
+            ObexPacketBuilder packet;
+            if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
+                UnicodeEncoding encoding = new UnicodeEncoding(true, false);
+                string name = encoding.GetString(this.currentPacket.GetHeaderBytes(ObexHeaderId.Name), 0,
+                                    (this.currentPacket.GetHeaderBytes(ObexHeaderId.Name).Length - 1));
+                if (!this.IsPlainName(name)) {
+                    this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                    return;
+                }
+                this.currentFile = new ObexFile(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
+                this.transferStream = new ObexStream();
+                ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Get);
+                this.packetCount = 0;
+            }
+            int b;
+            b = 0;
+            byte[] e = new byte[this.maxPacketSize - 7];
+            bool i = this.packetCount == 0;
+            if (!i) {
+                do {
+                    i = (b = (b + this.transferStream.Read(e, 0, e.Length))) == 0;
+                }
+                while (i);
+            }
+            else {
+                packet = new ObexPacketBuilder(ContinueResponse);
+                b = this.transferStream.Read(new byte[] {}, 0, 0);
+                if (this.currentFile.Size > 0) {
+                    uint aq = this.SwapUInt32(Convert.ToUInt32(this.currentFile.Size));
+                    byte[] ar = BitConverter.GetBytes(aq);
+                    packet.SetHeaderBytes(ObexHeaderId.Length, ar);
+                }
+                packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
+                        BitConverter.GetBytes(this.obexSession.ConnectionID));
+                packet.SetHeaderBytes(ObexHeaderId.Body, new byte[] {});
+                if (this.outgoingPackets.Count == 0) {
+                    this.outgoingPackets.Add(packet);
+                    this.packetCount++;
+                }
+            }
+            if (b > 0) {
+                byte[] a = this.CopyRange(e, 0, b);
+                packet = new ObexPacketBuilder(ContinueResponse);
+                packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
+                        BitConverter.GetBytes(this.obexSession.ConnectionID));
+                this.bytesTransferred = (this.bytesTransferred + a.Length);
+                packet.SetHeaderBytes(ObexHeaderId.Body, a);
+                this.outgoingPackets.Add(packet);
+                this.packetCount++;
+            }
+            else {
+                if (this.transferStream.IsWriteComplete() && b < 0) {
+                    packet = new ObexPacketBuilder(MessageType.Subscribe);
+                    packet.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] {});
+                    this.outgoingPackets.Add(packet);
+                    this.packetCount = 0;
+                    this.bytesTransferred = 0;
+                }
+            }
+        }
+        
+        protected void HandlePutRequest() {
+            string a = StringDecoder.Decode("");
+            ObexPacketBuilder packet;
+            if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
+                byte[] b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
+                UnicodeEncoding encoding = new UnicodeEncoding(true, false);
+                a = encoding.GetString(b, 0, (b.Length - 1));
+                if (!this.IsPlainName(a)) {
+                    this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                    return;
+                }
+            }
+            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.serviceType == ObexServiceType.ObexObjectPush;
+            if (!i) {
+                if (this.itemRequested != null) {
+                    ObexFolderItem aq = new ObexFolderItem(a,
+                                ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + a));
+                    switch (this.itemRequested(this.obexSession, aq)) {
+                        case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            packet = new ObexPacketBuilder(MessageType.Subscribe);
+                            this.outgoingPackets.Add(packet);
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                            packet = new ObexPacketBuilder(MessageType.Error);
+                            this.outgoingPackets.Add(packet);
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
+                            packet = new ObexPacketBuilder(MessageType.Delete);
+                            this.outgoingPackets.Add(packet);
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        default:
+                            packet = new ObexPacketBuilder(MessageType.Response);
+                            this.outgoingPackets.Add(packet);
+                            break;
+                    }
+                }
+            }
+            else {
+                if (this.putRequested != null) {
+                    uint c = 0;
+                    if (this.currentPacket.HasHeader(ObexHeaderId.Length)) {
+                        byte[] av = this.currentPacket.GetHeaderBytes(ObexHeaderId.Length);
+                        c = this.SwapUInt32(BitConverter.ToUInt32(av, 0));
+                    }
+                    if (this.packetCount == 0) {
+                        this.transferStream = new ObexStream();
+                        this.transferStream.SetWriteComplete(false);
+                        this.currentFile = new ObexFile(a,
+                                    ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + a));
+                        this.currentFile.Size = c;
+                        if (this.verbose) {
+                            Console.WriteLine(StringDecoder.Decode(
+                                        "UwB0AGEAcgB0AGkAbgBnACAAdABoAHIAZQBhAGQA"));
+                        }
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Put);
+                    }
+                    if (this.currentPacket.HasHeader(ObexHeaderId.Body)) {
+                        byte[] body = this.currentPacket.GetHeaderBytes(ObexHeaderId.Body);
+                        if (this.verbose) {
+                            this.bytesTransferred = (this.bytesTransferred + body.Length);
+                        }
+                        this.transferStream.Write(body, 0, body.Length);
+                    }
+                    if (this.currentPacket.Opcode() == MessageType.Ack) {
+                        this.transferStream.CloseStream();
+                        this.packetCount = 0;
+                        packet = new ObexPacketBuilder(MessageType.Subscribe);
+                        this.outgoingPackets.Add(packet);
+                        this.bytesTransferred = 0;
+                    }
+                    else {
+                        this.packetCount++;
+                        packet = new ObexPacketBuilder(ContinueResponse);
+                        this.outgoingPackets.Add(packet);
+                    }
+                }
+            }
+        }
+        
+        internal virtual void Shutdown() {
+            this.running = false;
+            bool i = !this.verbose;
+            if (!i) {
+                Console.WriteLine(StringDecoder.Decode("UwBoAHUAdABpAG4AZwAgAGQAbwB3AG4AIAA=") + this.obexSession.RemoteDevice.Name);
+            }
+        }
+        
+        private void RaiseError(ErrorCode a, string b) {
+            if (this.errorOccurred != null) {
+                this.running = false;
+                this.errorOccurred(this.obexSession, this, new ObexException(a, b));
+            }
+        }
+        
+        private void RunWorkItem(object state) {
+            ObexPacketBuilder packet;
+            lock (state) {
+                if (state.Equals(WorkItemKind.Put)) {
+                    switch (this.putRequested(this.obexSession, this.currentFile, this.transferStream)) {
+                        case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            if (this.verbose) {
+                                Console.WriteLine(StringDecoder.Decode(
+                                            "VABoAHIAZQBhAGQAIABpAG4AIABQAFUAVAAgAGUAbgBkAGUAZAA="));
+                            }
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                            packet = new ObexPacketBuilder(MessageType.Error);
+                            this.outgoingPackets.Add(packet);
+                            this.transferStream.CloseStream();
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        default:
+                            packet = new ObexPacketBuilder(BadRequestResponse);
+                            this.outgoingPackets.Add(packet);
+                            this.transferStream.CloseStream();
+                            break;
+                    }
+                }
+                else if (state.Equals(WorkItemKind.Get)) {
+                    switch (this.getRequested(this.obexSession, this.currentFile, this.transferStream)) {
+                        case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
+                            if (this.verbose) {
+                                Console.WriteLine(StringDecoder.Decode(
+                                            "VABoAHIAZQBhAGQAIABpAG4AIABHAGUAdAAgAEUAbgBkAGUAZAAgAAoACgAKAA=="));
+                            }
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
+                            packet = new ObexPacketBuilder(MessageType.Error);
+                            this.outgoingPackets.Add(packet);
+                            this.transferStream.CloseStream();
+                            break;
+                        case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
+                        default:
+                            packet = new ObexPacketBuilder(BadRequestResponse);
+                            this.outgoingPackets.Add(packet);
+                            this.transferStream.CloseStream();
+                            break;
+                    }
+                }
+                else if (state.Equals(WorkItemKind.Process)) {
+                    lock (this.processLock) {
+                        this.ProcessPackets();
+                    }
+                }
+            }
+        }
+        
+        private ushort SwapUInt16(ushort a) {
+            ushort b;
+            bool i = !BitConverter.IsLittleEndian;
+            if (!i) {
+                b = Convert.ToUInt16(((a >> 8) | ((a << 8) & 65535)));
+            }
+            else {
+                b = a;
+            }
+            return b;
+        }
+        
+        private uint SwapUInt32(uint a) {
+            uint b;
+            bool i = !BitConverter.IsLittleEndian;
+            if (!i) {
+                b = ((Convert.ToUInt32((a << 24) & 4278190080) | ((a << 8) & 16711680)) | ((a >> 8) & 65280)) |
+                    ((a >> 24) & 255);
+            }
+            else {
+                b = a;
+            }
+            return b;
+        }
+        
+        private bool BytesEqual(byte[] a, byte[] b) {
+            if (a.Length != b.Length) {
+                return false;
+            }
+            for (int e = 0; e < a.Length; e++) {
+                if (a[e] != b[e]) {
+                    return false;
+                }
+            }
+            return true;
+        }
+        
+        private bool IsPlainName(string name) {
+            return name.IndexOf('\\') < 0 && name.IndexOf('/') < 0 && name != "." && name != "..";
+        }
+        
+        private byte[] CopyRange(byte[] a, int b, int c) {
+            byte[] d = new byte[c];
+            for (int e = 0; e < c; e++) {
+                d[e] = a[(b + e)];
+            }
+            return d;
+        }
+        
+        private enum WorkItemKind {
+            
+            Put,
+            
+            Get,
+            
+            Process,
+        }
+    }
+}
