@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using ObexHeaderId = ObexHeaders.ObexHeaderId;
+using ErrorCode = Privitix.Protocols.Obex.ErrorCode;
 
 namespace ObexBluetooth {
     
@@ -439,13 +440,13 @@ namespace ObexBluetooth {
             string name;
             ObexFolder folder;
             if (this.setPathRequested != null && this.createFolderRequested != null) {
-                a = this.currentPacket.GetHeaderBytes(ObexHeaderId.SetPathFlags);
+                a = this.currentPacket.GetHeaderBytes(ObexHeaderId.Flags);
                 b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
                 byte flags = a[0];
                 switch (flags) {
                     case 0:
                         encoding = new UnicodeEncoding(true, false);
-                        name = encoding.GetString(b, 0, (b.Length - 1));
+                        name = encoding.GetString(b, 0, (b.Length - 2));
                         if (!this.IsPlainName(name)) {
                             this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
                             break;
@@ -482,7 +483,7 @@ namespace ObexBluetooth {
                         folder = null;
                         if (b.Length > 0) {
                             encoding = new UnicodeEncoding(true, false);
-                            name = encoding.GetString(b, 0, (b.Length - 1));
+                            name = encoding.GetString(b, 0, (b.Length - 2));
                             if (!this.IsPlainName(name)) {
                                 this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
                                 break;
@@ -623,7 +624,7 @@ namespace ObexBluetooth {
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
                 string name = encoding.GetString(this.currentPacket.GetHeaderBytes(ObexHeaderId.Name), 0,
-                                    (this.currentPacket.GetHeaderBytes(ObexHeaderId.Name).Length - 1));
+                                    (this.currentPacket.GetHeaderBytes(ObexHeaderId.Name).Length - 2));
                 if (!this.IsPlainName(name)) {
                     this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
                     return;
@@ -635,7 +636,7 @@ namespace ObexBluetooth {
             }
             int b;
             b = 0;
-            byte[] e = new byte[this.maxPacketSize - 7];
+            byte[] e = new byte[this.maxPacketSize - 11];
             bool i = this.packetCount == 0;
             if (!i) {
                 do {
@@ -670,7 +671,7 @@ namespace ObexBluetooth {
                 this.packetCount++;
             }
             else {
-                if (this.transferStream.IsWriteComplete() && b < 0) {
+                if (this.transferStream.IsWriteComplete() && b < 0 && this.outgoingPackets.Count == 0) {
                     packet = new ObexPacketBuilder(MessageType.Subscribe);
                     packet.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] {});
                     this.outgoingPackets.Add(packet);
@@ -686,7 +687,7 @@ namespace ObexBluetooth {
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
                 byte[] b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
-                a = encoding.GetString(b, 0, (b.Length - 1));
+                a = encoding.GetString(b, 0, (b.Length - 2));
                 if (!this.IsPlainName(a)) {
                     this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
                     return;

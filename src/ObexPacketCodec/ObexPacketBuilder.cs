@@ -54,23 +54,19 @@ namespace ObexPacketCodec {
         /// <summary>
         /// Gets the length of the data stream.
         /// </summary>
-        public int Length {
-            get {
+        public int Length() {
                 // Stays 0 until Build has run at least once.
                 int dataLength = this.length;
                 return dataLength;
-            }
         }
 
         /// <summary>
         /// Gets the OBEX packet code.
         /// </summary>
         /// <seealso cref="ObexTransfers.MessageType" />
-        public ObexTransfers.MessageType Opcode {
-            get {
+        public ObexTransfers.MessageType Opcode() {
                 ObexTransfers.MessageType dataCode = this.opcode;
                 return dataCode;
-            }
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace ObexQueue
 				}
 				if (GetBusy())
 				{
-					throw new ObexException(ErrorCode.OperationsPending, StringDecoder.ax(""));
+					throw new ObexException(ErrorCode.OperationsPending, StringDecoder.Decode(""));
 				}
 				try
 				{

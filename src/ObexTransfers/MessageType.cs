@@ -41,5 +41,15 @@ namespace ObexTransfers
         Reset = 17,		// 0x000000 11
         Shutdown = 255,		// 0x000000 FF
         Close = 135,		// 0x000000 87
+        Continue = 144,		// 0x000000 90
+        BadRequest = 192,		// 0x000000 C0
+        Conflict = 201,		// 0x000000 C9
+        NotImplemented = 209,		// 0x000000 D1
+        ServiceUnavailable = 211,		// 0x000000 D3
+        /// <summary>
+        /// Commands of the request queue only, never sent as they are.
+        /// </summary>
+        CreateDirectory = 256,
+        Get = 257,
     }
 }

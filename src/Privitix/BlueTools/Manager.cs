@@ -43,7 +43,7 @@ namespace Privitix.BlueTools
 						}
 						catch(Exception)
 						{
-							throw new Exception(StringDecoder.ax("QgBsAHUAZQBUAG8AbwBsAHMALgBkAGwAbAAgAG4AbwB0ACAAaQBuAHMAdABhAGwAbABlAGQALgAgAFAAbABlAGEAcwBlACAAdgBpAHMAaQB0ACAAZgByAGEAbgBzAG8AbgAuAGMAbwBtAC8AYgBsAHUAZQB0AG8AbwBsAHMAIABmAG8AcgAgAG0AbwByAGUAIABpAG4AZgBvAA=="));
+							throw new Exception(StringDecoder.Decode("QgBsAHUAZQBUAG8AbwBsAHMALgBkAGwAbAAgAG4AbwB0ACAAaQBuAHMAdABhAGwAbABlAGQALgAgAFAAbABlAGEAcwBlACAAdgBpAHMAaQB0ACAAZgByAGEAbgBzAG8AbgAuAGMAbwBtAC8AYgBsAHUAZQB0AG8AbwBsAHMAIABmAG8AcgAgAG0AbwByAGUAIABpAG4AZgBvAA=="));
 						}
 						// A zero handle means the native stack did not load. Its own error text is
 						// read and thrown instead.
@@ -54,7 +54,7 @@ namespace Privitix.BlueTools
 							// instead.
 							if(errPtr==IntPtr.Zero)
 							{
-								throw new ApplicationException(StringDecoder.ax("RgBhAGkAbABlAGQAIAB0AG8AIABsAG8AYQBkACAAYgBsAHUAZQB0AG8AbwB0AGgAIABkAHIAaQB2AGUAcgAhAA=="));
+								throw new ApplicationException(StringDecoder.Decode("RgBhAGkAbABlAGQAIAB0AG8AIABsAG8AYQBkACAAYgBsAHUAZQB0AG8AbwB0AGgAIABkAHIAaQB2AGUAcgAhAA=="));
 							}
 							// ReadAndFreeString takes ownership of the native string, so errPtr
 							// must not be used after this line.
@@ -138,7 +138,7 @@ namespace Privitix.BlueTools
 		{
 			if (mIsDisposed)
 			{
-				throw new Exception(StringDecoder.ax("TQBhAG4AYQBnAGUAcgAgAGQAaQBzAHAAbwBzAGUAZAAhACAAQwBhAG4AbgBvAHQAIABiAGUAIABjAGEAbABsAGUAZAAgAGEAZgB0AGUAcgAgAE0AYQBuAGEAZwBlAHIALgBEAGkAcwBwAG8AcwBlACgAKQAgAGgAYQBzACAAYgBlAGUAbgAgAGMAYQBsAGwAZQBkAC4A"));
+				throw new Exception(StringDecoder.Decode("TQBhAG4AYQBnAGUAcgAgAGQAaQBzAHAAbwBzAGUAZAAhACAAQwBhAG4AbgBvAHQAIABiAGUAIABjAGEAbABsAGUAZAAgAGEAZgB0AGUAcgAgAE0AYQBuAGEAZwBlAHIALgBEAGkAcwBwAG8AcwBlACgAKQAgAGgAYQBzACAAYgBlAGUAbgAgAGMAYQBsAGwAZQBkAC4A"));
 			}
 		}
 

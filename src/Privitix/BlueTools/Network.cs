@@ -2,8 +2,7 @@ using System ;
 using System.Runtime.InteropServices ;
 using BlueToolsInterop ;
 using BlueToolsInterop2 ;
-using ZGxqGvX8fPGlrU7jDs ;
-using g ;
+using BlueToolsEvents ;
 
 namespace Privitix.BlueTools
 {
@@ -373,7 +372,7 @@ namespace Privitix.BlueTools
 			if (DeviceDiscoveryStarted != null)
 			{
 				// There is no device for the start event, so the args carry null.
-				DeviceDiscoveryStarted(this, new DiscoveryEventArgs(EventType.DeviceDiscoveryStarted, null));
+				DeviceDiscoveryStarted(this, new DiscoveryEventArgs(EventType.DeviceDiscoveryStarted, (RemoteDevice)null));
 			}
 		}
 

@@ -140,7 +140,7 @@ namespace Privitix.BlueTools
 
 		public override string ToString()
 		{
-			return LocalService.Name + StringDecoder.ax("OgA=") + RemoteDevice.Name;
+			return LocalService.Name + StringDecoder.Decode("OgA=") + RemoteDevice.Name;
 		}
 
 		[SpecialName]

@@ -63,11 +63,11 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 			if (!isDisposed)
 			{
 				isDisposed = true;
-				OutlookNative.NativeHandleHelper.uDeXNx0Ks(ref nativeAccount);
+				OutlookNative.NativeHandleHelper.ReleaseHandle(ref nativeAccount);
 				SetIsOpen(value: false);
 				return;
 			}
-			throw new ObjectDisposedException(StringDecoder.ax("QQBjAGMAbwB1AG4AdAA="), "");
+			throw new ObjectDisposedException(StringDecoder.Decode("QQBjAGMAbwB1AG4AdAA="), "");
 		}
 	}
 }

@@ -171,7 +171,7 @@ namespace Privitix.BlueTools.SDP
                     }
                     else
                     {
-                        throw new SdpException(ErrorCode.InvalidSdpType, "Unknown .Net Type: " + value.GetType().Name + StringDecoder.ax("JwAgAHQAbwAgAFMARABQACAAdAB5AHAAZQA="));
+                        throw new SdpException(ErrorCode.InvalidSdpType, "Unknown .Net Type: " + value.GetType().Name + StringDecoder.Decode("JwAgAHQAbwAgAFMARABQACAAdAB5AHAAZQA="));
                     }
                 }
 
@@ -397,6 +397,14 @@ namespace Privitix.BlueTools.SDP
             }
             set
             {
+                blhpxKFTcdp9ciVd2a.DataElementList seq = new blhpxKFTcdp9ciVd2a.DataElementList();
+                for(int i = 0; i < value.Length; ++i)
+                {
+                    DataElement de = new DataElement();
+                    de.Value = value[i];
+                    seq.Add(de.NativeDataElement);
+                }
+                DataElement_SetAlternativeValue(nativeDataElement, seq.NativeDataElementSequence);
             } 
         }
 
@@ -577,6 +585,7 @@ namespace Privitix.BlueTools.SDP
 
         public void Add(uint uuid32)
         {
+            Add(new Guid(uuid32, 0, 0x1000, (byte)0x80, (byte)0, (byte)0, (byte)0x80, (byte)95, (byte)0x9b, (byte)0x34, (byte)0xfb));
         }
 
         public ServiceType this[int index]
@@ -637,7 +646,7 @@ namespace Privitix.BlueTools.SDP
         private IntPtr nativeServiceRecord;
         [DllImport("BlueTools.dll")] private static extern int ServiceRecord_GetData(IntPtr serviceRecord, IntPtr buffer, int buflen);
         [DllImport("BlueTools.dll")] private static extern void ServiceRecord_Destroy(IntPtr serviceRecord);
-        [DllImport("BlueTools.dll")] private static extern IntPtr ServiceRecord_GetAttributes(IntPtr serviceRecord);
+        [DllImport("BlueTools.dll")] internal static extern IntPtr ServiceRecord_GetAttributes(IntPtr serviceRecord);
         [DllImport("BlueTools.dll")] private static extern IntPtr ServiceRecord_GetAttribute(IntPtr serviceRecord, int attr);
         [DllImport("BlueTools.dll")] private static extern void ServiceRecord_AddAttribute(IntPtr serviceRecord, IntPtr attribute);
         [DllImport("BlueTools.dll")] private static extern void ServiceRecord_RemoveAttribute(IntPtr serviceRecord, IntPtr attribute);

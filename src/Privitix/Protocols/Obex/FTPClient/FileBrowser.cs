@@ -8,7 +8,7 @@ using ObexPacketCodec;
 using ObexEvents;
 using ObexTransfers;
 using ObexHeaderId = ObexHeaders.ObexHeaderId;
-using ObexPacketReader = JuDqtmZKpxBLL9Lxt7.ObexPacketReader;
+using ObexPacketReader = ObexStreams.ObexPacketReader;
 using BigEndianBinaryWriter = BigEndianIO.BigEndianBinaryWriter;
 
 namespace Privitix.Protocols.Obex.FTPClient {
@@ -675,7 +675,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Ping);
 				he.SetHeaderBytes(ObexHeaderId.Version, new byte[] {0x10});
 				he.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {0x00});
-				he.SetHeaderBytes(ObexHeaderId.MaxPacketLength, new byte[] {0xFF, 0xFF}); 
+				he.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] {0xFF, 0xFF}); 
 				he.SetHeaderBytes(ObexHeaderId.Target, new byte[] {0x0, 0x13, 0xF9, 0xEC, 0x7B, 0xC4, 0x95, 0x3C, 0x11, 0xD2, 0x98, 0x4E, 0x52, 0x54, 0x00, 0xDC, 0x9E, 0x09});
 				
 				bool noFiletransfer = false;
@@ -816,7 +816,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Ping);
 				he.SetHeaderBytes(ObexHeaderId.Version, new byte[] {0x10});
 				he.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {0x00});
-				he.SetHeaderBytes(ObexHeaderId.MaxPacketLength, new byte[] {0xFF, 0xFF});
+				he.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] {0xFF, 0xFF});
 				try {
 					this.WriteAll(obexstream, he.Build());
 
@@ -1457,6 +1457,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						if(i == 0) {
 							he.RemoveHeader(ObexHeaderId.Description);
 							he.RemoveHeader(ObexHeaderId.Name);
+							he.RemoveHeader(ObexHeaderId.Flags);
 							he.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {0x03});
 						}
 					}

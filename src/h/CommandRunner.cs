@@ -1,0 +1,83 @@
+using System.IO;
+using System.Threading;
+using App.Sessions;
+using ObexQueue;
+using ObexTransfers;
+using Privitix.Protocols.Obex.FTPClient;
+using uYXvDEHkctQ1vO0gWn;
+
+namespace h
+{
+	/// <summary>
+	/// Runs the <see cref="FileBrowser"/> operation of a command: on the caller's thread when the
+	/// caller blocks, else on a worker that calls back when done. Keeps the OBEX stream that
+	/// Connect handed in for the commands after it.
+	/// </summary>
+	internal class CommandRunner
+	{
+		private FileBrowser browser;
+		private Stream stream;
+		private CompletionCallback finished;
+
+		internal CommandRunner(FileBrowser browser, Stream stream, RequestScheduler scheduler, CompletionCallback finished)
+		{
+			this.browser = browser;
+			this.stream = stream;
+			this.finished = finished;
+		}
+
+		internal void T5X4N0hTY(SessionState state)
+		{
+			if (state.IsEnabled)
+			{
+				Run(state);
+				return;
+			}
+			ThreadPool.QueueUserWorkItem(delegate
+			{
+				try
+				{
+					Run(state);
+				}
+				finally
+				{
+					finished();
+				}
+			});
+		}
+
+		private void Run(SessionState state)
+		{
+			bool blockCalling = state.IsEnabled;
+			object[] args = state.Extras;
+			switch (state.Settings)
+			{
+				case MessageType.Ping:
+					stream = (Stream)args[0];
+					browser.ConnectInternal(stream, blockCalling);
+					break;
+				case MessageType.Pong:
+					browser.DisconnectInternal(blockCalling, stream);
+					break;
+				case MessageType.Ack:
+					browser.DeleteInternal((string)args[0], blockCalling, stream);
+					break;
+				case MessageType.Hello:
+					browser.SetPathInternal((string)args[0], blockCalling, stream);
+					break;
+				case MessageType.CreateDirectory:
+					browser.CreateDirectoryInternal((string)args[0], blockCalling, stream);
+					break;
+				case MessageType.Goodbye:
+					browser.GetPathInternal(blockCalling, stream);
+					break;
+				case MessageType.Nack:
+					browser.PutFileInternal((Stream)args[0], (string)args[1], blockCalling, stream);
+					break;
+				case MessageType.Get:
+					browser.GetFileInternal((Stream)args[0], (string)args[1], blockCalling, stream);
+					break;
+			}
+		}
+	}
+}

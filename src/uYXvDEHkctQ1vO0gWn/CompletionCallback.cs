@@ -1,0 +1,7 @@
+namespace uYXvDEHkctQ1vO0gWn
+{
+	/// <summary>
+	/// Called when a command that ran on a worker has finished.
+	/// </summary>
+	internal delegate void CompletionCallback();
+}
