@@ -42,7 +42,9 @@ namespace Privitix.BlueTools
 				Service[] services = new Service[count];
 				for (int i = 0; i < count; i++)
 				{
-					services[i] = Service.FromNativeHandle(Device_GetService(native, i));
+					IntPtr service = Device_GetService(native, i);
+					BlueToolsNative.ThrowIfError(native);
+					services[i] = Service.FromNativeHandle(service);
 				}
 				return services;
 			}
