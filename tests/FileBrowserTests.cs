@@ -26,6 +26,7 @@ namespace Privitix.Tests
 
 		public FileBrowserTests()
 		{
+			browser.Timeout = 10;
 			ObexEventHandler note = delegate (object sender, ObexEventArgs e)
 			{
 				ObexErrorEventArgs error = e as ObexErrorEventArgs;

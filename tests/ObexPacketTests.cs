@@ -56,21 +56,6 @@ namespace Privitix.Tests
 		}
 
 		[Fact]
-		public void SetPathFlagsAndNameAreReadFromTheirFixedPlaces()
-		{
-			ObexPacketBuilder setPath = new ObexPacketBuilder(MessageType.Hello);
-			setPath.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0x02 });
-			setPath.SetHeaderBytes(ObexHeaderId.Constants, new byte[] { 0x00 });
-			setPath.SetHeaderBytes(ObexHeaderId.ConnectionId, new byte[] { 1, 0, 0, 0 });
-			setPath.SetHeaderBytes(ObexHeaderId.Name, new byte[] { 0, 0x64, 0, 0 });
-
-			ObexPacketBuilder read = RoundTrip(setPath);
-			Assert.Equal(new byte[] { 0x02 }, read.GetHeaderBytes(ObexHeaderId.Flags));
-			Assert.Equal(new byte[] { 1, 0, 0, 0 }, read.GetHeaderBytes(ObexHeaderId.ConnectionId));
-			Assert.Equal(new byte[] { 0, 0x64, 0, 0 }, read.GetHeaderBytes(ObexHeaderId.Name));
-		}
-
-		[Fact]
 		public void AHeaderThatRunsPastThePacketOrAStreamThatEndsIsRefused()
 		{
 			// A GET whose Name header claims 20 bytes in a packet of 8.

@@ -31,6 +31,7 @@ namespace Privitix.Tests
 				using (TcpClient client = new TcpClient("127.0.0.1", TestStack.PortBase + 7))
 				{
 					Assert.True(TestStack.WaitFor(() => session != null));
+					client.ReceiveTimeout = 10000;
 					NetworkStream peer = client.GetStream();
 					byte[] buffer = new byte[4];
 					peer.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
@@ -83,6 +84,7 @@ namespace Privitix.Tests
 				using (TcpClient a = new TcpClient("127.0.0.1", TestStack.PortBase + 8))
 				using (TcpClient b = new TcpClient("127.0.0.1", TestStack.PortBase + 8))
 				{
+					a.ReceiveTimeout = b.ReceiveTimeout = 10000;
 					Assert.True(TestStack.WaitFor(() => second != null));
 					Assert.False(first.Equals(second));
 					first.Close();
