@@ -55,9 +55,9 @@ namespace ObexPacketCodec {
         /// Gets the length of the data stream.
         /// </summary>
         public int Length() {
-                // Stays 0 until Build has run at least once.
-                int dataLength = this.length;
-                return dataLength;
+            // Stays 0 until Build has run at least once.
+            int dataLength = this.length;
+            return dataLength;
         }
 
         /// <summary>
@@ -65,8 +65,8 @@ namespace ObexPacketCodec {
         /// </summary>
         /// <seealso cref="ObexTransfers.MessageType" />
         public ObexTransfers.MessageType Opcode() {
-                ObexTransfers.MessageType dataCode = this.opcode;
-                return dataCode;
+            ObexTransfers.MessageType dataCode = this.opcode;
+            return dataCode;
         }
 
         /// <summary>
