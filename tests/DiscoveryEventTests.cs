@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Forms;
 using Privitix.BlueTools;
 using Xunit;
 
@@ -19,7 +21,7 @@ namespace Privitix.Tests
 			network.DeviceDiscoveryStarted += delegate { Record("started"); };
 			network.DeviceDiscovered += delegate (object s, EventArgs e) { Record("found " + ((DiscoveryEventArgs)e).Device.Name); };
 			network.DeviceLost += delegate (object s, EventArgs e) { Record("lost " + ((DiscoveryEventArgs)e).Device.Name); };
-			network.Error += delegate (object s, EventArgs e) { Record("error " + ((ErrorEventArgs)e).ErrorCode); };
+			network.Error += delegate (object s, EventArgs e) { Record("error " + ((ErrorEventArgs)e).ErrorCode + ": " + ((ErrorEventArgs)e).Message); };
 			network.DeviceDiscoveryCompleted += delegate (object s, EventArgs e)
 			{
 				found = ((DiscoveryEventArgs)e).Devices;
@@ -85,8 +87,15 @@ namespace Privitix.Tests
 			network.RadioStatus = RadioStatus.Off;
 			try
 			{
-				network.DiscoverDevicesAsync();
-				Assert.True(TestStack.WaitFor(() => Seen("error DeviceError")));
+				// Calls meanwhile, on the Parent's thread or this one, neither see the event's error
+				// nor take it away.
+				TestStack.Parent.Invoke((MethodInvoker)delegate
+				{
+					network.DiscoverDevicesAsync();
+					Thread.Sleep(300);
+					Assert.False(network.DiscoveryPending);
+				});
+				Assert.True(TestStack.WaitFor(() => network.Name != null && Seen("error DeviceError: the radio is off")));
 			}
 			finally
 			{

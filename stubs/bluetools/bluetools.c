@@ -8,7 +8,7 @@
  * a neighbourhood of remote devices and their services, read from a text file; services
  * the server advertises listen on 127.0.0.1, and each accepted TCP connection becomes a
  * session whose stream reads and writes that socket; SDP data elements, attributes and
- * service records, kept in memory and serialized in SDP's wire form.
+ * service records, kept in memory. Only the functions that the library calls are here.
  *
  * Settings (environment variables):
  *   BLUETOOLS_NEIGHBOURHOOD  path of the neighbourhood file; unset (or empty) means an empty
@@ -27,12 +27,14 @@
  * the name. A service line belongs to the device line above it: the 16-bit service class
  * UUID in hex, the RFCOMM channel, the name. Malformed lines are skipped.
  *
- * Every object handed out starts with a common header: type, refcount, last error. A
+ * Every object handed out starts with a common header: type, refcount, last errors. A
  * function that returns an object returns a new reference; Object_Destroy and the
- * X_Destroy functions release one. Each exported function that takes an object first clears
- * that object's error and, on failure, sets a number and a message on it. Strings go out as
- * BSTR-like UTF-16 (a 4-byte byte count before the text, freed with SysFreeString) and are
- * kept inside as UTF-8.
+ * X_Destroy functions release one. Each other function that works on an object (its first
+ * argument) first clears that object's error and, on failure, sets a number and a message
+ * on it; Object_GetError* only read it, and a failed X_Create puts it on the object it makes.
+ * An error belongs to the thread whose call made it: only that thread reads or clears it.
+ * Strings go out as BSTR-like UTF-16 (a 4-byte byte count before the text, freed with
+ * SysFreeString), but for Service_GetComment's plain UTF-8, and are kept inside as UTF-8.
  */
 #define _GNU_SOURCE
 #include <arpa/inet.h>
@@ -79,13 +81,16 @@ enum { O_MGR = 1, O_NET, O_LIST, O_DEV, O_ADDR, O_SVC, O_REC, O_ATTR, O_DE, O_SE
 
 /* ---- objects, references, errors ---- */
 
+/* An object's last error, one per thread: the thread whose call made it sees it. */
+typedef struct terr { struct terr *next; pthread_t tid; int code; char *msg; } terr;
+
 typedef struct obj {
-    int type, refs, err;
-    char *msg;
+    int type, refs;
+    terr *errs;
     void (*fini)(struct obj *);
 } obj;
 
-/* g_lock guards the object graph; g_errlock only the error fields (taken after g_lock). */
+/* g_lock guards the object graph; g_errlock only the error lists (taken after g_lock). */
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_mutex_t g_errlock = PTHREAD_MUTEX_INITIALIZER;
 #define LOCK() pthread_mutex_lock(&g_lock)
@@ -113,17 +118,23 @@ static void unref(void *p) {
     obj *o = p;
     if (!o || __atomic_sub_fetch(&o->refs, 1, __ATOMIC_ACQ_REL) != 0) return;
     if (o->fini) o->fini(o);
-    free(o->msg);
+    for (terr *t = o->errs, *next; t; t = next) { next = t->next; free(t->msg); free(t); }
     free(o);
+}
+
+/* The calling thread's entry in o's error list, or where it would go (under g_errlock). */
+static terr **terr_at(obj *o) {
+    terr **t = &o->errs;
+    while (*t && !pthread_equal((*t)->tid, pthread_self())) t = &(*t)->next;
+    return t;
 }
 
 static void clr(void *p) {
     obj *o = p;
     if (!o) return;
     ERR_LOCK();
-    o->err = 0;
-    free(o->msg);
-    o->msg = NULL;
+    terr **at = terr_at(o), *t = *at;
+    if (t) { *at = t->next; free(t->msg); free(t); }
     ERR_UNLOCK();
 }
 
@@ -134,10 +145,14 @@ static void __attribute__((format(printf, 3, 4))) set_err(void *p, int code, con
     va_start(ap, fmt);
     vsnprintf(buf, sizeof buf, fmt, ap);
     va_end(ap);
+    clr(o);
+    terr *t = malloc(sizeof *t);
+    t->tid = pthread_self();
+    t->code = code;
+    t->msg = strdup(buf);
     ERR_LOCK();
-    o->err = code;
-    free(o->msg);
-    o->msg = strdup(buf);
+    t->next = o->errs;
+    o->errs = t;
     ERR_UNLOCK();
 }
 
@@ -504,61 +519,6 @@ void DataElementList_Remove(list *l, int i) {
     if (i < 0 || i >= n) set_err(l, E_INDEX, "index %d is out of range (count %d)", i, n);
 }
 
-/* ---- SDP wire form (called under g_lock); p == NULL only measures ---- */
-
-/* Writes a type descriptor and n big-endian bytes of v; size index 0..3 is 1, 2, 4, 8 bytes. */
-static size_t put(uint8_t *p, int type, int index, uint64_t v, int n) {
-    if (p) {
-        p[0] = type << 3 | index;
-        for (int i = 0; i < n; i++) p[1 + i] = v >> (8 * (n - 1 - i));
-    }
-    return 1 + n;
-}
-
-static int size_index(int n) { return n == 1 ? 0 : n == 2 ? 1 : n == 4 ? 2 : 3; }
-
-/* Header of a variable-length element: its byte length in 1, 2 or 4 bytes (index 5..7). */
-static size_t put_header(uint8_t *p, int type, size_t len) {
-    int n = len < 0x100 ? 1 : len < 0x10000 ? 2 : 4;
-    return put(p, type, 5 + size_index(n), len, n);
-}
-
-static size_t de_wire(de *d, uint8_t *p) {
-    size_t len = 0, h;
-    int n;
-    switch (d->type) {
-    case DT_UINT:
-    case DT_SINT:
-        n = d->size == 1 || d->size == 2 || d->size == 4 ? d->size : 8;
-        return put(p, d->type, size_index(n), d->v, n);
-    case DT_BOOL:
-        return put(p, DT_BOOL, 0, d->v != 0, 1);
-    case DT_UUID:
-        /* 128-bit form, big endian: the Guid's first three fields byte-reversed. */
-        if (p) {
-            static const int order[16] = { 3, 2, 1, 0, 5, 4, 7, 6, 8, 9, 10, 11, 12, 13, 14, 15 };
-            p[0] = DT_UUID << 3 | 4;
-            for (int i = 0; i < 16; i++) p[1 + i] = d->g[order[i]];
-        }
-        return 17;
-    case DT_STR:
-    case DT_URL:
-        len = d->s ? strlen(d->s) : 0;
-        h = put_header(p, d->type, len);
-        if (p && len) memcpy(p + h, d->s, len);
-        return h + len;
-    case DT_SEQ:
-    case DT_ALT:
-        for (int i = 0; i < d->l->n; i++) len += de_wire((de *)d->l->v[i], NULL);
-        h = put_header(p, d->type, len);
-        if (p)
-            for (int i = 0, at = h; i < d->l->n; i++) at += de_wire((de *)d->l->v[i], p + at);
-        return h + len;
-    default:
-        return put(p, DT_NULL, 0, 0, 0);
-    }
-}
-
 /* ---- attributes and service records ---- */
 
 typedef struct { obj h; int id; de *val; } attr;
@@ -606,20 +566,6 @@ static void rec_bump(rec *r) {
     int i = rec_find(r, 0x0002);
     de *d = i < 0 ? NULL : ((attr *)r->attrs->v[i])->val;
     if (d && d->type == DT_UINT) d->v = (uint32_t)(d->v + 1);
-}
-
-/* The record as a sequence of (UInt16 id, value) pairs. */
-static size_t rec_wire(rec *r, uint8_t *p) {
-    size_t len = 0, h;
-    for (int i = 0; i < r->attrs->n; i++)
-        len += 3 + de_wire(((attr *)r->attrs->v[i])->val, NULL);
-    h = put_header(p, DT_SEQ, len);
-    for (int i = 0, at = h; p && i < r->attrs->n; i++) {
-        attr *a = (attr *)r->attrs->v[i];
-        at += put(p + at, DT_UINT, 1, a->id, 2);
-        at += de_wire(a->val, p + at);
-    }
-    return h + len;
 }
 
 attr *Attribute_Create(int id, de *val) {
@@ -670,15 +616,6 @@ void ServiceRecord_RemoveAttribute(rec *r, attr *a) {
     if (i >= 0) { list_del(r->attrs, i); rec_bump(r); }
     UNLOCK();
     if (i < 0) set_err(r, E_ARGUMENT, "attribute 0x%04X is not in the record", a->id);
-}
-
-int ServiceRecord_GetData(rec *r, uint8_t *buf, int buflen) {
-    clr(r);
-    LOCK();
-    size_t n = rec_wire(r, NULL);
-    if (buf && buflen >= 0 && (size_t)buflen >= n) rec_wire(r, buf);
-    UNLOCK();
-    return (int)n;
 }
 
 /* ---- event sink and events ---- */
@@ -745,7 +682,7 @@ static void post(sink *k, int kind, void *src, void *arg, int code, const char *
 
 void EventSink_Destroy(sink *k) { unref(k); }
 
-/* Hands out the oldest event; an Error event first puts its error on its source. */
+/* Hands out the oldest event. */
 evt *EventSink_Consume(sink *k) {
     clr(k);
     SINK_LOCK(k);
@@ -756,7 +693,6 @@ evt *EventSink_Consume(sink *k) {
         e->next = NULL;
     }
     SINK_UNLOCK(k);
-    if (e && e->kind == EV_ERROR) set_err(e->src, e->code, "%s", e->text ? e->text : "error");
     return e;
 }
 
@@ -777,11 +713,16 @@ int EventSink_IsConsumeable(sink *k) {
     return v;
 }
 
-/* Blocks until there is an event (1) or the sink is released (0). */
+/* Blocks until there is an event or a quarter second has passed (1), or the sink is released
+ * (0). Returning now and then lets the runtime end the waiting thread when the program ends. */
 int EventSink_WaitForEvent(sink *k) {
+    struct timespec until;
     clr(k);
+    clock_gettime(CLOCK_REALTIME, &until);
+    until.tv_nsec += 250 * 1000 * 1000;
+    if (until.tv_nsec >= 1000000000) { until.tv_sec++; until.tv_nsec -= 1000000000; }
     SINK_LOCK(k);
-    while (!k->head && !k->released) pthread_cond_wait(&k->cv, &k->mu);
+    while (!k->head && !k->released && pthread_cond_timedwait(&k->cv, &k->mu, &until) == 0) ;
     int ok = !k->released;
     SINK_UNLOCK(k);
     return ok;
@@ -801,7 +742,14 @@ void EventSink_ReleaseEvent(sink *k) {
 }
 
 obj *Event_GetSource(evt *e) { clr(e); return ref(e->src); }
-int Event_GetType(evt *e) { clr(e); return e->kind; }
+
+/* Reading an Error event's type puts its error on its source, for the reading thread. */
+int Event_GetType(evt *e) {
+    clr(e);
+    if (e->kind == EV_ERROR) set_err(e->src, e->code, "%s", e->text ? e->text : "error");
+    return e->kind;
+}
+
 obj *Event_GetArgument(evt *e) { clr(e); return ref(e->arg); }
 
 /* ---- devices and services ---- */
@@ -816,6 +764,7 @@ typedef struct {
     uint8_t b[6];
     list *svcs;   /* a remote device's services; the server's advertised ones */
     sink *sink;   /* the server's: where sessions are announced */
+    list *conns;  /* the server's: its sessions' connections, closed with the manager */
 } dev;
 
 struct svc {
@@ -830,7 +779,13 @@ struct svc {
     pthread_t thr;
 };
 
-static void dev_fini(obj *o) { dev *d = (dev *)o; free(d->name); unref(d->svcs); unref(d->sink); }
+static void dev_fini(obj *o) {
+    dev *d = (dev *)o;
+    free(d->name);
+    unref(d->svcs);
+    unref(d->sink);
+    unref(d->conns);
+}
 
 static dev *dev_new(int remote, const char *name) {
     dev *d = obj_new(sizeof(dev), O_DEV, dev_fini);
@@ -905,8 +860,6 @@ addr *RemoteDevice_GetAddress(dev *d) {
     addr_format(buf, d->b);
     return addr_new(strdup(buf));
 }
-
-void Service_Destroy(svc *s) { unref(s); }
 
 /* The service's name, as a UTF-8 string the runtime frees. */
 char *Service_GetComment(svc *s) {
@@ -1049,7 +1002,12 @@ static void *accept_main(void *arg) {
         LOCK();
         dev *srv = ln.s->srv;
         ses *x = srv ? ses_new(fd, ln.s, srv, &peer) : NULL;
-        if (x) post(srv->sink, EV_SESSION, ln.s, x, 0, NULL);
+        if (x) {
+            for (int i = srv->conns->n; i-- > 0; )   /* forgets the closed connections */
+                if (prov_closed((prov *)srv->conns->v[i])) list_del(srv->conns, i);
+            list_add(srv->conns, x->p);
+            post(srv->sink, EV_SESSION, ln.s, x, 0, NULL);
+        }
         UNLOCK();
         if (!x) { close(fd); break; }
         unref(x);
@@ -1143,7 +1101,6 @@ static int withdraw(dev *srv, svc *s) {
     return 0;
 }
 
-void Server_Destroy(dev *srv) { unref(srv); }
 void Server_Advertise(dev *srv, svc *s) { advertise(srv, s, 0, 1); }
 void Server_Advertise2(dev *srv, svc *s, int ch) { advertise(srv, s, ch, 0); }
 
@@ -1427,7 +1384,7 @@ static int g_stack_id;
 
 static void mgr_fini(obj *o) { mgr *m = (mgr *)o; unref(m->net); unref(m->sink); }
 
-/* Stops the manager's activity: the discovery, and every advertised service. */
+/* Stops the manager's activity: the discovery, every advertised service and its sessions. */
 static void mgr_stop(mgr *m) {
     net *n = m->net;
     LOCK();
@@ -1443,6 +1400,9 @@ static void mgr_stop(mgr *m) {
         withdraw(n->server, s);
         unref(s);
     }
+    LOCK(); list *conns = list_copy(n->server->conns); UNLOCK();
+    for (int i = 0; i < conns->n; i++) prov_close((prov *)conns->v[i]);
+    unref(conns);
 }
 
 mgr *Manager_Create(void) {
@@ -1464,6 +1424,7 @@ mgr *Manager_Create(void) {
     n->sink = ref(m->sink);
     n->server = dev_new(0, host);
     n->server->sink = ref(m->sink);
+    n->server->conns = list_new();
     n->cache = list_new();
     n->found = list_new();
     n->radio = RADIO_CONNECTABLE;
@@ -1471,8 +1432,6 @@ mgr *Manager_Create(void) {
 }
 
 void Manager_Destroy(mgr *m) { if (m) { mgr_stop(m); unref(m); } }
-
-void Manager_Dispose(mgr *m) { clr(m); mgr_stop(m); }
 
 uint16_t *Manager_GetLoadErrorMessage(void) {
     LOCK(); uint16_t *s = bstr(g_load_error); UNLOCK();
@@ -1504,15 +1463,13 @@ int Object_Destroy(obj *o) { unref(o); return 0; }
 
 int Object_GetErrorNumber(obj *o) {
     if (!o) return 0;
-    ERR_LOCK(); int e = o->err; ERR_UNLOCK();
+    ERR_LOCK(); terr *t = *terr_at(o); int e = t ? t->code : 0; ERR_UNLOCK();
     return e;
 }
 
-/* A BSTR copy of the last error message, NULL when there is no error. */
+/* A BSTR copy of the calling thread's last error message, NULL when there is no error. */
 uint16_t *Object_GetErrorMessage(obj *o) {
     if (!o) return NULL;
-    ERR_LOCK(); uint16_t *s = o->err ? bstr(o->msg) : NULL; ERR_UNLOCK();
+    ERR_LOCK(); terr *t = *terr_at(o); uint16_t *s = t ? bstr(t->msg) : NULL; ERR_UNLOCK();
     return s;
 }
-
-int UseUnicodeStrings(void) { return 1; }
