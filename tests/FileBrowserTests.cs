@@ -216,7 +216,7 @@ namespace Privitix.Tests
 			Assert.True(File.Exists(Path.Combine(Served("docsAAA"), "c.txtAAA")));
 			browser.Delete("c.txt");
 			Assert.False(File.Exists(Path.Combine(Served("docsAAA"), "c.txtAAA")));
-			// ".." is a hidden string, so it goes out as a folder name that isn't there.
+			// SetPath("..") is not taken as the parent folder: it goes out as a folder name that isn't there.
 			Assert.Equal(ErrorCode.NotFound, Assert.Throws<ObexException>(() => browser.SetPath("..")).ErrorCode);
 			Assert.Equal(new[] { "ConnectBegin", "ConnectEnd", "CreateDirectoryStart", "CreateDirectoryEnd", "SetPathBegin", "SetPathEnd",
 				"PutFileBegin", "PutFileEnd", "DeleteBegin", "DeleteEnd", "SetPathBegin" }, Events());

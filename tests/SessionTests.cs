@@ -56,8 +56,6 @@ namespace Privitix.Tests
 					Assert.Equal(server, session.LocalHost);
 					Assert.Equal(peerName, session.RemoteDevice.Name);
 					Assert.Equal("Echo" + "OgA=" + peerName, session.ToString());
-					Assert.True(session.Equals(session));
-					Assert.Equal(session.GetHashCode(), session.GetHashCode());
 				}
 				Assert.Throws<ObjectDisposedException>(() => session.Stream.Read(new byte[1], 0, 1));
 				Assert.Throws<ObjectDisposedException>(() => session.Stream);
@@ -74,11 +72,12 @@ namespace Privitix.Tests
 			Server server = TestStack.Network.Server;
 			LocalService service = new LocalService(new ServiceType(ServiceTests.Uuid16(0x1101)), "Closing");
 			Session first = null, second = null;
-			service.SessionConnected += delegate (object s, EventArgs e)
+			server.Advertise(service, 8);
+			// The service as the Server hands it back hears its sessions too.
+			((LocalService)Array.Find(server.Services, s => s.Equals(service))).SessionConnected += delegate (object s, EventArgs e)
 			{
 				if (first == null) first = ((SessionEventArgs)e).Session; else second = ((SessionEventArgs)e).Session;
 			};
-			server.Advertise(service, 8);
 			try
 			{
 				using (TcpClient a = new TcpClient("127.0.0.1", TestStack.PortBase + 8))

@@ -9,8 +9,10 @@ namespace ObexTransfers
         Hello = 133,		// 0x000000 85
         Goodbye = 131,		// 0x000000 83
         /// <summary>
-        /// Ack and Heartbeat are both 130, and Goodbye and Logout are both 131, so a received value
-        /// cannot tell these pairs apart.
+        /// These pairs share a value, so a received value cannot tell them apart: Ack and Heartbeat
+        /// (130), Goodbye and Logout (131), Unsubscribe and Continue (144), Publish and BadRequest
+        /// (192), Sync and Conflict (201), Create and NotImplemented (209), Unavailable and
+        /// ServiceUnavailable (211).
         /// </summary>
         Ack = 130,
         Nack = 2,

@@ -25,16 +25,16 @@ namespace Privitix.BlueTools
 
 		internal LocalService(IntPtr nativeService) : base(nativeService)
 		{
+			Manager.GetInstance().GetEventDispatcher().OnEvent += new EventCallback(ui_OnEvent);
 		}
 
 		/// <summary>
 		/// Makes a service of the given type and name, to be advertised by the local <see cref="Server"/>.
 		/// Needs the <see cref="Manager"/>, like <see cref="Network"/>.
 		/// </summary>
-		public LocalService(ServiceType serviceType, string name) : base(LocalService_Create(serviceType.NativeDataElement, name))
+		public LocalService(ServiceType serviceType, string name) : this(LocalService_Create(serviceType.NativeDataElement, name))
 		{
 			BlueToolsNative.ThrowIfError(GetNativeHandle());
-			Manager.GetInstance().GetEventDispatcher().OnEvent += new EventCallback(ui_OnEvent);
 		}
 
 		/// <summary>
