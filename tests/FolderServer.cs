@@ -17,6 +17,7 @@ namespace Privitix.Tests
 		internal readonly ObexService Service;
 		internal readonly int Port;
 		internal Response ConnectAnswer = Response.SUCCESS;
+		internal Response PutAnswer = Response.SUCCESS;
 		readonly List<string> requests = new List<string>();
 		readonly List<TcpClient> clients = new List<TcpClient>();
 
@@ -87,7 +88,7 @@ namespace Privitix.Tests
 				File.Delete(Here(session, file.Name));
 			}
 			Note((data.Abort ? "dropped " : "stored ") + file.Name);
-			return Response.SUCCESS;
+			return PutAnswer;
 		}
 
 		Response Get(ObexSession session, ObexFile file, ObexStream data)

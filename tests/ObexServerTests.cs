@@ -5,6 +5,7 @@ using System.Text;
 using ObexPacketCodec;
 using ObexStreams;
 using ObexTransfers;
+using Privitix.Protocols.Obex.OBEXService;
 using Xunit;
 using ObexHeaderId = ObexHeaders.ObexHeaderId;
 
@@ -87,6 +88,23 @@ namespace Privitix.Tests
 
 				stream.Close();
 				Assert.True(server.Saw("error StreamError"));
+			}
+		}
+
+		[Fact]
+		public void ARefusedPutIsAnsweredWithTheRefusalAndTheNextRequestWithItsOwn()
+		{
+			using (FolderServer server = new FolderServer(22))
+			{
+				server.PutAnswer = Response.DENIED;
+				Stream stream = server.Connect();
+				ObexPacketBuilder put = new ObexPacketBuilder(MessageType.Ack);
+				put.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes("no.txt\0"));
+				put.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] { 1, 2, 3 });
+				Send(stream, put);
+				Assert.Equal((byte)MessageType.BadRequest, ReadPacket(stream)[0]);
+				Send(stream, new ObexPacketBuilder(MessageType.Close));
+				Assert.Equal((byte)MessageType.NotImplemented, ReadPacket(stream)[0]);
 			}
 		}
 	}

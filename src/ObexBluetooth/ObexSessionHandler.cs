@@ -163,6 +163,10 @@ namespace ObexBluetooth {
         private ObexFile currentFile;
         
         private ObexStream transferStream;
+        
+        private ObexPacketBuilder putAnswer;
+        
+        private ManualResetEvent putDone = new ManualResetEvent(true);
 
         private Stream stream = null;
         
@@ -736,6 +740,8 @@ namespace ObexBluetooth {
                             Console.WriteLine(StringDecoder.Decode(
                                         "UwB0AGEAcgB0AGkAbgBnACAAdABoAHIAZQBhAGQA"));
                         }
+                        this.putAnswer = new ObexPacketBuilder(MessageType.Subscribe);
+                        this.putDone.Reset();
                         ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Put);
                     }
                     if (this.currentPacket.HasHeader(ObexHeaderId.Body)) {
@@ -747,9 +753,9 @@ namespace ObexBluetooth {
                     }
                     if (this.currentPacket.Opcode() == MessageType.Ack) {
                         this.transferStream.CloseStream();
+                        this.putDone.WaitOne();
                         this.packetCount = 0;
-                        packet = new ObexPacketBuilder(MessageType.Subscribe);
-                        this.outgoingPackets.Add(packet);
+                        this.outgoingPackets.Add(this.putAnswer);
                         this.bytesTransferred = 0;
                     }
                     else {
@@ -789,16 +795,17 @@ namespace ObexBluetooth {
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
                             packet = new ObexPacketBuilder(MessageType.Error);
-                            this.outgoingPackets.Add(packet);
+                            this.putAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                         default:
                             packet = new ObexPacketBuilder(BadRequestResponse);
-                            this.outgoingPackets.Add(packet);
+                            this.putAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                     }
+                    this.putDone.Set();
                 }
                 else if (state.Equals(WorkItemKind.Get)) {
                     switch (this.getRequested(this.obexSession, this.currentFile, this.transferStream)) {
