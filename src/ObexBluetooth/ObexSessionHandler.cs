@@ -167,6 +167,8 @@ namespace ObexBluetooth {
         private ObexPacketBuilder putAnswer;
         
         private ManualResetEvent putDone = new ManualResetEvent(true);
+        
+        private ObexPacketBuilder getAnswer;
 
         private Stream stream = null;
         
@@ -581,6 +583,7 @@ namespace ObexBluetooth {
                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                     case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
                         this.transferStream = new ObexStream();
+                        this.getAnswer = null;
                         this.transferStream.SetStreamOpen(false);
                         UTF8Encoding at = new UTF8Encoding();
                         try {
@@ -635,6 +638,7 @@ namespace ObexBluetooth {
                 }
                 this.currentFile = new ObexFile(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
                 this.transferStream = new ObexStream();
+                this.getAnswer = null;
                 ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Get);
                 this.packetCount = 0;
             }
@@ -675,10 +679,10 @@ namespace ObexBluetooth {
                 this.packetCount++;
             }
             else {
-                if (this.transferStream.IsWriteComplete() && b < 0 && this.outgoingPackets.Count == 0) {
+                if (this.transferStream.IsWriteComplete() && b < 0) {
                     packet = new ObexPacketBuilder(MessageType.Subscribe);
                     packet.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] {});
-                    this.outgoingPackets.Add(packet);
+                    this.outgoingPackets.Add(this.getAnswer ?? packet);
                     this.packetCount = 0;
                     this.bytesTransferred = 0;
                 }
@@ -817,13 +821,13 @@ namespace ObexBluetooth {
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
                             packet = new ObexPacketBuilder(MessageType.Error);
-                            this.outgoingPackets.Add(packet);
+                            this.getAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                         default:
                             packet = new ObexPacketBuilder(BadRequestResponse);
-                            this.outgoingPackets.Add(packet);
+                            this.getAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                     }
