@@ -70,8 +70,9 @@ namespace Privitix.BlueTools
 					{
 						if (localService == null)
 						{
-							localService = new LocalService(Session_GetLocalService(handle));
+							LocalService service = new LocalService(Session_GetLocalService(handle));
 							BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+							localService = service;
 						}
 					}
 				}
@@ -89,8 +90,9 @@ namespace Privitix.BlueTools
 					{
 						if (localHost == null)
 						{
-							localHost = new Server(Session_GetLocalHost(handle));
+							Server host = new Server(Session_GetLocalHost(handle));
 							BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+							localHost = host;
 						}
 					}
 				}

@@ -129,7 +129,7 @@ namespace Privitix.BlueTools.SDP
                     {
                         this.BooleanValue = (bool)value;
                     }
-                    else if (value is Array)
+                    else if (value is object[])
                     {
                         this.SequenceValue = (object[])value;
                     }
