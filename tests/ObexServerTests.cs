@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using ObexPacketCodec;
 using ObexStreams;
@@ -45,6 +46,20 @@ namespace Privitix.Tests
 			}
 			Assert.Equal(MessageType.Subscribe, answer.Opcode());
 			return Encoding.UTF8.GetString(received.ToArray());
+		}
+
+		static ObexPacketBuilder Put(MessageType opcode, string name, string body)
+		{
+			ObexPacketBuilder put = new ObexPacketBuilder(opcode);
+			if (name != null)
+			{
+				put.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes(name + "\0"));
+			}
+			if (body != null)
+			{
+				put.SetHeaderBytes(opcode == MessageType.Ack ? ObexHeaderId.EndOfBody : ObexHeaderId.Body, Encoding.ASCII.GetBytes(body));
+			}
+			return put;
 		}
 
 		static byte[] ReadPacket(Stream stream)
@@ -106,6 +121,68 @@ namespace Privitix.Tests
 				Send(stream, new ObexPacketBuilder(MessageType.Close));
 				Assert.Equal((byte)MessageType.NotImplemented, ReadPacket(stream)[0]);
 			}
+		}
+
+		[Fact]
+		public void APutStartedWithNameAndLengthAloneIsAnUpload()
+		{
+			using (FolderServer server = new FolderServer(23))
+			{
+				Stream stream = server.Connect();
+				ObexPacketBuilder start = Put(MessageType.Nack, "up.txt", null);
+				start.SetHeaderBytes(ObexHeaderId.Length, new byte[] { 0, 0, 0, 3 });
+				Send(stream, start);
+				Assert.Equal((byte)MessageType.Continue, ReadPacket(stream)[0]);
+				Send(stream, Put(MessageType.Ack, null, "abc"));
+				Assert.Equal((byte)MessageType.Subscribe, ReadPacket(stream)[0]);
+				Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "up.txt")));
+			}
+		}
+
+		[Fact]
+		public void AFailedReadEndsTheSessionAndItsUploadAndRepeatsNoRequest()
+		{
+			using (FolderServer server = new FolderServer(24))
+			{
+				Stream stream = server.Connect();
+				Send(stream, Put(MessageType.Nack, "r.txt", "abc"));
+				ReadPacket(stream);
+				Send(stream, Put(MessageType.Ack, null, "def"));
+				ReadPacket(stream);
+				// A packet shorter than its own opcode and length.
+				stream.Write(new byte[] { 2, 0, 2 }, 0, 3);
+				Assert.True(server.Saw("error StreamError"));
+				Assert.Equal("abcdef", File.ReadAllText(Path.Combine(server.Root, "r.txt")));
+
+				stream = server.Connect();
+				Send(stream, Put(MessageType.Nack, "s.txt", "ghi"));
+				ReadPacket(stream);
+				stream.Close();
+				Assert.True(server.Saw("dropped s.txt"));
+			}
+		}
+
+		[Fact]
+		public void AConnectOrGetWithoutItsHandlerIsAnsweredWithAServerError()
+		{
+			Privitix.BlueTools.Server host = TestStack.Network.Server;
+			ObexService bare = new ObexService(new ObexFolder("", Path.GetTempPath()), ObexServiceType.ObexFTP);
+			bare.Start(host, 26);
+			using (TcpClient client = new TcpClient("127.0.0.1", TestStack.PortBase + 26))
+			{
+				ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Ping);
+				connect.SetHeaderBytes(ObexHeaderId.Version, new byte[] { 0x10 });
+				connect.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0 });
+				connect.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] { 0x04, 0x00 });
+				Send(client.GetStream(), connect);
+				// Delete is the value of Internal Server Error.
+				Assert.Equal((byte)MessageType.Delete, ReadPacket(client.GetStream())[0]);
+				ObexPacketBuilder get = new ObexPacketBuilder(MessageType.Goodbye);
+				get.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes("a.txt\0"));
+				Send(client.GetStream(), get);
+				Assert.Equal((byte)MessageType.Delete, ReadPacket(client.GetStream())[0]);
+			}
+			bare.Stop();
 		}
 	}
 }

@@ -269,12 +269,16 @@ namespace ObexBluetooth {
                     this.currentPacket = new ObexPacketBuilder(this.stream, -1);
                 }
                 catch (ObjectDisposedException) {
+                    this.transferStream.Abort = true;
                     this.RaiseError(ErrorCode.StreamError, StringDecoder.Decode("TwBiAGoAZQBjAHQAIABEAGkAcwBwAG8AcwBlAGQAOgA=") +
                                 this.obexSession.RemoteDevice.Name + StringDecoder.Decode("IABiAHIAbwBrAGUAIAB0AGgAZQAgAG8AYgBlAHgAIABzAHQAcgBlAGEAbQA="));
                     return;
                 }
                 catch (Exception ex) {
                     Console.WriteLine(ex.Message);
+                    this.transferStream.Abort = true;
+                    this.RaiseError(ErrorCode.StreamError, ex.Message);
+                    return;
                 }
                 if (this.currentPacket != null) {
                     if (this.verbose) {
@@ -416,7 +420,7 @@ namespace ObexBluetooth {
             }
             else {
                 this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
-                throw new NullReferenceException(StringDecoder.Decode(
+                this.RaiseError(ErrorCode.InternalServerError, StringDecoder.Decode(
                             "TgBvACAAYwBvAG4AbgBlAGMAdABpAG8AbgAgAGgAYQBuAGQAbABlAHIAIABtAGUAdABoAG8AZAA="));
             }
         }
@@ -629,6 +633,10 @@ namespace ObexBluetooth {
         protected void HandlePutData() {
             ObexPacketBuilder packet;
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
+                if (this.getRequested == null) {
+                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                    return;
+                }
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
                 string name = encoding.GetString(this.currentPacket.GetHeaderBytes(ObexHeaderId.Name), 0,
                                     (this.currentPacket.GetHeaderBytes(ObexHeaderId.Name).Length - 2));
@@ -701,7 +709,7 @@ namespace ObexBluetooth {
                     return;
                 }
             }
-            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.serviceType == ObexServiceType.ObexObjectPush;
+            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.currentPacket.Opcode() == MessageType.Nack || this.serviceType == ObexServiceType.ObexObjectPush;
             if (!i) {
                 if (this.itemRequested != null) {
                     ObexFolderItem aq = new ObexFolderItem(a,

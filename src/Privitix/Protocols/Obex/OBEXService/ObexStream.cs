@@ -17,7 +17,8 @@ namespace Privitix.Protocols.Obex.OBEXService
 		private bool abort;
 
 		/// <summary>
-		/// Set when the client aborts the transfer; a waiting reader then gets the end of the stream.
+		/// Set when the client aborts the transfer or its connection fails; a waiting reader then
+		/// gets the end of the stream.
 		/// </summary>
 		public bool Abort
 		{
