@@ -367,8 +367,6 @@ namespace ObexPacketCodec {
                         // 1 byte flags
                         // 2 bytes max packet size
                         if(serializedLength < 7) {
-                            // Drained first, so the stream stays aligned for the next packet.
-                            obexStream.ReadBytes(serializedLength - 3);
                             throw new IOException("Invalid OBEX packet length.");
                         }
                         byte[] version = obexStream.ReadBytes(1);
