@@ -76,6 +76,30 @@ namespace Privitix.Tests
 			return Path.Combine(server.Root, name);
 		}
 
+		/// <summary>
+		/// A peer that reads each request and answers it with the next of the given packets.
+		/// </summary>
+		static Stream Peer(params byte[][] answers)
+		{
+			TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+			peer.Start();
+			peer.BeginAcceptTcpClient(delegate (IAsyncResult accepted)
+			{
+				try
+				{
+					NetworkStream stream = peer.EndAcceptTcpClient(accepted).GetStream();
+					foreach (byte[] answer in answers)
+					{
+						new ObexPacketBuilder(stream, 5);
+						stream.Write(answer, 0, answer.Length);
+					}
+				}
+				catch (Exception) { }
+				peer.Stop();
+			}, null);
+			return new TcpClient("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port).GetStream();
+		}
+
 		[Fact]
 		public void ConnectAndDisconnectBlockingAndAsync()
 		{
@@ -127,6 +151,16 @@ namespace Privitix.Tests
 			{
 				peer.Stop();
 			}
+		}
+
+		[Fact]
+		public void AConnectReplyWithOtherHeadersIsReadToItsEnd()
+		{
+			// Description and application parameters before the connection id.
+			browser.Connect(Peer(new byte[] { 0xA0, 0, 22, 0x10, 0, 0xFF, 0xFF, 0x05, 0, 5, 0, 0x61, 0x4C, 0, 5, 1, 2, 0xCB, 0, 0, 0, 1 },
+				new byte[] { 0xA0, 0, 3 }));
+			browser.Delete("a.txt");
+			Assert.True(browser.Connected);
 		}
 
 		[Fact]
@@ -244,6 +278,15 @@ namespace Privitix.Tests
 		}
 
 		[Fact]
+		public void AListingWhoseLastReplyHasNoBodyReachesTheParse()
+		{
+			byte[] part = new byte[] { 0x90, 0, 66, 0x48, 0, 63 }.Concat(Enumerable.Repeat((byte)'x', 60)).ToArray();
+			browser.Connect(Peer(new byte[] { 0xA0, 0, 7, 0x10, 0, 0xFF, 0xFF }, part, new byte[] { 0xA0, 0, 3 }));
+			Assert.Throws<XmlException>(() => browser.GetPath());
+			Assert.True(browser.Connected);
+		}
+
+		[Fact]
 		public void QueuedCallsRunInOrderAndABlockingCallWhileBusyFails()
 		{
 			browser.ConnectAsync(server.Connect());
@@ -256,6 +299,23 @@ namespace Privitix.Tests
 			Assert.True(TestStack.WaitFor(() => !browser.Busy));
 			Assert.Equal(new[] { "ConnectBegin", "ConnectEnd", "PutFileBegin", "PutFileEnd", "PutFileBegin", "PutFileEnd", "CreateDirectoryStart", "CreateDirectoryEnd" }, Events());
 			Assert.True(server.Saw("stored b.txtAAA"));
+		}
+
+		[Fact]
+		public void ACallQueuedAsACommandEndsRunsAfterTheQueuedOnes()
+		{
+			browser.Connect(server.Connect());
+			Events();
+			for (int i = 0; i < 200; i++)
+			{
+				browser.SetPathAsync("none");
+				browser.DeleteAsync("none");
+				// Spins, so that the next call comes the moment the set path hands over to the queue.
+				for (int spin = 0; browser.Busy && spin < 100000000; spin++) { }
+				browser.CreateDirectoryAsync("d");
+				Assert.True(Seen("CreateDirectoryEnd"));
+				Assert.Equal(new[] { "SetPathBegin", "Error NotFound", "SetPathEnd", "DeleteBegin", "Error NotFound", "DeleteEnd", "CreateDirectoryStart", "CreateDirectoryEnd" }, Events());
+			}
 		}
 
 		[Fact]

@@ -37,9 +37,16 @@ namespace ObexQueue
 
 		internal void SetPaused(bool aVal)
 		{
-			lock (pausedLock)
+			lock (queue.SyncRoot)
 			{
-				paused = aVal;
+				lock (pausedLock)
+				{
+					paused = aVal;
+				}
+				if (!aVal && !GetBusy())
+				{
+					RunNextAction();
+				}
 			}
 		}
 
@@ -98,20 +105,23 @@ namespace ObexQueue
 
 		private void FileBrowserThreadFinished()
 		{
-			lock (busyLock)
+			lock (queue.SyncRoot)
 			{
-				busy = false;
-			}
-			if (!GetPaused())
-			{
-				RunNextAction();
+				lock (busyLock)
+				{
+					busy = false;
+				}
+				if (!GetPaused())
+				{
+					RunNextAction();
+				}
 			}
 		}
 
 		private void RunNextAction()
 		{
 			SessionState state = null;
-			lock (queue)
+			lock (queue.SyncRoot)
 			{
 				if (queue.Count > 0)
 				{

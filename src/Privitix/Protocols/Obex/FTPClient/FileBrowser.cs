@@ -503,7 +503,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <param name="length">The length of the whole output stream</param>
 		/// <param name="output">The output stream which is getting recieved</param>
 		protected virtual void OnGetFileEnd(long position, long length, System.IO.Stream output) {			
-			if(Parent != null) {
+			if(GetFileEnd != null && Parent != null) {
 				ObexEventRelay tmp = new ObexEventRelay(GetFileEnd, new ObexCopyEventArgs(EventType.GetFileEnd, position, length, output));
 				Invoke(tmp);				
 			} else if(GetFileEnd != null) {
@@ -728,7 +728,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									default:
 										ushort len1 = rdr.ReadUInt16();
 										rdr.ReadBytes(len1 < 3 ? 0 : len1 - 3);
-										length += (ushort)(len1 + 2);
+										length += (ushort)(len1 < 3 ? 2 : len1 - 1);
 										break;
 								}
 							}
@@ -836,6 +836,12 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				} catch(ObexTimeoutException) {
 					if(!blockCalling) {
 						CallError(ErrorCode.Timeout, null);
+					} else {
+						throw;
+					}
+				} catch(ObexException e) {
+					if(!blockCalling) {
+						CallError(e.ErrorCode, null);
 					} else {
 						throw;
 					}
@@ -1025,7 +1031,10 @@ namespace Privitix.Protocols.Obex.FTPClient {
 							
 								buffer = new byte[read];
 								
-								source.Read(buffer, 0, read);							
+								// A stream may return fewer bytes than asked for; read until the buffer is full.
+								for(int filled = 0, got = 1; filled < read && got > 0; filled += got) {
+									got = source.Read(buffer, filled, read - filled);
+								}
 								position += read;
 
 							// The filesize is unknown (length is set to minus 1)
@@ -1510,7 +1519,8 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						rdr = new ObexPacketBuilder(obexstream, Timeout);
 						if(rdr != null) {
 							byte[] buffer = rdr.GetHeaderBytes(ObexHeaderId.Body);
-							builder += enc.GetString(buffer, 0, buffer.Length);
+							if(buffer != null)
+								builder += enc.GetString(buffer, 0, buffer.Length);
 						}
 					}
 				} catch(ObexTimeoutException) {
@@ -1563,7 +1573,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					OnError(ErrorCode.AlreadyConnected, StringDecoder.Decode("QQAgAGMAbwBuAG4AZQBjAHQAaQBvAG4AIABpAHMAIABhAGwAcgBlAGEAZAB5ACAAZQBzAHQAYQBiAGwAaQBzAGgAZQBkAC4A"), ex);
 					break;
 				case ErrorCode.AlreadyCopying :
-					OnError(ErrorCode.AlreadyConnected, StringDecoder.Decode("QQAgAGMAbwBwAHkAIABvAHAAZQByAGEAdABpAG8AbgAgAGkAcwAgAGEAbAByAGUAYQBkAHkAIAByAHUAbgBuAGkAbgBnAC4A"), ex);
+					OnError(ErrorCode.AlreadyCopying, StringDecoder.Decode("QQAgAGMAbwBwAHkAIABvAHAAZQByAGEAdABpAG8AbgAgAGkAcwAgAGEAbAByAGUAYQBkAHkAIAByAHUAbgBuAGkAbgBnAC4A"), ex);
 					break;
 				case ErrorCode.BadRequest:
 					OnError(ErrorCode.BadRequest, StringDecoder.Decode("UgBlAG0AbwB0AGUAIABPAGIAZQB4ACAAcwBlAHIAdgBpAGMAZQAgAGQAaQBkACAAbgBvAHQAIAB1AG4AZABlAHIAcwB0AGEAbgBkACAAcgBlAHEAdQBlAHMAdAA="), ex);
