@@ -136,7 +136,7 @@ namespace Privitix.Tests
 				{
 					NetworkStream stream = peer.EndAcceptTcpClient(accepted).GetStream();
 					new ObexPacketBuilder(stream, 5);
-					ObexPacketBuilder answer = new ObexPacketBuilder(MessageType.Subscribe);
+					ObexPacketBuilder answer = new ObexPacketBuilder(MessageType.Success);
 					answer.SetHeaderBytes(ObexHeaderId.Version, new byte[] { 0x10 });
 					answer.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0 });
 					answer.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] { 0x20, 0 });

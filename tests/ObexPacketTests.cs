@@ -19,7 +19,7 @@ namespace Privitix.Tests
 		[Fact]
 		public void ConnectAsTheClientBuildsItReadsBackAsTheServerReadsIt()
 		{
-			ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Ping);
+			ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Connect);
 			connect.SetHeaderBytes(ObexHeaderId.Version, new byte[] { 0x10 });
 			connect.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0x00 });
 			connect.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] { 0x20, 0x00 });
@@ -33,7 +33,7 @@ namespace Privitix.Tests
 			Assert.Equal(new byte[] { 0x80, 0x00, 26, 0x10, 0x00, 0x20, 0x00, 0x46, 0x00, 0x13 }, new ArraySegment<byte>(wire, 0, 10));
 
 			ObexPacketBuilder read = RoundTrip(connect);
-			Assert.Equal(MessageType.Ping, read.Opcode());
+			Assert.Equal(MessageType.Connect, read.Opcode());
 			Assert.Equal(new byte[] { 0x20, 0x00 }, read.GetHeaderBytes((ObexHeaderId)50));
 			Assert.Equal(FolderBrowsing, read.GetHeaderBytes(ObexHeaderId.Target));
 		}
@@ -41,7 +41,7 @@ namespace Privitix.Tests
 		[Fact]
 		public void ABodyIsFoundUnderBodyOrEndOfBodyAndTheFirstValueOfAHeaderWins()
 		{
-			ObexPacketBuilder put = new ObexPacketBuilder(MessageType.Ack);
+			ObexPacketBuilder put = new ObexPacketBuilder(MessageType.PutFinal);
 			put.SetHeaderBytes(ObexHeaderId.Name, new byte[] { 0, 0x61, 0, 0 });
 			put.SetHeaderBytes(ObexHeaderId.Name, new byte[] { 0, 0x62, 0, 0 });
 			put.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] { 1, 2, 3 });

@@ -32,7 +32,7 @@ namespace Privitix.Tests
 		{
 			MemoryStream received = new MemoryStream();
 			ObexPacketBuilder answer;
-			for (Send(stream, first); ; Send(stream, new ObexPacketBuilder(MessageType.Goodbye)))
+			for (Send(stream, first); ; Send(stream, new ObexPacketBuilder(MessageType.GetFinal)))
 			{
 				byte[] packet = ReadPacket(stream);
 				Assert.True(packet.Length <= 1024);
@@ -44,7 +44,7 @@ namespace Privitix.Tests
 					break;
 				}
 			}
-			Assert.Equal(MessageType.Subscribe, answer.Opcode());
+			Assert.Equal(MessageType.Success, answer.Opcode());
 			return Encoding.UTF8.GetString(received.ToArray());
 		}
 
@@ -57,7 +57,7 @@ namespace Privitix.Tests
 			}
 			if (body != null)
 			{
-				put.SetHeaderBytes(opcode == MessageType.Ack ? ObexHeaderId.EndOfBody : ObexHeaderId.Body, Encoding.ASCII.GetBytes(body));
+				put.SetHeaderBytes(opcode == MessageType.PutFinal ? ObexHeaderId.EndOfBody : ObexHeaderId.Body, Encoding.ASCII.GetBytes(body));
 			}
 			return put;
 		}
@@ -80,25 +80,25 @@ namespace Privitix.Tests
 				Directory.CreateDirectory(Path.Combine(server.Root, "sub"));
 				Stream stream = server.Connect();
 
-				ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Ping);
+				ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Connect);
 				connect.SetHeaderBytes(ObexHeaderId.Version, new byte[] { 0x10 });
 				connect.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0 });
 				connect.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] { 0x04, 0x00 });
 				connect.SetHeaderBytes(ObexHeaderId.Target, new byte[] { 0, 19, 0xF9, 0xEC, 0x7B, 0xC4, 0x95, 0x3C, 0x11, 0xD2, 0x98, 0x4E, 0x52, 0x54, 0x00, 0xDC, 0x9E, 0x09 });
 				Send(stream, connect);
-				Assert.Equal((byte)MessageType.Subscribe, ReadPacket(stream)[0]);
+				Assert.Equal((byte)MessageType.Success, ReadPacket(stream)[0]);
 				Assert.True(server.Saw("connect"));
 
-				ObexPacketBuilder list = new ObexPacketBuilder(MessageType.Goodbye);
+				ObexPacketBuilder list = new ObexPacketBuilder(MessageType.GetFinal);
 				list.SetHeaderBytes(ObexHeaderId.Type, Listing);
 				Assert.Equal("<?xml version=\"1.0\"?><folder-listing version=\"1.0\"><folder name=\"sub\" /><file name=\"big.txt\" size=\"3000\" /></folder-listing>", Get(stream, list));
 
-				ObexPacketBuilder get = new ObexPacketBuilder(MessageType.Goodbye);
+				ObexPacketBuilder get = new ObexPacketBuilder(MessageType.GetFinal);
 				get.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes("big.txt\0"));
 				Assert.Equal(text, Get(stream, get));
 				Assert.True(server.Saw("get big.txt"));
 
-				Send(stream, new ObexPacketBuilder(MessageType.Close));
+				Send(stream, new ObexPacketBuilder(MessageType.Session));
 				Assert.Equal((byte)MessageType.NotImplemented, ReadPacket(stream)[0]);
 
 				stream.Close();
@@ -113,12 +113,12 @@ namespace Privitix.Tests
 			{
 				server.PutAnswer = Response.DENIED;
 				Stream stream = server.Connect();
-				ObexPacketBuilder put = new ObexPacketBuilder(MessageType.Ack);
+				ObexPacketBuilder put = new ObexPacketBuilder(MessageType.PutFinal);
 				put.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes("no.txt\0"));
 				put.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] { 1, 2, 3 });
 				Send(stream, put);
 				Assert.Equal((byte)MessageType.BadRequest, ReadPacket(stream)[0]);
-				Send(stream, new ObexPacketBuilder(MessageType.Close));
+				Send(stream, new ObexPacketBuilder(MessageType.Session));
 				Assert.Equal((byte)MessageType.NotImplemented, ReadPacket(stream)[0]);
 			}
 		}
@@ -129,12 +129,12 @@ namespace Privitix.Tests
 			using (FolderServer server = new FolderServer(23))
 			{
 				Stream stream = server.Connect();
-				ObexPacketBuilder start = Put(MessageType.Nack, "up.txt", null);
+				ObexPacketBuilder start = Put(MessageType.Put, "up.txt", null);
 				start.SetHeaderBytes(ObexHeaderId.Length, new byte[] { 0, 0, 0, 3 });
 				Send(stream, start);
 				Assert.Equal((byte)MessageType.Continue, ReadPacket(stream)[0]);
-				Send(stream, Put(MessageType.Ack, null, "abc"));
-				Assert.Equal((byte)MessageType.Subscribe, ReadPacket(stream)[0]);
+				Send(stream, Put(MessageType.PutFinal, null, "abc"));
+				Assert.Equal((byte)MessageType.Success, ReadPacket(stream)[0]);
 				Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "up.txt")));
 			}
 		}
@@ -145,9 +145,9 @@ namespace Privitix.Tests
 			using (FolderServer server = new FolderServer(24))
 			{
 				Stream stream = server.Connect();
-				Send(stream, Put(MessageType.Nack, "r.txt", "abc"));
+				Send(stream, Put(MessageType.Put, "r.txt", "abc"));
 				ReadPacket(stream);
-				Send(stream, Put(MessageType.Ack, null, "def"));
+				Send(stream, Put(MessageType.PutFinal, null, "def"));
 				ReadPacket(stream);
 				// A packet shorter than its own opcode and length.
 				stream.Write(new byte[] { 2, 0, 2 }, 0, 3);
@@ -155,7 +155,7 @@ namespace Privitix.Tests
 				Assert.Equal("abcdef", File.ReadAllText(Path.Combine(server.Root, "r.txt")));
 
 				stream = server.Connect();
-				Send(stream, Put(MessageType.Nack, "s.txt", "ghi"));
+				Send(stream, Put(MessageType.Put, "s.txt", "ghi"));
 				ReadPacket(stream);
 				stream.Close();
 				Assert.True(server.Saw("dropped s.txt"));
@@ -170,17 +170,17 @@ namespace Privitix.Tests
 			bare.Start(host, 26);
 			using (TcpClient client = new TcpClient("127.0.0.1", TestStack.PortBase + 26))
 			{
-				ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Ping);
+				ObexPacketBuilder connect = new ObexPacketBuilder(MessageType.Connect);
 				connect.SetHeaderBytes(ObexHeaderId.Version, new byte[] { 0x10 });
 				connect.SetHeaderBytes(ObexHeaderId.Flags, new byte[] { 0 });
 				connect.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] { 0x04, 0x00 });
 				Send(client.GetStream(), connect);
 				// Delete is the value of Internal Server Error.
-				Assert.Equal((byte)MessageType.Delete, ReadPacket(client.GetStream())[0]);
-				ObexPacketBuilder get = new ObexPacketBuilder(MessageType.Goodbye);
+				Assert.Equal((byte)MessageType.InternalServerError, ReadPacket(client.GetStream())[0]);
+				ObexPacketBuilder get = new ObexPacketBuilder(MessageType.GetFinal);
 				get.SetHeaderBytes(ObexHeaderId.Name, Encoding.BigEndianUnicode.GetBytes("a.txt\0"));
 				Send(client.GetStream(), get);
-				Assert.Equal((byte)MessageType.Delete, ReadPacket(client.GetStream())[0]);
+				Assert.Equal((byte)MessageType.InternalServerError, ReadPacket(client.GetStream())[0]);
 			}
 			bare.Stop();
 		}

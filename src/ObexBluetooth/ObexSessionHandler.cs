@@ -126,18 +126,6 @@ namespace ObexBluetooth {
             }
         }
 
-        private const MessageType ContinueResponse = (MessageType)144;
-        
-        private const MessageType BadRequestResponse = (MessageType)192;
-        
-        private const MessageType NotImplementedResponse = (MessageType)209;
-        
-        private const ObexHeaderId FlagsHeader = (ObexHeaderId)48;
-        
-        private const ObexHeaderId VersionHeader = (ObexHeaderId)49;
-        
-        private const ObexHeaderId MaxPacketSizeHeader = (ObexHeaderId)50;
-
         private ObexErrorHandler errorOccurred;
         
         private ObexRequestHandler connecting;
@@ -285,7 +273,7 @@ namespace ObexBluetooth {
                         Console.WriteLine(StringDecoder.Decode("UgBYADoAIAA=") + this.currentPacket.Opcode().ToString());
                     }
                     switch (this.currentPacket.Opcode()) {
-                        case MessageType.Shutdown:
+                        case MessageType.Abort:
                             if (this.authorizing != null) {
                                 switch (this.authorizing(this.obexSession)) {
                                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
@@ -296,52 +284,52 @@ namespace ObexBluetooth {
                                         if (this.transferStream != null) {
                                             this.transferStream.Abort = true;
                                         }
-                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Success));
                                         break;
                                     case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                                         break;
                                     default:
-                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Success));
                                         break;
                                 }
                             }
                             break;
-                        case MessageType.Ping:
+                        case MessageType.Connect:
                             this.HandleConnect();
                             break;
-                        case MessageType.Pong:
+                        case MessageType.Disconnect:
                             this.HandleDisconnect();
                             break;
-                        case MessageType.Hello:
+                        case MessageType.SetPath:
                             this.HandleSetPath();
                             break;
-                        case MessageType.Goodbye:
+                        case MessageType.GetFinal:
                             if (this.currentPacket.HasHeader(ObexHeaderId.Type)) {
                                 if (this.BytesEqual(this.currentPacket.GetHeaderBytes(ObexHeaderId.Type), ObexSessionHandler.folderListingType)) {
                                     this.HandleFolderListing();
                                 }
                                 else {
-                                    this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotImplemented));
                                 }
                             }
                             else {
                                 this.HandlePutData();
                             }
                             break;
-                        case MessageType.Login:
+                        case MessageType.Get:
                             this.HandlePutData();
                             break;
-                        case MessageType.Ack:
+                        case MessageType.PutFinal:
                             this.HandlePutRequest();
                             break;
-                        case MessageType.Nack:
+                        case MessageType.Put:
                             this.HandlePutRequest();
                             break;
-                        case MessageType.Close:
-                            this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                        case MessageType.Session:
+                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotImplemented));
                             break;
                         default:
-                            this.outgoingPackets.Add(new ObexPacketBuilder(NotImplementedResponse));
+                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotImplemented));
                             break;
                     }
                 }
@@ -377,7 +365,7 @@ namespace ObexBluetooth {
         }
         
         private void HandleConnect() {
-            byte[] a = this.currentPacket.GetHeaderBytes(MaxPacketSizeHeader);
+            byte[] a = this.currentPacket.GetHeaderBytes(ObexHeaderId.MaxPacketSize);
             this.SetClientPacketSize(this.SwapUInt16(BitConverter.ToUInt16(a, 0)));
             byte[] b;
             ObexPacketBuilder packet;
@@ -395,12 +383,12 @@ namespace ObexBluetooth {
                 switch (x) {
                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                         b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Target);
-                        packet = new ObexPacketBuilder(MessageType.Subscribe);
-                        packet.SetHeaderBytes(VersionHeader, new byte[] {
+                        packet = new ObexPacketBuilder(MessageType.Success);
+                        packet.SetHeaderBytes(ObexHeaderId.Version, new byte[] {
                                     16});
-                        packet.SetHeaderBytes(FlagsHeader, new byte[] {
+                        packet.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {
                                     0});
-                        packet.SetHeaderBytes(MaxPacketSizeHeader, BitConverter.GetBytes(
+                        packet.SetHeaderBytes(ObexHeaderId.MaxPacketSize, BitConverter.GetBytes(
                                     this.SwapUInt16(ObexService.MaxBufferSize)));
                         if (this.serviceType == ObexServiceType.ObexFTP) {
                             packet.SetHeaderBytes(ObexHeaderId.ConnectionId, BitConverter.GetBytes(this.obexSession.ConnectionID));
@@ -409,17 +397,17 @@ namespace ObexBluetooth {
                         this.outgoingPackets.Add(packet);
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                        packet = new ObexPacketBuilder(MessageType.Response);
-                        packet.SetHeaderBytes(VersionHeader, new byte[] {
+                        packet = new ObexPacketBuilder(MessageType.Forbidden);
+                        packet.SetHeaderBytes(ObexHeaderId.Version, new byte[] {
                                     16});
-                        packet.SetHeaderBytes(FlagsHeader, new byte[] {
+                        packet.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {
                                     0});
                         this.outgoingPackets.Add(packet);
                         break;
                 }
             }
             else {
-                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                 this.RaiseError(ErrorCode.InternalServerError, StringDecoder.Decode(
                             "TgBvACAAYwBvAG4AbgBlAGMAdABpAG8AbgAgAGgAYQBuAGQAbABlAHIAIABtAGUAdABoAG8AZAA="));
             }
@@ -429,14 +417,14 @@ namespace ObexBluetooth {
             if (this.disconnecting != null) {
                 switch (this.disconnecting(this.obexSession)) {
                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Success));
                         this.running = false;
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Shutdown));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Abort));
                         break;
                     default:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Subscribe));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Success));
                         this.running = false;
                         break;
                 }
@@ -458,7 +446,7 @@ namespace ObexBluetooth {
                         encoding = new UnicodeEncoding(true, false);
                         name = encoding.GetString(b, 0, (b.Length - 2));
                         if (!this.IsPlainName(name)) {
-                            this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                             break;
                         }
                         folder = new ObexFolder(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
@@ -466,26 +454,26 @@ namespace ObexBluetooth {
                         switch (this.createFolderRequested(this.obexSession, folder)) {
                             case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                             case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
-                                ObexPacketBuilder created = new ObexPacketBuilder(MessageType.Subscribe);
+                                ObexPacketBuilder created = new ObexPacketBuilder(MessageType.Success);
                                 this.outgoingPackets.Add(created);
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.RequestTimeout));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotFound));
                                 break;
                             default:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                         }
                         break;
@@ -495,7 +483,7 @@ namespace ObexBluetooth {
                             encoding = new UnicodeEncoding(true, false);
                             name = encoding.GetString(b, 0, (b.Length - 2));
                             if (!this.IsPlainName(name)) {
-                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                                 break;
                             }
                             folder = new ObexFolder(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
@@ -507,26 +495,26 @@ namespace ObexBluetooth {
                         switch (this.setPathRequested(this.obexSession, folder)) {
                             case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                             case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
-                                ObexPacketBuilder changed = new ObexPacketBuilder(MessageType.Subscribe);
+                                ObexPacketBuilder changed = new ObexPacketBuilder(MessageType.Success);
                                 this.outgoingPackets.Add(changed);
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.RequestTimeout));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotFound));
                                 break;
                             default:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                         }
                         break;
@@ -553,26 +541,26 @@ namespace ObexBluetooth {
                         switch (this.setPathRequested(this.obexSession, folder)) {
                             case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                             case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
-                                ObexPacketBuilder movedUp = new ObexPacketBuilder(MessageType.Subscribe);
+                                ObexPacketBuilder movedUp = new ObexPacketBuilder(MessageType.Success);
                                 this.outgoingPackets.Add(movedUp);
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.RequestTimeout));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                                 break;
                             case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotFound));
                                 break;
                             default:
-                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                                this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                                 break;
                         }
                         break;
@@ -597,10 +585,10 @@ namespace ObexBluetooth {
                             this.transferStream.CloseStream();
                         }
                         catch (Exception) {
-                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                            this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                             break;
                         }
-                        ObexPacketBuilder packet = new ObexPacketBuilder(ContinueResponse);
+                        ObexPacketBuilder packet = new ObexPacketBuilder(MessageType.Continue);
                         packet.SetHeaderBytes(ObexHeaderId.Length,
                                 BitConverter.GetBytes(this.SwapUInt32(Convert.ToUInt32(this.transferStream.Length))));
                         packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
@@ -609,22 +597,22 @@ namespace ObexBluetooth {
                         this.outgoingPackets.Add(packet);
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.BAD_REQUEST:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.REQUEST_TIME_OUT:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Debug));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.RequestTimeout));
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                         break;
                     case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Error));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.NotFound));
                         break;
                     default:
-                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Response));
+                        this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Forbidden));
                         break;
                 }
             }
@@ -634,14 +622,14 @@ namespace ObexBluetooth {
             ObexPacketBuilder packet;
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
                 if (this.getRequested == null) {
-                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.Delete));
+                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.InternalServerError));
                     return;
                 }
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
                 string name = encoding.GetString(this.currentPacket.GetHeaderBytes(ObexHeaderId.Name), 0,
                                     (this.currentPacket.GetHeaderBytes(ObexHeaderId.Name).Length - 2));
                 if (!this.IsPlainName(name)) {
-                    this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                     return;
                 }
                 this.currentFile = new ObexFile(name, ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
@@ -661,7 +649,7 @@ namespace ObexBluetooth {
                 while (i);
             }
             else {
-                packet = new ObexPacketBuilder(ContinueResponse);
+                packet = new ObexPacketBuilder(MessageType.Continue);
                 b = this.transferStream.Read(new byte[] {}, 0, 0);
                 if (this.currentFile.Size > 0) {
                     uint aq = this.SwapUInt32(Convert.ToUInt32(this.currentFile.Size));
@@ -678,7 +666,7 @@ namespace ObexBluetooth {
             }
             if (b > 0) {
                 byte[] a = this.CopyRange(e, 0, b);
-                packet = new ObexPacketBuilder(ContinueResponse);
+                packet = new ObexPacketBuilder(MessageType.Continue);
                 packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
                         BitConverter.GetBytes(this.obexSession.ConnectionID));
                 this.bytesTransferred = (this.bytesTransferred + a.Length);
@@ -688,7 +676,7 @@ namespace ObexBluetooth {
             }
             else {
                 if (this.transferStream.IsWriteComplete() && b < 0) {
-                    packet = new ObexPacketBuilder(MessageType.Subscribe);
+                    packet = new ObexPacketBuilder(MessageType.Success);
                     packet.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] {});
                     this.outgoingPackets.Add(this.getAnswer ?? packet);
                     this.packetCount = 0;
@@ -705,31 +693,31 @@ namespace ObexBluetooth {
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
                 a = encoding.GetString(b, 0, (b.Length - 2));
                 if (!this.IsPlainName(a)) {
-                    this.outgoingPackets.Add(new ObexPacketBuilder(BadRequestResponse));
+                    this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                     return;
                 }
             }
-            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.currentPacket.Opcode() == MessageType.Nack || this.serviceType == ObexServiceType.ObexObjectPush;
+            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.currentPacket.Opcode() == MessageType.Put || this.serviceType == ObexServiceType.ObexObjectPush;
             if (!i) {
                 if (this.itemRequested != null) {
                     ObexFolderItem aq = new ObexFolderItem(a,
                                 ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + a));
                     switch (this.itemRequested(this.obexSession, aq)) {
                         case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
-                            packet = new ObexPacketBuilder(MessageType.Subscribe);
+                            packet = new ObexPacketBuilder(MessageType.Success);
                             this.outgoingPackets.Add(packet);
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                            packet = new ObexPacketBuilder(MessageType.Error);
+                            packet = new ObexPacketBuilder(MessageType.NotFound);
                             this.outgoingPackets.Add(packet);
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.INTERNAL_SERVER_ERROR:
-                            packet = new ObexPacketBuilder(MessageType.Delete);
+                            packet = new ObexPacketBuilder(MessageType.InternalServerError);
                             this.outgoingPackets.Add(packet);
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                         default:
-                            packet = new ObexPacketBuilder(MessageType.Response);
+                            packet = new ObexPacketBuilder(MessageType.Forbidden);
                             this.outgoingPackets.Add(packet);
                             break;
                     }
@@ -752,7 +740,7 @@ namespace ObexBluetooth {
                             Console.WriteLine(StringDecoder.Decode(
                                         "UwB0AGEAcgB0AGkAbgBnACAAdABoAHIAZQBhAGQA"));
                         }
-                        this.putAnswer = new ObexPacketBuilder(MessageType.Subscribe);
+                        this.putAnswer = new ObexPacketBuilder(MessageType.Success);
                         this.putDone.Reset();
                         ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Put);
                     }
@@ -763,7 +751,7 @@ namespace ObexBluetooth {
                         }
                         this.transferStream.Write(body, 0, body.Length);
                     }
-                    if (this.currentPacket.Opcode() == MessageType.Ack) {
+                    if (this.currentPacket.Opcode() == MessageType.PutFinal) {
                         this.transferStream.CloseStream();
                         this.putDone.WaitOne();
                         this.packetCount = 0;
@@ -772,7 +760,7 @@ namespace ObexBluetooth {
                     }
                     else {
                         this.packetCount++;
-                        packet = new ObexPacketBuilder(ContinueResponse);
+                        packet = new ObexPacketBuilder(MessageType.Continue);
                         this.outgoingPackets.Add(packet);
                     }
                 }
@@ -806,13 +794,13 @@ namespace ObexBluetooth {
                             }
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                            packet = new ObexPacketBuilder(MessageType.Error);
+                            packet = new ObexPacketBuilder(MessageType.NotFound);
                             this.putAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                         default:
-                            packet = new ObexPacketBuilder(BadRequestResponse);
+                            packet = new ObexPacketBuilder(MessageType.BadRequest);
                             this.putAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
@@ -828,13 +816,13 @@ namespace ObexBluetooth {
                             }
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.NOT_FOUND:
-                            packet = new ObexPacketBuilder(MessageType.Error);
+                            packet = new ObexPacketBuilder(MessageType.NotFound);
                             this.getAnswer = packet;
                             this.transferStream.CloseStream();
                             break;
                         case Privitix.Protocols.Obex.OBEXService.Response.DENIED:
                         default:
-                            packet = new ObexPacketBuilder(BadRequestResponse);
+                            packet = new ObexPacketBuilder(MessageType.BadRequest);
                             this.getAnswer = packet;
                             this.transferStream.CloseStream();
                             break;

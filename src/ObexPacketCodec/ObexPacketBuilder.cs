@@ -78,7 +78,7 @@ namespace ObexPacketCodec {
         /// <remarks>If the body header is requested but not present, the end of body header is
         /// returned instead.</remarks>
         public byte[] GetHeaderBytes(ObexHeaders.ObexHeaderId headerType) {
-            // A body split into Body and EndOfBody is looked up under either id. Ack and Nack
+            // A body split into Body and EndOfBody is looked up under either id. Put and PutFinal
             // parsing stores every body as EndOfBody.
             if(this.headers.ContainsKey(headerType)) {
                 return (byte[])this.headers[headerType];
@@ -154,7 +154,7 @@ namespace ObexPacketCodec {
             // Version
             byte[] utfHeaderContent;
             // Version, Flags, Constants and MaxPacketSize are written raw, with no id byte or
-            // length prefix. They are the fixed fields that follow the length in Ping and Hello
+            // length prefix. They are the fixed fields that follow the length in Connect and SetPath
             // packets.
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Version)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Version];
@@ -317,7 +317,7 @@ namespace ObexPacketCodec {
                         break;
 
                     case ObexTransfers.MessageType.Continue:
-                    case ObexTransfers.MessageType.Subscribe:
+                    case ObexTransfers.MessageType.Success:
                         while(dataPos < serializedLength) {
                             ObexHeaders.ObexHeaderId hdrCode =
                                 (ObexHeaders.ObexHeaderId)obexStream.ReadByte();
@@ -362,7 +362,7 @@ namespace ObexPacketCodec {
                         }
                         break;
 
-                    case ObexTransfers.MessageType.Ping:
+                    case ObexTransfers.MessageType.Connect:
                         // 1 byte version
                         // 1 byte flags
                         // 2 bytes max packet size
@@ -402,8 +402,8 @@ namespace ObexPacketCodec {
                         }
                         break;
 
-                    case ObexTransfers.MessageType.Hello:
-                        // Hello carries two fixed one-byte fields before its headers.
+                    case ObexTransfers.MessageType.SetPath:
+                        // SetPath carries two fixed one-byte fields before its headers.
                         byte[] pathFlags = obexStream.ReadBytes(1);
                         this.SetHeaderBytes(ObexHeaders.ObexHeaderId.Flags, pathFlags);
                         dataPos++;
@@ -428,7 +428,7 @@ namespace ObexPacketCodec {
                                     dataPos += nameLength;
                                     break;
                                 default:
-                                    // Same early exit as in Ping, draining everything after the id
+                                    // Same early exit as in Connect, draining everything after the id
                                     // byte.
                                     obexStream.ReadBytes((int)(serializedLength - dataPos - 1));
                                     dataPos = serializedLength;
@@ -438,7 +438,7 @@ namespace ObexPacketCodec {
 
                         break;
 
-                    case ObexTransfers.MessageType.Goodbye:
+                    case ObexTransfers.MessageType.GetFinal:
                         while(dataPos < serializedLength) {
                             ObexHeaders.ObexHeaderId hdrCode =
                                 (ObexHeaders.ObexHeaderId)obexStream.ReadByte();
@@ -476,8 +476,8 @@ namespace ObexPacketCodec {
 
                         break;
 
-                    case ObexTransfers.MessageType.Nack:
-                    case ObexTransfers.MessageType.Ack:
+                    case ObexTransfers.MessageType.Put:
+                    case ObexTransfers.MessageType.PutFinal:
                         while(dataPos < serializedLength) {
                             ObexHeaders.ObexHeaderId hdrCode =
                                 (ObexHeaders.ObexHeaderId)obexStream.ReadByte();

@@ -52,29 +52,29 @@ namespace h
 			object[] args = state.Extras;
 			switch (state.Settings)
 			{
-				case MessageType.Ping:
+				case MessageType.Connect:
 					stream = (Stream)args[0];
 					browser.ConnectInternal(stream, blockCalling);
 					break;
-				case MessageType.Pong:
+				case MessageType.Disconnect:
 					browser.DisconnectInternal(blockCalling, stream);
 					break;
-				case MessageType.Ack:
+				case MessageType.PutFinal:
 					browser.DeleteInternal((string)args[0], blockCalling, stream);
 					break;
-				case MessageType.Hello:
+				case MessageType.SetPath:
 					browser.SetPathInternal((string)args[0], blockCalling, stream);
 					break;
 				case MessageType.CreateDirectory:
 					browser.CreateDirectoryInternal((string)args[0], blockCalling, stream);
 					break;
-				case MessageType.Goodbye:
+				case MessageType.GetFinal:
 					browser.GetPathInternal(blockCalling, stream);
 					break;
-				case MessageType.Nack:
+				case MessageType.Put:
 					browser.PutFileInternal((Stream)args[0], (string)args[1], blockCalling, stream);
 					break;
-				case MessageType.Get:
+				case MessageType.GetFile:
 					browser.GetFileInternal((Stream)args[0], (string)args[1], blockCalling, stream);
 					break;
 			}

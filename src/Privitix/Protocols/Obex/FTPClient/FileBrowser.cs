@@ -220,14 +220,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="obexStream">Stream which is connected to the obex server.</param>
 		public void Connect(System.IO.Stream obexStream) {
-			this.session.Submit(MessageType.Ping, new object[] {obexStream}, true);			
+			this.session.Submit(MessageType.Connect, new object[] {obexStream}, true);			
 		}
        
 		/// <summary>
 		/// Disconnects from the remote OBEX server.
 		/// </summary>
 		public void Disconnect() {			
-			this.session.Submit(MessageType.Pong, new object[] {}, true);			
+			this.session.Submit(MessageType.Disconnect, new object[] {}, true);			
 		}
 
 		#endregion
@@ -241,7 +241,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		/// <param name="filename">Name of the file/directory to be deleted on the remote OBEX device.</param>		
 		public void Delete(string filename) {
-			this.session.Submit(MessageType.Ack, new object[] {filename}, true);			
+			this.session.Submit(MessageType.PutFinal, new object[] {filename}, true);			
 		}
 
 		/// <summary>
@@ -254,7 +254,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void SetPath(string path) {
-			this.session.Submit(MessageType.Hello, new object[] {path}, true);		
+			this.session.Submit(MessageType.SetPath, new object[] {path}, true);		
 		}
 
 		/// <summary>
@@ -279,7 +279,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void GetPath() {
-			this.session.Submit(MessageType.Goodbye, new object[] {}, true);	
+			this.session.Submit(MessageType.GetFinal, new object[] {}, true);	
 		}
 
 		#endregion
@@ -298,7 +298,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void PutFile(System.IO.Stream input, string remotename) {			
-			this.session.Submit(MessageType.Nack, new object[] {input, remotename}, true);		
+			this.session.Submit(MessageType.Put, new object[] {input, remotename}, true);		
 		}
 
 		/// <summary>
@@ -312,7 +312,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void GetFile(System.IO.Stream output, string remotename) {			
-			this.session.Submit(MessageType.Get, new object[] { output, remotename }, true);		
+			this.session.Submit(MessageType.GetFile, new object[] { output, remotename }, true);		
 		}
 
 		/// <summary>
@@ -330,14 +330,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="obexstream">Stream which is connected to the obex server.</param>
 		public void ConnectAsync(System.IO.Stream obexstream) {
-			this.session.Submit(MessageType.Ping, new object[] {obexstream}, false);						
+			this.session.Submit(MessageType.Connect, new object[] {obexstream}, false);						
 		}
 
 		/// <summary>
 		/// Disconnects from a remote OBEX server asynchronously.
 		/// </summary>
 		public void DisconnectAsync() {			
-			this.session.Submit(MessageType.Pong, new object[] {}, false);			
+			this.session.Submit(MessageType.Disconnect, new object[] {}, false);			
 		}
 
 		/// <summary>
@@ -345,7 +345,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="filename">The name of the file/foldername to be deleted on the remote OBEX server</param>
 		public void DeleteAsync(string filename) {
-			this.session.Submit(MessageType.Ack, new object[] {filename}, false);
+			this.session.Submit(MessageType.PutFinal, new object[] {filename}, false);
 		}
 
 		/// <summary>
@@ -353,7 +353,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="path">The path to set the current directory to on the remote OBEX server</param>
 		public void SetPathAsync(string path) {
-			this.session.Submit(MessageType.Hello, new object[] {path}, false);
+			this.session.Submit(MessageType.SetPath, new object[] {path}, false);
 		}
 
 
@@ -361,7 +361,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// Retrieves the list of files in the current path, asynchronously.
 		/// </summary>
 		public void GetPathAsync() {
-			this.session.Submit(MessageType.Goodbye, new object[] {}, false);
+			this.session.Submit(MessageType.GetFinal, new object[] {}, false);
 		}
 
 		/// <summary>
@@ -379,7 +379,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <param name="remotename">The name the file will have when it is stored on the
 		/// remote OBEX device.</param>
 		public void PutFileAsync(System.IO.Stream input, string remotename) {			
-			this.session.Submit(MessageType.Nack, new object[] {input, remotename}, false);
+			this.session.Submit(MessageType.Put, new object[] {input, remotename}, false);
 		}
 
 		/// <summary>
@@ -388,7 +388,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <param name="output">The stream to copy the remote OBEX file to</param>
 		/// <param name="remotename">The handle of the file to retrieve from the remote device</param>
 		public void GetFileAsync(System.IO.Stream output, string remotename) {			
-			this.session.Submit(MessageType.Get, new object[] {output, remotename}, false);
+			this.session.Submit(MessageType.GetFile, new object[] {output, remotename}, false);
 		}		
 
 		#endregion
@@ -672,7 +672,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnConnectBegin();
 			if(LastErrorCode == ErrorCode.NoError) { 
 				// Sends the OBEX request
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Ping);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Connect);
 				he.SetHeaderBytes(ObexHeaderId.Version, new byte[] {0x10});
 				he.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {0x00});
 				he.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] {0xFF, 0xFF}); 
@@ -688,7 +688,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					rdr = new ObexPacketReader(obexstream, Timeout);
 					
 					switch((MessageType)rdr.ReadByte()) {
-						case MessageType.Subscribe:
+						case MessageType.Success:
 							ushort length = 1;						
 							ushort finalPos = rdr.ReadUInt16();
 							length += 2;
@@ -745,7 +745,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									StringDecoder.Decode("UwBlAHIAdgBpAGMAZQAgAHcAYQBzACAAbgBvAHQAIABhAHYAYQBpAGwAYQBiAGwAZQAgAG8AbgAgAHIAZQBtAG8AdABlACAAZABlAHYAaQBjAGUALgA="));
 							}
 							break;
-						case MessageType.Response:
+						case MessageType.Forbidden:
 							ushort slen = rdr.ReadUInt16();
 							rdr.ReadBytes(slen - 3);
 							if(!blockCalling) {
@@ -813,7 +813,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			}
 			if(LastErrorCode == ErrorCode.NoError) {
 				// Sends the OBEX request
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Ping);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Connect);
 				he.SetHeaderBytes(ObexHeaderId.Version, new byte[] {0x10});
 				he.SetHeaderBytes(ObexHeaderId.Flags, new byte[] {0x00});
 				he.SetHeaderBytes(ObexHeaderId.MaxPacketSize, new byte[] {0xFF, 0xFF});
@@ -880,7 +880,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				if(blockCalling && session.GetBusy()) {
 					throw new ObexException(ErrorCode.BadRequest, StringDecoder.Decode("VABoAGUAcgBlACAAYQByAGUAIABvAHAAZQByAGEAdABpAG8AbgBzACAAaQBuACAAcQB1AGUAdQBlAC4A"));
 				}
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Pong);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Disconnect);
 				try {
 					WriteAll(obexstream, he.Build());
 					ObexPacketReader rdr = null;
@@ -962,7 +962,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					ObexPacketBuilder he = null;
 					ObexPacketBuilder rdr = null;
 					
-					he = new ObexPacketBuilder(MessageType.Nack);
+					he = new ObexPacketBuilder(MessageType.Put);
 					
 					// Adds the connection id (if it exist)
 					if(connectionId != null)
@@ -1075,12 +1075,12 @@ namespace Privitix.Protocols.Obex.FTPClient {
 							}
 					
 							if(last) { // The last packet carries the end of the body
-								he = new ObexPacketBuilder(MessageType.Ack);
+								he = new ObexPacketBuilder(MessageType.PutFinal);
 								he.SetHeaderBytes(ObexHeaderId.EndOfBody, buffer);
 								if(connectionId != null)
 									he.SetHeaderBytes(ObexHeaderId.ConnectionId, connectionId);
 							} else {
-								he = new ObexPacketBuilder(MessageType.Nack);
+								he = new ObexPacketBuilder(MessageType.Put);
 								if(connectionId != null)
 									he.SetHeaderBytes(ObexHeaderId.ConnectionId, connectionId);
 								he.SetHeaderBytes(ObexHeaderId.Body, buffer);
@@ -1174,7 +1174,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					ObexPacketBuilder rdr = null;
 					byte[] nFinal;
 					
-					he = new ObexPacketBuilder(MessageType.Goodbye);
+					he = new ObexPacketBuilder(MessageType.GetFinal);
 					he.SetHeaderBytes(ObexHeaderId.ConnectionId, connectionId);
 					he.SetHeaderBytes(ObexHeaderId.Name, fileName);
 						
@@ -1205,7 +1205,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 							}
 							OnGetFileProgress(position, size, output);
 							if(LastErrorCode == ErrorCode.NoError) {
-								he = new ObexPacketBuilder(MessageType.Goodbye);
+								he = new ObexPacketBuilder(MessageType.GetFinal);
 								if(!Interrupt) {
 									WriteAll(obexstream, he.Build());
 								} else {
@@ -1233,7 +1233,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 
 					if(rdr != null) {
 						switch(rdr.Opcode()) {
-							case MessageType.Subscribe:
+							case MessageType.Success:
 								byte[] buffer = rdr.GetHeaderBytes(ObexHeaderId.EndOfBody);
 								if(buffer != null) {
 									try {
@@ -1248,7 +1248,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									}
 								}					
 								break;
-							case MessageType.Shutdown:
+							case MessageType.Abort:
 								nFinal = new byte[3];
 								nFinal[0] = 0xA0;
 								nFinal[2] = 3;
@@ -1259,7 +1259,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									CallError(ErrorCode.Aborted, null);
 								}
 								break;
-							case MessageType.Response:
+							case MessageType.Forbidden:
 								if(isUntrusted) {
 									throw new ObexException(ErrorCode.SecurityAbort, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkACAAZgBvAHIAIABzAGUAYwB1AHIAaQB0AHkAIAByAGUAYQBzAG8AbgBzAC4A"));
 								} else {
@@ -1321,7 +1321,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			if(Connected) {
 				// Use the Unicode encoder from .NET framework.
 				byte[] myFilename = Encoding.BigEndianUnicode.GetBytes(filename + StringDecoder.Decode("AAA="));
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Ack);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.PutFinal);
 				if(connectionId != null)		
 					he.SetHeaderBytes(ObexHeaderId.ConnectionId, connectionId);
 				he.SetHeaderBytes(ObexHeaderId.Name, myFilename);
@@ -1362,7 +1362,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnSetPathBegin();			
 			
 			if(Connected) {
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Hello);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.SetPath);
 			
 				System.Text.UnicodeEncoding utf16 = new UnicodeEncoding(true, false);
 				byte[] myName = utf16.GetBytes(path + StringDecoder.Decode("AAA="));
@@ -1419,7 +1419,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnCreateDirectoryStart();
 			
 			if(Connected) {
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Hello);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.SetPath);
 				ObexPacketBuilder rdr = null;
 				
 				System.Text.UnicodeEncoding utf16 = new UnicodeEncoding(true, false);
@@ -1487,7 +1487,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnGetPathBegin();
 			
 			if(Connected) {
-				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Goodbye);
+				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.GetFinal);
 				string builder;
 		
 				if(connectionId != null)
@@ -1513,7 +1513,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					}
 		
 					while(rdr.Opcode() == MessageType.Continue) {		
-						ObexPacketBuilder heg = new ObexPacketBuilder(MessageType.Goodbye);			
+						ObexPacketBuilder heg = new ObexPacketBuilder(MessageType.GetFinal);			
 						WriteAll(obexstream, heg.Build());
 					
 						rdr = new ObexPacketBuilder(obexstream, Timeout);
@@ -1643,13 +1643,13 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		
 		private void CheckReply(MessageType status, System.IO.Stream obexstream, bool isUntrusted) {
 			switch(status) {
-				case MessageType.Shutdown: 
+				case MessageType.Abort: 
 					byte[] nFinal = new byte[3];
 					nFinal[0] = 0xA0;
 					nFinal[2] = 3;
 					WriteAll(obexstream, nFinal);
 					break;
-				case MessageType.Response: 
+				case MessageType.Forbidden: 
 					if(isUntrusted) {
 						throw new ObexException(ErrorCode.SecurityAbort, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkACAAZgBvAHIAIABzAGUAYwB1AHIAaQB0AHkAIAByAGUAYQBzAG8AbgBzAC4A"));
 					} else { 
@@ -1675,31 +1675,31 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			switch(opcode) {	
 				case MessageType.BadRequest:
 					throw new ObexException(ErrorCode.BadRequest, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABkAGkAZAAgAG4AbwB0ACAAdQBuAGQAZQByAHMAdABhAG4AZAAgAHIAZQBxAHUAZQBzAHQALgA="));
-				case MessageType.Response:
+				case MessageType.Forbidden:
 					throw new ObexException(ErrorCode.Forbidden, StringDecoder.Decode("UwBlAHIAdgBlAHIAIAB1AG4AZABlAHIAcwB0AG8AbwBkACAAcgBlAHEAdQBlAHMAdAAgAGIAdQB0ACAAcgBlAGYAdQBzAGUAcwAgAHQAbwAgAGUAeABlAGMAdQB0AGUALgA="));
-				case MessageType.Delete:
+				case MessageType.InternalServerError:
 					throw new ObexException(ErrorCode.InternalServerError, StringDecoder.Decode("UgBlAHEAdQBlAHMAdAAgAGMAYQB1AHMAZQBkACAAYQBuACAAaQBuAHQAZQByAG4AYQBsACAAcwBlAHIAdgBlAHIAIABlAHIAcgBvAHIALgA="));
-				case MessageType.Error:
+				case MessageType.NotFound:
 					throw new ObexException(ErrorCode.NotFound, StringDecoder.Decode("RgBpAGwAZQAgAG8AcgAgAGYAbwBsAGQAZQByACAAbgBvAHQAIABmAG8AdQBuAGQAIABvAG4AIAByAGUAbQBvAHQAZQAgAGQAZQB2AGkAYwBlAC4A"));
-				case MessageType.Snapshot:
+				case MessageType.PreconditionFailed:
 					throw new ObexException(ErrorCode.DeleteDirectoryFailed, StringDecoder.Decode("VABoAGUAIAByAGUAbQBvAHQAZQAgAE8AYgBlAHgAIABzAGUAcgB2AGUAcgAgAG8AbgBsAHkAIABzAHUAcABwAG8AcgB0ACAAZABlAGwAZQB0AGkAbwBuACAAbwBmACAAZQBtAHAAdAB5ACAAZgBvAGwAZABlAHIAcwAuACAARABlAGwAZQB0AGUAIAB0AGgAZQAgAGYAaQBsAGUAcwAgAGkAbgBzAGkAZABlACAAYgBlAGYAbwByAGUAIABkAGUAbABlAHQAaQBuAGcAIAB0AGgAZQAgAGYAbwBsAGQAZQByACAAaQB0AHMAZQBsAGYALgA="), null);
 				case MessageType.NotImplemented:
 					throw new ObexException(ErrorCode.NotImplemented, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABoAGEAdgBlACAAbgBvAHQAIABpAG0AcABsAGUAbQBlAG4AdABlAGQAIAB0AGgAYQB0ACAAbwBwAGUAcgBhAHQAaQBvAG4ALgA="));
-				case MessageType.Debug:
+				case MessageType.RequestTimeout:
 					throw new ObexException(ErrorCode.Timeout, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABkAGkAZAAgAG4AbwB0ACAAdQBuAGQAZQByAHMAdABhAG4AZAAgAHIAZQBxAHUAZQBzAHQALgA="));
-				case MessageType.Write:
+				case MessageType.DatabaseFull:
 					throw new ObexException(ErrorCode.DatabaseFull, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABjAG8AdQBsAGQAIABuAG8AdAAgAGgAYQBuAGQAbABlACAAbQBvAHIAZQAgAGQAYQB0AGEALgA="));
-				case MessageType.Request:
+				case MessageType.Unauthorized:
 					throw new ObexException(ErrorCode.Forbidden, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABkAGkAZAAgAG4AbwB0ACAAdQBuAGQAZQByAHMAdABhAG4AZAAgAHIAZQBxAHUAZQBzAHQALgA="));
-				case MessageType.Info:
+				case MessageType.NotAcceptable:
 					throw new ObexException(ErrorCode.NotAcceptable, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABkAGkAZAAgAG4AbwB0ACAAYQBjAGMAZQBwAHQAIAB0AGgAZQAgAHQAcgBhAG4AcwBmAGUAcgAgAHIAZQBxAHUAZQBzAHQALgA="));
-				case MessageType.Update:
+				case MessageType.UnsupportedMediaType:
 					throw new ObexException(ErrorCode.UnsupportedMediaType, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABkAGkAZAAgAG4AbwB0ACAAYQBsAGwAbwB3ACAAdABoAGkAcwAgAHQAeQBwAGUAIABvAGYAIABtAGUAZABpAGEAIAB0AG8AIABiAGUAIABzAHQAbwByAGUAZAAuACAAVABoAGkAcwAgAGkAcwAgAG8AZgB0AGUAbgAgAGQAdQBlACAAdABvACAAdABoAGUAIABkAGUAdgBpAGMAZQAgAGIAZQBpAG4AZwAgAHUAbgBhAGIAbABlACAAdABvACAAcAByAG8AcABlAHIAbAB5ACAAZABpAHMAcABsAGEAeQAgAG8AcgAgAG8AdQB0AHAAdQB0ACAAdABoAGkAcwAgAHQAeQBwAGUAIABvAGYAIABtAGUAZABpAGEALgA="));
 				case MessageType.Continue:
 					break;
-				case MessageType.Subscribe:
+				case MessageType.Success:
 					break;
-				case MessageType.Shutdown:
+				case MessageType.Abort:
 					LastErrorCode = ErrorCode.Aborted;
 					throw new ObexException(ErrorCode.Aborted, StringDecoder.Decode("UwBlAHIAdgBlAHIAIABhAGIAbwByAHQAZQBkACAAdABoAGUAIABvAHAAZQByAGEAdABpAG8AbgAuAA=="));
 				case MessageType.Conflict:
