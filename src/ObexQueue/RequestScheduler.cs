@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using App.Sessions;
 using Privitix.Protocols.Obex;
 using ObexTransfers;
 namespace ObexQueue
@@ -17,14 +16,14 @@ namespace ObexQueue
 
 		private bool paused = false;
 
-		private h.CommandRunner runner = null;
+		private CommandRunner runner = null;
 
 		private System.IO.Stream stream = null;
 
 		public RequestScheduler(Privitix.Protocols.Obex.FTPClient.FileBrowser filebrowser)
 		{
 			queue = new Queue();
-			runner = new h.CommandRunner(filebrowser, stream, this, new uYXvDEHkctQ1vO0gWn.CompletionCallback(FileBrowserThreadFinished));
+			runner = new CommandRunner(filebrowser, stream, this, new CompletionCallback(FileBrowserThreadFinished));
 		}
 
 		internal bool GetPaused()
@@ -35,15 +34,15 @@ namespace ObexQueue
 			}
 		}
 
-		internal void SetPaused(bool aVal)
+		internal void SetPaused(bool value)
 		{
 			lock (queue.SyncRoot)
 			{
 				lock (pausedLock)
 				{
-					paused = aVal;
+					paused = value;
 				}
-				if (!aVal && !GetBusy())
+				if (!value && !GetBusy())
 				{
 					RunNextAction();
 				}
@@ -58,15 +57,15 @@ namespace ObexQueue
 			}
 		}
 
-		public void Submit(MessageType pCommand, object[] args, bool push)
+		public void Submit(MessageType type, object[] args, bool blockCalling)
 		{
-			SessionState state = new SessionState();
-			state.Settings = pCommand;
-			state.Extras = args;
-			state.IsEnabled = push;
+			QueuedCommand command = new QueuedCommand();
+			command.Type = type;
+			command.Args = args;
+			command.Blocking = blockCalling;
 			lock (queue.SyncRoot)
 			{
-				if (!state.IsEnabled)
+				if (!command.Blocking)
 				{
 					if (!GetBusy())
 					{
@@ -74,10 +73,10 @@ namespace ObexQueue
 						{
 							busy = true;
 						}
-						runner.T5X4N0hTY(state);
+						runner.Start(command);
 						return;
 					}
-					queue.Enqueue(state);
+					queue.Enqueue(command);
 					return;
 				}
 				if (GetBusy())
@@ -86,7 +85,7 @@ namespace ObexQueue
 				}
 				try
 				{
-					runner.T5X4N0hTY(state);
+					runner.Start(command);
 				}
 				catch (ObjectDisposedException)
 				{
@@ -120,7 +119,7 @@ namespace ObexQueue
 
 		private void RunNextAction()
 		{
-			SessionState state = null;
+			QueuedCommand command = null;
 			lock (queue.SyncRoot)
 			{
 				if (queue.Count > 0)
@@ -129,12 +128,12 @@ namespace ObexQueue
 					{
 						busy = true;
 					}
-					state = (SessionState)queue.Dequeue();
+					command = (QueuedCommand)queue.Dequeue();
 				}
 			}
-			if (state != null)
+			if (command != null)
 			{
-				runner.T5X4N0hTY(state);
+				runner.Start(command);
 			}
 		}
 	}

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using BlueToolsInterop2;
+using BlueToolsInterop;
 using NativeObjectHandle;
 
 namespace Privitix.BlueTools

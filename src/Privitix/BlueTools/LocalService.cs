@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using BlueToolsEvents;
-using BlueToolsInterop2;
+using BlueToolsInterop;
 using Privitix.BlueTools.SDP;
 
 namespace Privitix.BlueTools
@@ -57,7 +57,7 @@ namespace Privitix.BlueTools
 			{
 				IntPtr list = LocalService_GetServiceClassIDList(GetNativeHandle());
 				BlueToolsNative.ThrowIfError(GetNativeHandle());
-				return new ServiceClassIDList(new blhpxKFTcdp9ciVd2a.DataElementList(list));
+				return new ServiceClassIDList(new DataElementList(list));
 			}
 		}
 

@@ -2,8 +2,8 @@ using System ;
 using System.Threading ;
 using System.Windows.Forms ;
 using System.Runtime.InteropServices ;
-using xV06hOncW8QUiEIsRe ;
-using BlueToolsInterop2 ;
+using BlueToolsEvents ;
+using BlueToolsInterop ;
 
 namespace Privitix.BlueTools
 {

@@ -1,7 +1,6 @@
 using System ;
 using System.Runtime.InteropServices ;
 using BlueToolsInterop ;
-using BlueToolsInterop2 ;
 using BlueToolsEvents ;
 
 namespace Privitix.BlueTools

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using BlueToolsInterop2;
+using BlueToolsInterop;
 using BlueToolsStreams;
 using NativeObjectHandle;
 

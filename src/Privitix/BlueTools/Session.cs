@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using BlueToolsInterop;
 namespace Privitix.BlueTools
 {
 	public class Session
@@ -40,7 +41,7 @@ namespace Privitix.BlueTools
 		/// </summary>
 		internal Session(IntPtr nativeSession)
 		{
-			BlueToolsInterop2.BlueToolsNative.ThrowIfError(nativeSession);
+			BlueToolsNative.ThrowIfError(nativeSession);
 			handle = nativeSession;
 		}
 
@@ -55,7 +56,7 @@ namespace Privitix.BlueTools
 		public void Close()
 		{
 			Session_Close(handle);
-			BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+			BlueToolsNative.ThrowIfError(handle);
 		}
 
 		public LocalService LocalService
@@ -71,7 +72,7 @@ namespace Privitix.BlueTools
 						if (localService == null)
 						{
 							LocalService service = new LocalService(Session_GetLocalService(handle));
-							BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+							BlueToolsNative.ThrowIfError(handle);
 							localService = service;
 						}
 					}
@@ -91,7 +92,7 @@ namespace Privitix.BlueTools
 						if (localHost == null)
 						{
 							Server host = new Server(Session_GetLocalHost(handle));
-							BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+							BlueToolsNative.ThrowIfError(handle);
 							localHost = host;
 						}
 					}
@@ -107,7 +108,7 @@ namespace Privitix.BlueTools
 				// Not cached, unlike LocalService and LocalHost; every read builds a new wrapper
 				// and rechecks native errors.
 				RemoteDevice result = new RemoteDevice(Session_GetRemoteDevice(handle));
-				BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+				BlueToolsNative.ThrowIfError(handle);
 				return result;
 			}
 		}
@@ -118,7 +119,7 @@ namespace Privitix.BlueTools
 			{
 				// Each read returns a new ServiceStream over the provider pointer.
 				ServiceStream result = new ServiceStream(Session_GetProvider(handle));
-				BlueToolsInterop2.BlueToolsNative.ThrowIfError(handle);
+				BlueToolsNative.ThrowIfError(handle);
 				return result;
 			}
 		}

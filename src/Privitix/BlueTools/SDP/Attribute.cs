@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using BlueToolsInterop2;
+using BlueToolsInterop;
 using NativeObjectHandle;
 
 namespace Privitix.BlueTools.SDP

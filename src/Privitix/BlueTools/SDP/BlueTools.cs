@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using BlueToolsInterop2;
+using BlueToolsInterop;
 
 namespace Privitix.BlueTools.SDP
 {
@@ -360,7 +360,7 @@ namespace Privitix.BlueTools.SDP
             {
                 IntPtr seqNative = DataElement_GetSequenceValue(nativeDataElement);
                 BlueToolsNative.ThrowIfError(nativeDataElement);
-                blhpxKFTcdp9ciVd2a.DataElementList seq = new blhpxKFTcdp9ciVd2a.DataElementList(seqNative);
+                DataElementList seq = new DataElementList(seqNative);
                 object[] ret = new object[seq.Length];
                 for(int i = 0; i < seq.Length; ++i)
                 {
@@ -370,7 +370,7 @@ namespace Privitix.BlueTools.SDP
             }
             set
             {
-                blhpxKFTcdp9ciVd2a.DataElementList seq = new blhpxKFTcdp9ciVd2a.DataElementList();
+                DataElementList seq = new DataElementList();
                 for(int i = 0; i < value.Length; ++i)
                 {
                     DataElement de = new DataElement();
@@ -387,7 +387,7 @@ namespace Privitix.BlueTools.SDP
             {
                 IntPtr seqNative = DataElement_GetAlternativeValue(nativeDataElement);
                 BlueToolsNative.ThrowIfError(nativeDataElement);
-                blhpxKFTcdp9ciVd2a.DataElementList seq = new blhpxKFTcdp9ciVd2a.DataElementList(seqNative);
+                DataElementList seq = new DataElementList(seqNative);
                 object[] ret = new object[seq.Length];
                 for(int i = 0; i < seq.Length; ++i)
                 {
@@ -397,7 +397,7 @@ namespace Privitix.BlueTools.SDP
             }
             set
             {
-                blhpxKFTcdp9ciVd2a.DataElementList seq = new blhpxKFTcdp9ciVd2a.DataElementList();
+                DataElementList seq = new DataElementList();
                 for(int i = 0; i < value.Length; ++i)
                 {
                     DataElement de = new DataElement();
@@ -526,9 +526,9 @@ namespace Privitix.BlueTools.SDP
 
     public class ServiceClassIDList : System.Collections.CollectionBase
     {
-        private blhpxKFTcdp9ciVd2a.DataElementList serviceTypes;
+        private DataElementList serviceTypes;
 
-        internal ServiceClassIDList(blhpxKFTcdp9ciVd2a.DataElementList serviceTypes)
+        internal ServiceClassIDList(DataElementList serviceTypes)
         {
             this.serviceTypes = serviceTypes;
         }

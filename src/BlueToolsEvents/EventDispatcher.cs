@@ -2,9 +2,8 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using BlueToolsEventSink;
-using BlueToolsEvents;
 
-namespace xV06hOncW8QUiEIsRe
+namespace BlueToolsEvents
 {
 	/// <summary>
 	/// Takes the stack's events from the native event sink on a thread of its own and hands each

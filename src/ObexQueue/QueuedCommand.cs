@@ -1,15 +1,15 @@
 using ObexTransfers;
 
-namespace App.Sessions
+namespace ObexQueue
 {
 	/// <summary>
 	/// One command for the <see cref="ObexQueue.RequestScheduler"/>: which operation, its
 	/// arguments, and whether the caller blocks until it is done.
 	/// </summary>
-	internal class SessionState
+	internal class QueuedCommand
 	{
-		internal MessageType Settings;
-		internal object[] Extras;
-		internal bool IsEnabled;
+		internal MessageType Type;
+		internal object[] Args;
+		internal bool Blocking;
 	}
 }

@@ -1,9 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
-using BlueToolsInterop2;
 using NativeObjectHandle;
 
-namespace blhpxKFTcdp9ciVd2a
+namespace BlueToolsInterop
 {
 	/// <summary>
 	/// A native list of SDP data elements: the items of a sequence or alternative.

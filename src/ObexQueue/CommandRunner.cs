@@ -1,12 +1,9 @@
 using System.IO;
 using System.Threading;
-using App.Sessions;
-using ObexQueue;
 using ObexTransfers;
 using Privitix.Protocols.Obex.FTPClient;
-using uYXvDEHkctQ1vO0gWn;
 
-namespace h
+namespace ObexQueue
 {
 	/// <summary>
 	/// Runs the <see cref="FileBrowser"/> operation of a command: on the caller's thread when the
@@ -26,18 +23,18 @@ namespace h
 			this.finished = finished;
 		}
 
-		internal void T5X4N0hTY(SessionState state)
+		internal void Start(QueuedCommand command)
 		{
-			if (state.IsEnabled)
+			if (command.Blocking)
 			{
-				Run(state);
+				Run(command);
 				return;
 			}
 			ThreadPool.QueueUserWorkItem(delegate
 			{
 				try
 				{
-					Run(state);
+					Run(command);
 				}
 				finally
 				{
@@ -46,11 +43,11 @@ namespace h
 			});
 		}
 
-		private void Run(SessionState state)
+		private void Run(QueuedCommand command)
 		{
-			bool blockCalling = state.IsEnabled;
-			object[] args = state.Extras;
-			switch (state.Settings)
+			bool blockCalling = command.Blocking;
+			object[] args = command.Args;
+			switch (command.Type)
 			{
 				case MessageType.Connect:
 					stream = (Stream)args[0];

@@ -1,4 +1,4 @@
-namespace uYXvDEHkctQ1vO0gWn
+namespace ObexQueue
 {
 	/// <summary>
 	/// Called when a command that ran on a worker has finished.

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Privitix.BlueTools;
 
-namespace BlueToolsInterop2
+namespace BlueToolsInterop
 {
 	internal class BlueToolsNative
 	{
