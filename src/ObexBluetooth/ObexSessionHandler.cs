@@ -223,22 +223,19 @@ namespace ObexBluetooth {
         }
         
         private ushort GetClientPacketSize() {
-            ushort a = this.clientPacketSize;
-            return a;
+            return this.clientPacketSize;
         }
         
-        private void SetClientPacketSize(ushort a) {
-            this.clientPacketSize = a;
+        private void SetClientPacketSize(ushort size) {
+            this.clientPacketSize = size;
         }
         
         internal int GetConnectionId() {
-            int a = this.obexSession.ConnectionID;
-            return a;
+            return this.obexSession.ConnectionID;
         }
         
         internal Stream GetStream() {
-            Stream a = this.stream;
-            return a;
+            return this.stream;
         }
         
         internal void StartWorker() {
@@ -313,11 +310,11 @@ namespace ObexBluetooth {
                                 }
                             }
                             else {
-                                this.HandlePutData();
+                                this.HandleGet();
                             }
                             break;
                         case MessageType.Get:
-                            this.HandlePutData();
+                            this.HandleGet();
                             break;
                         case MessageType.PutFinal:
                             this.HandlePutRequest();
@@ -365,12 +362,11 @@ namespace ObexBluetooth {
         }
         
         private void HandleConnect() {
-            byte[] a = this.currentPacket.GetHeaderBytes(ObexHeaderId.MaxPacketSize);
-            this.SetClientPacketSize(this.SwapUInt16(BitConverter.ToUInt16(a, 0)));
-            byte[] b;
+            byte[] clientPacketSizeBytes = this.currentPacket.GetHeaderBytes(ObexHeaderId.MaxPacketSize);
+            this.SetClientPacketSize(this.SwapUInt16(BitConverter.ToUInt16(clientPacketSizeBytes, 0)));
+            byte[] target;
             ObexPacketBuilder packet;
-            bool i = ObexService.MaxBufferSize >= this.GetClientPacketSize();
-            if (!i) {
+            if (ObexService.MaxBufferSize < this.GetClientPacketSize()) {
                 this.maxPacketSize = ObexService.MaxBufferSize;
                 this.obexSession.ClientBufferSize = ObexService.MaxBufferSize;
             }
@@ -379,10 +375,9 @@ namespace ObexBluetooth {
                 this.obexSession.ClientBufferSize = this.GetClientPacketSize();
             }
             if (this.connecting != null) {
-                Privitix.Protocols.Obex.OBEXService.Response x = this.connecting(this.obexSession);
-                switch (x) {
+                switch (this.connecting(this.obexSession)) {
                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
-                        b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Target);
+                        target = this.currentPacket.GetHeaderBytes(ObexHeaderId.Target);
                         packet = new ObexPacketBuilder(MessageType.Success);
                         packet.SetHeaderBytes(ObexHeaderId.Version, new byte[] {
                                     16});
@@ -392,7 +387,7 @@ namespace ObexBluetooth {
                                     this.SwapUInt16(ObexService.MaxBufferSize)));
                         if (this.serviceType == ObexServiceType.ObexFTP) {
                             packet.SetHeaderBytes(ObexHeaderId.ConnectionId, BitConverter.GetBytes(this.obexSession.ConnectionID));
-                            packet.SetHeaderBytes(ObexHeaderId.Who, b);
+                            packet.SetHeaderBytes(ObexHeaderId.Who, target);
                         }
                         this.outgoingPackets.Add(packet);
                         break;
@@ -432,19 +427,19 @@ namespace ObexBluetooth {
         }
         
         private void HandleSetPath() {
-            byte[] a;
-            byte[] b;
+            byte[] flagBytes;
+            byte[] nameBytes;
             UnicodeEncoding encoding;
             string name;
             ObexFolder folder;
             if (this.setPathRequested != null && this.createFolderRequested != null) {
-                a = this.currentPacket.GetHeaderBytes(ObexHeaderId.Flags);
-                b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
-                byte flags = a[0];
+                flagBytes = this.currentPacket.GetHeaderBytes(ObexHeaderId.Flags);
+                nameBytes = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
+                byte flags = flagBytes[0];
                 switch (flags) {
                     case 0:
                         encoding = new UnicodeEncoding(true, false);
-                        name = encoding.GetString(b, 0, (b.Length - 2));
+                        name = encoding.GetString(nameBytes, 0, (nameBytes.Length - 2));
                         if (!this.IsPlainName(name)) {
                             this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                             break;
@@ -479,9 +474,9 @@ namespace ObexBluetooth {
                         break;
                     case 2:
                         folder = null;
-                        if (b.Length > 0) {
+                        if (nameBytes.Length > 0) {
                             encoding = new UnicodeEncoding(true, false);
-                            name = encoding.GetString(b, 0, (b.Length - 2));
+                            name = encoding.GetString(nameBytes, 0, (nameBytes.Length - 2));
                             if (!this.IsPlainName(name)) {
                                 this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                                 break;
@@ -522,7 +517,7 @@ namespace ObexBluetooth {
                         folder = null;
                         if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
                             encoding = new UnicodeEncoding(true, false);
-                            name = encoding.GetString(b, 0, b.Length);
+                            name = encoding.GetString(nameBytes, 0, nameBytes.Length);
                             if (name.Length > 0) {
                                 folder = new ObexFolder(name, this.obexSession.CurrentFolder.ShortPath);
                             }
@@ -570,18 +565,18 @@ namespace ObexBluetooth {
         
         private void HandleFolderListing() {
             if (this.listRequested != null) {
-                ObexFolderContent a = new ObexFolderContent();
-                switch (this.listRequested(this.obexSession, a)) {
+                ObexFolderContent content = new ObexFolderContent();
+                switch (this.listRequested(this.obexSession, content)) {
                     case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                     case Privitix.Protocols.Obex.OBEXService.Response.ACCEPTED:
                         this.transferStream = new ObexStream();
                         this.getAnswer = null;
                         this.transferStream.SetStreamOpen(false);
-                        UTF8Encoding at = new UTF8Encoding();
+                        UTF8Encoding utf8 = new UTF8Encoding();
                         try {
-                            byte[] av = at.GetBytes(a.ToXml().InnerXml);
+                            byte[] listing = utf8.GetBytes(content.ToXml().InnerXml);
                             this.transferStream.Flush();
-                            this.transferStream.Write(av, 0, av.Length);
+                            this.transferStream.Write(listing, 0, listing.Length);
                             this.transferStream.CloseStream();
                         }
                         catch (Exception) {
@@ -618,7 +613,7 @@ namespace ObexBluetooth {
             }
         }
         
-        protected void HandlePutData() {
+        protected void HandleGet() {
             ObexPacketBuilder packet;
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
                 if (this.getRequested == null) {
@@ -638,23 +633,21 @@ namespace ObexBluetooth {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorkItem), WorkItemKind.Get);
                 this.packetCount = 0;
             }
-            int b;
-            b = 0;
-            byte[] e = new byte[this.maxPacketSize - 11];
-            bool i = this.packetCount == 0;
-            if (!i) {
+            int read = 0;
+            byte[] buffer = new byte[this.maxPacketSize - 11];
+            if (this.packetCount != 0) {
                 do {
-                    i = (b = (b + this.transferStream.Read(e, 0, e.Length))) == 0;
+                    read = read + this.transferStream.Read(buffer, 0, buffer.Length);
                 }
-                while (i);
+                while (read == 0);
             }
             else {
                 packet = new ObexPacketBuilder(MessageType.Continue);
-                b = this.transferStream.Read(new byte[] {}, 0, 0);
+                read = this.transferStream.Read(new byte[] {}, 0, 0);
                 if (this.currentFile.Size > 0) {
-                    uint aq = this.SwapUInt32(Convert.ToUInt32(this.currentFile.Size));
-                    byte[] ar = BitConverter.GetBytes(aq);
-                    packet.SetHeaderBytes(ObexHeaderId.Length, ar);
+                    uint size = this.SwapUInt32(Convert.ToUInt32(this.currentFile.Size));
+                    byte[] sizeBytes = BitConverter.GetBytes(size);
+                    packet.SetHeaderBytes(ObexHeaderId.Length, sizeBytes);
                 }
                 packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
                         BitConverter.GetBytes(this.obexSession.ConnectionID));
@@ -664,18 +657,18 @@ namespace ObexBluetooth {
                     this.packetCount++;
                 }
             }
-            if (b > 0) {
-                byte[] a = this.CopyRange(e, 0, b);
+            if (read > 0) {
+                byte[] chunk = this.CopyRange(buffer, 0, read);
                 packet = new ObexPacketBuilder(MessageType.Continue);
                 packet.SetHeaderBytes(ObexHeaderId.ConnectionId,
                         BitConverter.GetBytes(this.obexSession.ConnectionID));
-                this.bytesTransferred = (this.bytesTransferred + a.Length);
-                packet.SetHeaderBytes(ObexHeaderId.Body, a);
+                this.bytesTransferred = (this.bytesTransferred + chunk.Length);
+                packet.SetHeaderBytes(ObexHeaderId.Body, chunk);
                 this.outgoingPackets.Add(packet);
                 this.packetCount++;
             }
             else {
-                if (this.transferStream.IsWriteComplete() && b < 0) {
+                if (this.transferStream.IsWriteComplete() && read < 0) {
                     packet = new ObexPacketBuilder(MessageType.Success);
                     packet.SetHeaderBytes(ObexHeaderId.EndOfBody, new byte[] {});
                     this.outgoingPackets.Add(this.getAnswer ?? packet);
@@ -686,23 +679,23 @@ namespace ObexBluetooth {
         }
         
         protected void HandlePutRequest() {
-            string a = StringDecoder.Decode("");
+            string name = StringDecoder.Decode("");
             ObexPacketBuilder packet;
             if (this.currentPacket.HasHeader(ObexHeaderId.Name)) {
-                byte[] b = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
+                byte[] nameBytes = this.currentPacket.GetHeaderBytes(ObexHeaderId.Name);
                 UnicodeEncoding encoding = new UnicodeEncoding(true, false);
-                a = encoding.GetString(b, 0, (b.Length - 2));
-                if (!this.IsPlainName(a)) {
+                name = encoding.GetString(nameBytes, 0, (nameBytes.Length - 2));
+                if (!this.IsPlainName(name)) {
                     this.outgoingPackets.Add(new ObexPacketBuilder(MessageType.BadRequest));
                     return;
                 }
             }
-            bool i = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.currentPacket.Opcode() == MessageType.Put || this.serviceType == ObexServiceType.ObexObjectPush;
-            if (!i) {
+            bool isUpload = this.currentPacket.HasHeader(ObexHeaderId.Body) || this.currentPacket.Opcode() == MessageType.Put || this.serviceType == ObexServiceType.ObexObjectPush;
+            if (!isUpload) {
                 if (this.itemRequested != null) {
-                    ObexFolderItem aq = new ObexFolderItem(a,
-                                ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + a));
-                    switch (this.itemRequested(this.obexSession, aq)) {
+                    ObexFolderItem item = new ObexFolderItem(name,
+                                ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
+                    switch (this.itemRequested(this.obexSession, item)) {
                         case Privitix.Protocols.Obex.OBEXService.Response.SUCCESS:
                             packet = new ObexPacketBuilder(MessageType.Success);
                             this.outgoingPackets.Add(packet);
@@ -725,17 +718,17 @@ namespace ObexBluetooth {
             }
             else {
                 if (this.putRequested != null) {
-                    uint c = 0;
+                    uint length = 0;
                     if (this.currentPacket.HasHeader(ObexHeaderId.Length)) {
-                        byte[] av = this.currentPacket.GetHeaderBytes(ObexHeaderId.Length);
-                        c = this.SwapUInt32(BitConverter.ToUInt32(av, 0));
+                        byte[] lengthBytes = this.currentPacket.GetHeaderBytes(ObexHeaderId.Length);
+                        length = this.SwapUInt32(BitConverter.ToUInt32(lengthBytes, 0));
                     }
                     if (this.packetCount == 0) {
                         this.transferStream = new ObexStream();
                         this.transferStream.SetWriteComplete(false);
-                        this.currentFile = new ObexFile(a,
-                                    ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + a));
-                        this.currentFile.Size = c;
+                        this.currentFile = new ObexFile(name,
+                                    ((this.obexSession.CurrentFolder.Path + StringDecoder.Decode("XAA=")) + name));
+                        this.currentFile.Size = length;
                         if (this.verbose) {
                             Console.WriteLine(StringDecoder.Decode(
                                         "UwB0AGEAcgB0AGkAbgBnACAAdABoAHIAZQBhAGQA"));
@@ -769,16 +762,15 @@ namespace ObexBluetooth {
         
         internal virtual void Shutdown() {
             this.running = false;
-            bool i = !this.verbose;
-            if (!i) {
+            if (this.verbose) {
                 Console.WriteLine(StringDecoder.Decode("UwBoAHUAdABpAG4AZwAgAGQAbwB3AG4AIAA=") + this.obexSession.RemoteDevice.Name);
             }
         }
         
-        private void RaiseError(ErrorCode a, string b) {
+        private void RaiseError(ErrorCode code, string message) {
             if (this.errorOccurred != null) {
                 this.running = false;
-                this.errorOccurred(this.obexSession, this, new ObexException(a, b));
+                this.errorOccurred(this.obexSession, this, new ObexException(code, message));
             }
         }
         
@@ -836,37 +828,35 @@ namespace ObexBluetooth {
             }
         }
         
-        private ushort SwapUInt16(ushort a) {
-            ushort b;
-            bool i = !BitConverter.IsLittleEndian;
-            if (!i) {
-                b = Convert.ToUInt16(((a >> 8) | ((a << 8) & 65535)));
+        private ushort SwapUInt16(ushort value) {
+            ushort swapped;
+            if (BitConverter.IsLittleEndian) {
+                swapped = Convert.ToUInt16(((value >> 8) | ((value << 8) & 65535)));
             }
             else {
-                b = a;
+                swapped = value;
             }
-            return b;
+            return swapped;
         }
         
-        private uint SwapUInt32(uint a) {
-            uint b;
-            bool i = !BitConverter.IsLittleEndian;
-            if (!i) {
-                b = ((Convert.ToUInt32((a << 24) & 4278190080) | ((a << 8) & 16711680)) | ((a >> 8) & 65280)) |
-                    ((a >> 24) & 255);
+        private uint SwapUInt32(uint value) {
+            uint swapped;
+            if (BitConverter.IsLittleEndian) {
+                swapped = ((Convert.ToUInt32((value << 24) & 4278190080) | ((value << 8) & 16711680)) | ((value >> 8) & 65280)) |
+                    ((value >> 24) & 255);
             }
             else {
-                b = a;
+                swapped = value;
             }
-            return b;
+            return swapped;
         }
         
         private bool BytesEqual(byte[] a, byte[] b) {
             if (a.Length != b.Length) {
                 return false;
             }
-            for (int e = 0; e < a.Length; e++) {
-                if (a[e] != b[e]) {
+            for (int i = 0; i < a.Length; i++) {
+                if (a[i] != b[i]) {
                     return false;
                 }
             }
@@ -877,12 +867,12 @@ namespace ObexBluetooth {
             return name.IndexOf('\\') < 0 && name.IndexOf('/') < 0 && name != "." && name != "..";
         }
         
-        private byte[] CopyRange(byte[] a, int b, int c) {
-            byte[] d = new byte[c];
-            for (int e = 0; e < c; e++) {
-                d[e] = a[(b + e)];
+        private byte[] CopyRange(byte[] source, int offset, int count) {
+            byte[] copy = new byte[count];
+            for (int i = 0; i < count; i++) {
+                copy[i] = source[(offset + i)];
             }
-            return d;
+            return copy;
         }
         
         private enum WorkItemKind {
