@@ -29,10 +29,10 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		private object parentlock = new object();
 		private object timeoutlock = new object();
 		private object errlock = new object();
-		internal RequestScheduler session = null;
+		internal RequestScheduler scheduler = null;
 
 		public FileBrowser() {
-			session = new RequestScheduler(this);
+			scheduler = new RequestScheduler(this);
 		}
 
 		#region --------- PUBLIC EVENTS ---------
@@ -162,7 +162,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// Gets a value indicatiang if the FileBrowser is doing any operation.
 		/// </summary>
 		public bool Busy {
-			get { lock(this.session) { return session.GetBusy(); } }
+			get { lock(this.scheduler) { return scheduler.GetBusy(); } }
 		}
 
 		/// <summary>
@@ -170,14 +170,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		public bool Connected {
 			get { lock(conlock) {return connected; } }
-			private set { lock(conlock) { connected = !value; } }
+			private set { lock(conlock) { connected = value; } }
 		}
 
 		/// <summary>
 		/// Gets the files / folders.
 		/// </summary>
 		public FileFolderList Items {
-			get { FileFolderList tmp = items; return tmp; }
+			get { return items; }
 		}
 
 		/// <summary>
@@ -200,8 +200,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// Gets the maximum allowed size of an OBEX packet.
 		/// </summary>
 		internal ushort GetMaxPacketLength() {
-			ushort tmp = maxPacketLength;
-			return tmp;
+			return maxPacketLength;
 		}
 
 		/// <summary>
@@ -220,14 +219,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="obexStream">Stream which is connected to the obex server.</param>
 		public void Connect(System.IO.Stream obexStream) {
-			this.session.Submit(MessageType.Connect, new object[] {obexStream}, true);			
+			this.scheduler.Submit(MessageType.Connect, new object[] {obexStream}, true);			
 		}
        
 		/// <summary>
 		/// Disconnects from the remote OBEX server.
 		/// </summary>
 		public void Disconnect() {			
-			this.session.Submit(MessageType.Disconnect, new object[] {}, true);			
+			this.scheduler.Submit(MessageType.Disconnect, new object[] {}, true);			
 		}
 
 		#endregion
@@ -241,7 +240,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		/// <param name="filename">Name of the file/directory to be deleted on the remote OBEX device.</param>		
 		public void Delete(string filename) {
-			this.session.Submit(MessageType.PutFinal, new object[] {filename}, true);			
+			this.scheduler.Submit(MessageType.PutFinal, new object[] {filename}, true);			
 		}
 
 		/// <summary>
@@ -254,7 +253,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void SetPath(string path) {
-			this.session.Submit(MessageType.SetPath, new object[] {path}, true);		
+			this.scheduler.Submit(MessageType.SetPath, new object[] {path}, true);		
 		}
 
 		/// <summary>
@@ -266,7 +265,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void CreateDirectory(string path) {
-			this.session.Submit(MessageType.CreateDirectory, new object[] {path}, true);	
+			this.scheduler.Submit(MessageType.CreateDirectory, new object[] {path}, true);	
 		}
 
 		/// <summary>
@@ -279,7 +278,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void GetPath() {
-			this.session.Submit(MessageType.GetFinal, new object[] {}, true);	
+			this.scheduler.Submit(MessageType.GetFinal, new object[] {}, true);	
 		}
 
 		#endregion
@@ -298,7 +297,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void PutFile(System.IO.Stream input, string remotename) {			
-			this.session.Submit(MessageType.Put, new object[] {input, remotename}, true);		
+			this.scheduler.Submit(MessageType.Put, new object[] {input, remotename}, true);		
 		}
 
 		/// <summary>
@@ -312,7 +311,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <exception cref="Privitix.Protocols.Obex.ObexException">If there has been an OBEX error and the obex operation
 		/// could not complete successfully or if a operation is already in progress.</exception>
 		public void GetFile(System.IO.Stream output, string remotename) {			
-			this.session.Submit(MessageType.GetFile, new object[] { output, remotename }, true);		
+			this.scheduler.Submit(MessageType.GetFile, new object[] { output, remotename }, true);		
 		}
 
 		/// <summary>
@@ -330,14 +329,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="obexstream">Stream which is connected to the obex server.</param>
 		public void ConnectAsync(System.IO.Stream obexstream) {
-			this.session.Submit(MessageType.Connect, new object[] {obexstream}, false);						
+			this.scheduler.Submit(MessageType.Connect, new object[] {obexstream}, false);						
 		}
 
 		/// <summary>
 		/// Disconnects from a remote OBEX server asynchronously.
 		/// </summary>
 		public void DisconnectAsync() {			
-			this.session.Submit(MessageType.Disconnect, new object[] {}, false);			
+			this.scheduler.Submit(MessageType.Disconnect, new object[] {}, false);			
 		}
 
 		/// <summary>
@@ -345,7 +344,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="filename">The name of the file/foldername to be deleted on the remote OBEX server</param>
 		public void DeleteAsync(string filename) {
-			this.session.Submit(MessageType.PutFinal, new object[] {filename}, false);
+			this.scheduler.Submit(MessageType.PutFinal, new object[] {filename}, false);
 		}
 
 		/// <summary>
@@ -353,7 +352,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="path">The path to set the current directory to on the remote OBEX server</param>
 		public void SetPathAsync(string path) {
-			this.session.Submit(MessageType.SetPath, new object[] {path}, false);
+			this.scheduler.Submit(MessageType.SetPath, new object[] {path}, false);
 		}
 
 
@@ -361,7 +360,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// Retrieves the list of files in the current path, asynchronously.
 		/// </summary>
 		public void GetPathAsync() {
-			this.session.Submit(MessageType.GetFinal, new object[] {}, false);
+			this.scheduler.Submit(MessageType.GetFinal, new object[] {}, false);
 		}
 
 		/// <summary>
@@ -369,7 +368,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// </summary>
 		/// <param name="path">The name of the directory</param>
 		public void CreateDirectoryAsync(string path) {
-			this.session.Submit(MessageType.CreateDirectory, new object[] {path}, false);
+			this.scheduler.Submit(MessageType.CreateDirectory, new object[] {path}, false);
 		}
 		
 		/// <summary>
@@ -379,7 +378,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <param name="remotename">The name the file will have when it is stored on the
 		/// remote OBEX device.</param>
 		public void PutFileAsync(System.IO.Stream input, string remotename) {			
-			this.session.Submit(MessageType.Put, new object[] {input, remotename}, false);
+			this.scheduler.Submit(MessageType.Put, new object[] {input, remotename}, false);
 		}
 
 		/// <summary>
@@ -388,7 +387,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		/// <param name="output">The stream to copy the remote OBEX file to</param>
 		/// <param name="remotename">The handle of the file to retrieve from the remote device</param>
 		public void GetFileAsync(System.IO.Stream output, string remotename) {			
-			this.session.Submit(MessageType.GetFile, new object[] {output, remotename}, false);
+			this.scheduler.Submit(MessageType.GetFile, new object[] {output, remotename}, false);
 		}		
 
 		#endregion
@@ -656,7 +655,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		#region --------- INTERNAL METHODS ---------
 
 		internal void RunOperation(MessageType op, object[] parameters, bool sync) {
-			session.Submit(op, parameters, sync);
+			scheduler.Submit(op, parameters, sync);
 		}
 
 		internal void ConnectInternal(System.IO.Stream obexstream, bool blockCalling) {
@@ -771,7 +770,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						throw;
 					}
 				} catch(Exception e) {
-					Connected = true;
+					Connected = false;
 					if(!blockCalling) {
 						CallError(ErrorCode.StreamError, e);
 					} else {
@@ -846,7 +845,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						throw;
 					}
 				} catch(Exception e) {
-					Connected = true;
+					Connected = false;
 					if(!blockCalling) {
 						CallError(ErrorCode.StreamError, e);
 					} else {
@@ -877,7 +876,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				lock(conlock) {
 					connected = false;
 				}
-				if(blockCalling && session.GetBusy()) {
+				if(blockCalling && scheduler.GetBusy()) {
 					throw new ObexException(ErrorCode.BadRequest, StringDecoder.Decode("VABoAGUAcgBlACAAYQByAGUAIABvAHAAZQByAGEAdABpAG8AbgBzACAAaQBuACAAcQB1AGUAdQBlAC4A"));
 				}
 				ObexPacketBuilder he = new ObexPacketBuilder(MessageType.Disconnect);
@@ -894,7 +893,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						CallError(ErrorCode.Timeout, null);
 					}
 				} catch(Exception e) {
-					Connected = true;
+					Connected = false;
 					if(blockCalling) {
 						throw;
 					} else {
@@ -911,12 +910,12 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnDisconnectEnd();
 		}
 
-		internal void PutFileInternal(System.IO.Stream source, string remotename, bool isUntrusted, System.IO.Stream obexstream) {
+		internal void PutFileInternal(System.IO.Stream source, string remotename, bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			Interrupt = false;
 			
 			if(source == null) {
-				if(!isUntrusted) {
+				if(!blockCalling) {
 					System.ArgumentNullException e = new System.ArgumentNullException();						
 					CallError(ErrorCode.SystemError, e);
 				} else {
@@ -933,7 +932,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					LastErrorCode = ErrorCode.SourceLost;
 					position = 0;
 					length = -1;
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw;
 					} else {
 						CallError(ErrorCode.SourceLost, e);
@@ -944,7 +943,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				} catch(Exception e) {
 					position = 0;
 					length = -1;
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw;
 					} else {
 						CallError(ErrorCode.SystemError, e);
@@ -985,14 +984,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						// Recieves the reply on the start of the put request
 						rdr = new ObexPacketBuilder(obexstream, Timeout);
 					} catch(ObexException e) {
-						if(isUntrusted) {
+						if(blockCalling) {
 							throw;
 						} else {
 							CallError(e.ErrorCode, null);
 						}
 					} catch (Exception e) {
-						Connected = true;
-						if(isUntrusted) {
+						Connected = false;
+						if(blockCalling) {
 							throw;
 						} else {
 							CallError(ErrorCode.StreamError, e);
@@ -1003,7 +1002,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						// Checks the response.
 						try {
 							if(rdr != null)
-								CheckReply(rdr.Opcode(), obexstream, isUntrusted);							
+								CheckReply(rdr.Opcode(), obexstream, blockCalling);							
 						} catch {
 							throw;
 						}
@@ -1052,13 +1051,13 @@ namespace Privitix.Protocols.Obex.FTPClient {
 								}
 							}
 						} catch(System.ObjectDisposedException) {
-							if(isUntrusted) {
+							if(blockCalling) {
 								throw;
 							} else {
 								CallError(ErrorCode.SourceLost, null);
 							}
 						} catch(Exception e) {
-							if(isUntrusted) {
+							if(blockCalling) {
 								throw;
 							} else {
 								CallError(ErrorCode.SystemError, e);
@@ -1093,7 +1092,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 								} else {
 									LastErrorCode = ErrorCode.Aborted;
 									byte[] nFinal = new byte[3];
-									nFinal[0] = 0xFF;
+									nFinal[0] = (byte)MessageType.Abort;
 									nFinal[2] = 3;
 									WriteAll(obexstream, nFinal);
 								}
@@ -1102,14 +1101,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 								// Reads the peer device's response
 								rdr = new ObexPacketBuilder(obexstream, Timeout);
 							} catch(ObexException e) {
-								if(isUntrusted) {
+								if(blockCalling) {
 									throw;
 								} else {
 									CallError(e.ErrorCode, null);
 								}
 							} catch (Exception e) {
-								Connected = true;
-								if(isUntrusted) {
+								Connected = false;
+								if(blockCalling) {
 									throw;
 								} else {
 									CallError(ErrorCode.StreamError, e);
@@ -1121,7 +1120,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						if(LastErrorCode == ErrorCode.NoError) {
 							try {
 								if(rdr != null) {
-									CheckReply(rdr.Opcode(), obexstream, isUntrusted);
+									CheckReply(rdr.Opcode(), obexstream, blockCalling);
 								}
 							} catch {
 								throw;
@@ -1131,7 +1130,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					}
 				}
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {
 					CallError(ErrorCode.NoConnection, null);
@@ -1139,7 +1138,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			}
 			
 			if(LastErrorCode == ErrorCode.Aborted) {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.Aborted, StringDecoder.Decode("UwBlAG4AZABpAG4AZwAgAHcAYQBzACAAYQBiAG8AcgB0AGUAZAAuAA=="));
 				} else {
 					CallError(LastErrorCode, null);
@@ -1149,12 +1148,12 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnPutFileEnd(position, length < position ? position : length, source);
 		}
 
-		internal void GetFileInternal(System.IO.Stream output, string remotename, bool isUntrusted, System.IO.Stream obexstream) {
+		internal void GetFileInternal(System.IO.Stream output, string remotename, bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			Interrupt = false;
 			
 			if(output == null) {
-				if(!isUntrusted) {
+				if(!blockCalling) {
 					System.ArgumentNullException e = new System.ArgumentNullException();
 					CallError(ErrorCode.SystemError, e);
 				} else {
@@ -1196,7 +1195,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									output.Write(buffer, 0, buffer.Length);
 									position = output.Position;
 								} catch(Exception e) {
-									if(isUntrusted)
+									if(blockCalling)
 										throw;
 									else {
 										CallError(ErrorCode.SystemError, e);
@@ -1210,7 +1209,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									WriteAll(obexstream, he.Build());
 								} else {
 									nFinal = new byte[3];
-									nFinal[0] = 0xFF;
+									nFinal[0] = (byte)MessageType.Abort;
 									nFinal[2] = 3;
 									WriteAll(obexstream, nFinal);
 								}
@@ -1218,13 +1217,13 @@ namespace Privitix.Protocols.Obex.FTPClient {
 							}
 						}					
 					} catch(ObexTimeoutException) {
-						if(isUntrusted)	{
+						if(blockCalling)	{
 							throw;
 						} else {
 							CallError(ErrorCode.Timeout, null);
 						}
 					} catch(Exception e) {
-						if(isUntrusted) {
+						if(blockCalling) {
 							throw;
 						} else {
 							CallError(ErrorCode.StreamError, e);
@@ -1240,7 +1239,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 										output.Write(buffer, 0, buffer.Length);
 										position = output.Position;
 									} catch(Exception e) {
-										if(isUntrusted) {
+										if(blockCalling) {
 											throw;
 										} else {
 											CallError(ErrorCode.SystemError, e);
@@ -1250,17 +1249,17 @@ namespace Privitix.Protocols.Obex.FTPClient {
 								break;
 							case MessageType.Abort:
 								nFinal = new byte[3];
-								nFinal[0] = 0xA0;
+								nFinal[0] = (byte)MessageType.Success;
 								nFinal[2] = 3;
 								WriteAll(obexstream, nFinal);
-								if(isUntrusted) {
+								if(blockCalling) {
 									throw new ObexException(ErrorCode.Aborted, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkAC4A"));
 								} else {
 									CallError(ErrorCode.Aborted, null);
 								}
 								break;
 							case MessageType.Forbidden:
-								if(isUntrusted) {
+								if(blockCalling) {
 									throw new ObexException(ErrorCode.SecurityAbort, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkACAAZgBvAHIAIABzAGUAYwB1AHIAaQB0AHkAIAByAGUAYQBzAG8AbgBzAC4A"));
 								} else {
 									CallError(ErrorCode.SecurityAbort, null);
@@ -1271,7 +1270,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									try {
 										CheckOpcode(rdr.Opcode());												
 									} catch(ObexException e) {
-										if(isUntrusted) {
+										if(blockCalling) {
 											throw;
 										} else {
 											CallError(e.ErrorCode, null);
@@ -1283,7 +1282,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					}
 				}
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {
 					CallError(ErrorCode.NoConnection, null);
@@ -1295,7 +1294,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					position = output.Position;
 				} catch (ObjectDisposedException e) {
 					position = 0;
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw;
 					} else {
 						CallError(ErrorCode.SystemError, e);
@@ -1304,7 +1303,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			}				
 			
 			if(Interrupt) {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.Aborted, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkAC4A"));
 				} else {
 					CallError(ErrorCode.Aborted, null);
@@ -1314,7 +1313,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnGetFileEnd(position, size, output);
 		}
 		
-		internal void DeleteInternal(string filename, bool isUntrusted, System.IO.Stream obexstream) {
+		internal void DeleteInternal(string filename, bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			OnDeleteBegin();
 			
@@ -1334,21 +1333,21 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						CheckOpcode(rdr.Opcode());
 					}
 				} catch(ObexException e) {
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw;
 					} else {
 						CallError(e.ErrorCode, null);
 					}
 				} catch(Exception e) {
-					Connected = true;
-					if(isUntrusted) {
+					Connected = false;
+					if(blockCalling) {
 						throw;
 					} else {
 						CallError(ErrorCode.StreamError, e);
 					}
 				}
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {	
 					CallError(ErrorCode.NoConnection, null);
@@ -1357,7 +1356,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnDeleteEnd();
 		}
 		
-		internal void SetPathInternal(string path, bool isUntrusted, System.IO.Stream obexstream) {
+		internal void SetPathInternal(string path, bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			OnSetPathBegin();			
 			
@@ -1384,27 +1383,27 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						CheckOpcode(rdr.Opcode());
 					}					
 				} catch(ObexTimeoutException) {
-					if(isUntrusted)
+					if(blockCalling)
 						throw;
 					else {
 						CallError(ErrorCode.Timeout, null);
 					}
 				} catch(ObexException e) {
-					if(isUntrusted) 
+					if(blockCalling) 
 						throw;
 					else {
 						CallError(e.ErrorCode, null);
 					}
 				} catch(Exception e) {
-					Connected = true;
-					if(isUntrusted)
+					Connected = false;
+					if(blockCalling)
 						throw;
 					else {
 						CallError(ErrorCode.StreamError, e);
 					}
 				}
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {
 					CallError(ErrorCode.NoConnection, null);
@@ -1414,7 +1413,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnSetPathEnd();
 		}
 		
-		internal void CreateDirectoryInternal(string path, bool isUntrusted, System.IO.Stream obexstream) {
+		internal void CreateDirectoryInternal(string path, bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			OnCreateDirectoryStart();
 			
@@ -1449,14 +1448,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 									code = ErrorCode.CreateFolderDenied;
 									break;
 							}
-							if(isUntrusted) {
+							if(blockCalling) {
 								throw;
 							} else {
 								CallError(code, null);
 							}
 						} catch(Exception e) {
-							Connected = true;
-							if(isUntrusted) {
+							Connected = false;
+							if(blockCalling) {
 								throw;
 							} else {
 								CallError(ErrorCode.StreamError, e);
@@ -1472,7 +1471,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					}
 				}
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {
 					CallError(ErrorCode.NoConnection, null);
@@ -1482,7 +1481,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			OnCreateDirectoryEnd();
 		}
 
-		internal void GetPathInternal(bool isUntrusted, System.IO.Stream obexstream) {
+		internal void GetPathInternal(bool blockCalling, System.IO.Stream obexstream) {
 			LastErrorCode = ErrorCode.NoError;
 			OnGetPathBegin();
 			
@@ -1524,14 +1523,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						}
 					}
 				} catch(ObexTimeoutException) {
-					if(isUntrusted)
+					if(blockCalling)
 						throw;
 					else {
 						CallError(ErrorCode.Timeout, null);
 					}
 				} catch(Exception e) {
-					Connected = true;
-					if(isUntrusted)
+					Connected = false;
+					if(blockCalling)
 						throw;
 					else {
 						CallError(ErrorCode.StreamError, e);
@@ -1541,14 +1540,14 @@ namespace Privitix.Protocols.Obex.FTPClient {
 				try {
 					CreateFileList(builder.Trim());
 				} catch(XmlException e) {
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw;
 					} else {
 						OnError(ErrorCode.SystemError, "", e);
 					}
 				}	
 			} else {
-				if(isUntrusted) {
+				if(blockCalling) {
 					throw new ObexException(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"));
 				} else {
 					OnError(ErrorCode.NoConnection, StringDecoder.Decode("TgBvAHQAIABjAG8AbgBuAGUAYwB0AGUAZAAgAHQAbwAgAE8AYgBlAHgAIABzAGUAcgB2AGkAYwBlAC4A"), null);
@@ -1617,7 +1616,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					OnError(ErrorCode.ServiceUnavailable, "", ex);
 					break;
 				case ErrorCode.StreamError:
-					Connected = true;
+					Connected = false;
 					OnError(ErrorCode.StreamError, StringDecoder.Decode("VABoAGUAIABjAG8AbQBtAHUAbgBpAGMAYQB0AGkAbwBuACAAdwBpAHQAaAAgAHQAaABlACAAZABlAHYAaQBjAGUAIAB3AGEAcwAgAGwAbwBzAHQALgAgAEUAaQB0AGgAZQByACAAdABoAGUAIAB0AHIAYQBuAHMAcABvAHIAdAAgAGwAYQB5AGUAcgAgACgAZQAuAGcALgAgAGEAIABTAHQAcgBlAGEAbQApACAAdwBhAHMAIABjAGwAbwBzAGUAZAAgAG8AcgAgAGQAaQBzAHAAbwBzAGUAZAAuAAoASQB0ACAAYwBvAHUAbABkACAAYQBsAHMAbwAgAGIAZQAgAHQAaABhAHQAIAB0AGgAZQAgAHIAZQBjAGUAaQB2AGkAbgBnACAAZQBuAGQAIABjAHIAYQBzAGgAZQBkACAAbwByACAAZQBuAGQAZQBkACAAdABoAGUAIABjAG8AbgBuAGUAYwB0AGkAbwBuACAAYQBiAHIAdQBwAHQAbAB5AC4A"), ex);
 					break;
 				case ErrorCode.SystemError:
@@ -1641,16 +1640,16 @@ namespace Privitix.Protocols.Obex.FTPClient {
 			}				
 		}
 		
-		private void CheckReply(MessageType status, System.IO.Stream obexstream, bool isUntrusted) {
+		private void CheckReply(MessageType status, System.IO.Stream obexstream, bool blockCalling) {
 			switch(status) {
 				case MessageType.Abort: 
 					byte[] nFinal = new byte[3];
-					nFinal[0] = 0xA0;
+					nFinal[0] = (byte)MessageType.Success;
 					nFinal[2] = 3;
 					WriteAll(obexstream, nFinal);
 					break;
 				case MessageType.Forbidden: 
-					if(isUntrusted) {
+					if(blockCalling) {
 						throw new ObexException(ErrorCode.SecurityAbort, StringDecoder.Decode("VAByAGEAbgBzAGYAZQByACAAdwBhAHMAIABhAGIAbwByAHQAZQBkACAAZgBvAHIAIABzAGUAYwB1AHIAaQB0AHkAIAByAGUAYQBzAG8AbgBzAC4A"));
 					} else { 
 						CallError(ErrorCode.SecurityAbort, null);
@@ -1660,7 +1659,7 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					try {
 						CheckOpcode(status);
 					} catch(ObexException) {
-						if(isUntrusted) {
+						if(blockCalling) {
 							throw;
 						} else {
 							CallError(ErrorCode.SendDenied, null);
