@@ -49,21 +49,21 @@ namespace Privitix.Tests
 			ItemIdCache cache = new ItemIdCache();
 			IntPtr work = cache.GetHandle(new ItemId(7));
 			Assert.Equal(work, cache.GetHandle(new ItemId(7)));
-			Assert.Equal("Work account", PimInterop.NativeMethods.eb(work, DisplayName));
+			Assert.Equal("Work account", PimInterop.NativeMethods.GetProperty(work, DisplayName));
 
 			// Oid 17 takes the same slot as 7: the handle of 7 is released.
 			IntPtr ann = cache.GetHandle(new ItemId(17));
-			Assert.Equal("Ann", PimInterop.NativeMethods.eb(ann, DisplayName));
-			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.eb(work, DisplayName));
+			Assert.Equal("Ann", PimInterop.NativeMethods.GetProperty(ann, DisplayName));
+			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.GetProperty(work, DisplayName));
 
 			IntPtr given = new ItemIdCache().GetHandle(new ItemId(7));
 			cache.SetHandle(new ItemId(7), given);
-			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.eb(ann, DisplayName));
+			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.GetProperty(ann, DisplayName));
 			Assert.Equal(given, cache.GetHandle(new ItemId(7)));
 
 			cache.ReleaseAll();
 			Assert.Equal(IntPtr.Zero, cache.Slots[7].Handle);
-			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.eb(given, DisplayName));
+			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.GetProperty(given, DisplayName));
 			Assert.Throws<PocketOutlookException>(() => cache.GetHandle(new ItemId(8)));
 		}
 
@@ -87,7 +87,7 @@ namespace Privitix.Tests
 			IntPtr handle = wrapper.nativeHandle;
 			wrapper.Dispose();
 			Assert.Equal(IntPtr.Zero, wrapper.nativeHandle);
-			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.eb(handle, DisplayName));
+			Assert.Throws<PocketOutlookException>(() => PimInterop.NativeMethods.GetProperty(handle, DisplayName));
 		}
 	}
 }

@@ -8,25 +8,25 @@ namespace BlueToolsEventSink {
     /// </summary>
     internal class NativeEventSink {
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_Destroy")]
-        private extern static void EventSink_Destroy(IntPtr p0);
+        private extern static void EventSink_Destroy(IntPtr sink);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_Consume")]
-        private extern static IntPtr EventSink_Consume(IntPtr p0);
+        private extern static IntPtr EventSink_Consume(IntPtr sink);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_IsEmpty")]
-        private extern static bool EventSink_IsEmpty(IntPtr p0);
+        private extern static bool EventSink_IsEmpty(IntPtr sink);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_SetConsumeable")]
-        private extern static void EventSink_SetConsumeable(IntPtr p0, bool p1);
+        private extern static void EventSink_SetConsumeable(IntPtr sink, bool consumeable);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_IsConsumeable")]
-        private extern static bool EventSink_IsConsumeable(IntPtr p0);
+        private extern static bool EventSink_IsConsumeable(IntPtr sink);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_WaitForEvent")]
-        private extern static bool EventSink_WaitForEvent(IntPtr p0);
+        private extern static bool EventSink_WaitForEvent(IntPtr sink);
 
         [DllImport("BlueTools.dll", EntryPoint = "EventSink_ReleaseEvent")]
-        private extern static void EventSink_ReleaseEvent(IntPtr p0);
+        private extern static void EventSink_ReleaseEvent(IntPtr sink);
 
         private IntPtr sinkHandle;
 

@@ -5,30 +5,30 @@ namespace BlueToolsInterop
 {
 	internal class DeviceList
 	{
-		private nint sizeOfTxDevice;
+		private nint nativeList;
 
 		[DllImport("BlueTools.dll")]
-		private static extern void DeviceList_Destroy(nint p0);
+		private static extern void DeviceList_Destroy(nint list);
 
 		[DllImport("BlueTools.dll")]
-		private static extern int DeviceList_GetDeviceCount(nint p0);
+		private static extern int DeviceList_GetDeviceCount(nint list);
 
 		[DllImport("BlueTools.dll", EntryPoint = "DeviceList_GetDevice")]
-		private static extern nint DevList_GetDevice(nint p0, int p1);
+		private static extern nint DevList_GetDevice(nint list, int index);
 
 		public DeviceList(nint nativeDeviceList)
 		{
-			sizeOfTxDevice = nativeDeviceList;
+			nativeList = nativeDeviceList;
 		}
 
 		~DeviceList()
 		{
-			DeviceList_Destroy(sizeOfTxDevice);
+			DeviceList_Destroy(nativeList);
 		}
 
 		public int GetCount()
 		{
-			return DeviceList_GetDeviceCount(sizeOfTxDevice);
+			return DeviceList_GetDeviceCount(nativeList);
 		}
 
 		public Device this[int index]
@@ -39,7 +39,7 @@ namespace BlueToolsInterop
 				{
 					throw new IndexOutOfRangeException();
 				}
-				return Device.CreateDevice(DevList_GetDevice(sizeOfTxDevice, index));
+				return Device.CreateDevice(DevList_GetDevice(nativeList, index));
 			}
 		}
 

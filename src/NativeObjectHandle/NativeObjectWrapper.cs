@@ -8,7 +8,7 @@ namespace NativeObjectHandle {
     /// </summary>
     internal class NativeObjectWrapper {
         [DllImport("BlueTools.dll", EntryPoint = "Object_Destroy")]
-        public extern static int Object_Destroy(IntPtr p0);
+        public extern static int Object_Destroy(IntPtr handle);
 
         private IntPtr handle = IntPtr.Zero;
 

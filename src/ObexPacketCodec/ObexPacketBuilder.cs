@@ -56,8 +56,7 @@ namespace ObexPacketCodec {
         /// </summary>
         public int Length() {
             // Stays 0 until Build has run at least once.
-            int dataLength = this.length;
-            return dataLength;
+            return this.length;
         }
 
         /// <summary>
@@ -65,8 +64,7 @@ namespace ObexPacketCodec {
         /// </summary>
         /// <seealso cref="ObexTransfers.MessageType" />
         public ObexTransfers.MessageType Opcode() {
-            ObexTransfers.MessageType dataCode = this.opcode;
-            return dataCode;
+            return this.opcode;
         }
 
         /// <summary>
@@ -188,7 +186,7 @@ namespace ObexPacketCodec {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.ConnectionId];
                 // Fixed 4-byte header: the id byte followed directly by the value, so no length
                 // field is written.
-                binWriter.Write((byte)0xCB);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.ConnectionId);
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 1;
             }
@@ -196,7 +194,7 @@ namespace ObexPacketCodec {
             // Who
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Who)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Who];
-                binWriter.Write((byte)0x4A);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Who);
                 // The length field counts the id byte, the 2-byte length and the value. For
                 // example, a 10-byte value is written as 13.
                 binWriter.WriteUInt16BigEndian(Convert.ToUInt16(utfHeaderContent.Length + 3));
@@ -207,7 +205,7 @@ namespace ObexPacketCodec {
             // Name
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Name)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Name];
-                binWriter.Write((byte)0x01);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Name);
                 binWriter.WriteUInt16BigEndian(Convert.ToUInt16(utfHeaderContent.Length + 3));
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 3;
@@ -216,7 +214,7 @@ namespace ObexPacketCodec {
             // Length
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Length)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Length];
-                binWriter.Write((byte)0xC3);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Length);
                 binWriter.Write(utfHeaderContent);
                 // Counted as 1 id byte plus 4 value bytes, whatever the stored array's actual
                 // size.
@@ -228,7 +226,7 @@ namespace ObexPacketCodec {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Time];
                 // Written as the id byte plus the raw stored bytes, with no length field added.
                 // Any length prefix must already be inside the stored value.
-                binWriter.Write((byte)0x44);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Time);
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 1;
             }
@@ -236,7 +234,7 @@ namespace ObexPacketCodec {
             // Body
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Body)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Body];
-                binWriter.Write((byte)0x48);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Body);
                 binWriter.WriteUInt16BigEndian(Convert.ToUInt16(utfHeaderContent.Length + 3));
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 3;
@@ -245,7 +243,7 @@ namespace ObexPacketCodec {
             // End of body
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.EndOfBody)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.EndOfBody];
-                binWriter.Write((byte)0x49);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.EndOfBody);
                 binWriter.WriteUInt16BigEndian(Convert.ToUInt16(utfHeaderContent.Length + 3));
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 3;
@@ -254,7 +252,7 @@ namespace ObexPacketCodec {
             // Target
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Target)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Target];
-                binWriter.Write((byte)0x46);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Target);
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 1;
             }
@@ -262,7 +260,7 @@ namespace ObexPacketCodec {
             // Type
             if(this.headers.ContainsKey(ObexHeaders.ObexHeaderId.Type)) {
                 utfHeaderContent = (byte[])this.headers[ObexHeaders.ObexHeaderId.Type];
-                binWriter.Write((byte)0x42);
+                binWriter.Write((byte)ObexHeaders.ObexHeaderId.Type);
                 binWriter.Write(utfHeaderContent);
                 this.length += utfHeaderContent.Length + 1;
             }

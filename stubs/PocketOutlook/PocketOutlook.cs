@@ -80,7 +80,7 @@ namespace PimInterop
 		/// <summary>
 		/// Reads a property of the item that the handle stands for.
 		/// </summary>
-		internal static string eb(nint handle, uint propId)
+		internal static string GetProperty(nint handle, uint propId)
 		{
 			return OutlookNative.PocketOutlookStore.GetProperty(handle, propId);
 		}

@@ -43,7 +43,7 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 		{
 			get
 			{
-				return PimInterop.NativeMethods.eb(nativeAccount, 805371935u);
+				return PimInterop.NativeMethods.GetProperty(nativeAccount, 805371935u);
 			}
 		}
 
