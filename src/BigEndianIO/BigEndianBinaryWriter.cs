@@ -11,37 +11,25 @@ namespace BigEndianIO
 		}
 		public void WriteUInt16BigEndian(ushort value)
 		{
-			try
+			if (BitConverter.IsLittleEndian)
 			{
-				bool isBigEndian = (!BitConverter.IsLittleEndian);
-				if (!isBigEndian)
-				{
-					Write(Convert.ToUInt16((0xff & (value >> 8)) | ((value << 8) & 0xff00)));
-				}
-				else
-				{
-					Write(value);
-				}
+				Write(Convert.ToUInt16((0xff & (value >> 8)) | ((value << 8) & 0xff00)));
 			}
-			catch
-			{ throw; }
+			else
+			{
+				Write(value);
+			}
 		}
 		public void WriteUInt32BigEndian(uint value)
 		{
-			try
+			if (BitConverter.IsLittleEndian)
 			{
-				bool isBigEndian = (!BitConverter.IsLittleEndian);
-				if (!isBigEndian)
-				{
-					Write(Convert.ToUInt32(((value << 24) & 0xFF000000) | ((value << 8) & 0x00FF0000) | ((value >> 8) & 0x0000FF00) | ((value >> 24) & 0x000000FF)));
-				}
-				else
-				{
-					Write(value);
-				}
+				Write(Convert.ToUInt32(((value << 24) & 0xFF000000) | ((value << 8) & 0x00FF0000) | ((value >> 8) & 0x0000FF00) | ((value >> 24) & 0x000000FF)));
 			}
-			catch
-			{ throw; }
+			else
+			{
+				Write(value);
+			}
 		}
 	}
 }

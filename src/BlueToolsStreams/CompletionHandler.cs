@@ -15,7 +15,7 @@ namespace BlueToolsStreams {
             stream = owner;
         }
 
-        internal void OnCompleted(object sender, EventArgs b) {
+        internal void OnCompleted(object sender, EventArgs e) {
             // Hands this handler to the owning stream, so the stream can find the matching Result.
             stream.CompleteOperation(this);
         }

@@ -42,13 +42,9 @@ namespace ObexPacketCodec {
         /// <param name="timeout">The number of seconds to wait for a complete packet.</param>
         public ObexPacketBuilder(Stream input, int timeout) {
             this.headers = new Hashtable();
-            try {
-                // Parse errors and timeouts from Init are rethrown unchanged, so a half-read
-                // packet never produces an instance.
-                Init(input, timeout);
-            } catch {
-                throw;
-            }
+            // Parse errors and timeouts from Init pass on unchanged, so a half-read packet never
+            // produces an instance.
+            Init(input, timeout);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using Privitix.Protocols.Obex;
 using ObexTransfers;
@@ -83,22 +82,7 @@ namespace ObexQueue
 				{
 					throw new ObexException(ErrorCode.OperationsPending, StringDecoder.Decode(""));
 				}
-				try
-				{
-					runner.Start(command);
-				}
-				catch (ObjectDisposedException)
-				{
-					throw;
-				}
-				catch (ObexTimeoutException)
-				{
-					throw;
-				}
-				catch (ObexException)
-				{
-					throw;
-				}
+				runner.Start(command);
 			}
 		}
 

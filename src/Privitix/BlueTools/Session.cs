@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security;
 using BlueToolsInterop;
 namespace Privitix.BlueTools
 {
@@ -146,7 +144,6 @@ namespace Privitix.BlueTools
 			return LocalService.Name + StringDecoder.Decode("OgA=") + RemoteDevice.Name;
 		}
 
-		[SpecialName]
 		internal IntPtr NativeHandle()
 		{
 			return handle;

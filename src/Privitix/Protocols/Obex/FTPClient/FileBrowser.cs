@@ -1000,12 +1000,8 @@ namespace Privitix.Protocols.Obex.FTPClient {
 						
 					if(LastErrorCode == ErrorCode.NoError) {
 						// Checks the response.
-						try {
-							if(rdr != null)
-								CheckReply(rdr.Opcode(), obexstream, blockCalling);							
-						} catch {
-							throw;
-						}
+						if(rdr != null)
+							CheckReply(rdr.Opcode(), obexstream, blockCalling);							
 					}
 
 					bool last = false;
@@ -1118,12 +1114,8 @@ namespace Privitix.Protocols.Obex.FTPClient {
 					
 						// Checks the response.
 						if(LastErrorCode == ErrorCode.NoError) {
-							try {
-								if(rdr != null) {
-									CheckReply(rdr.Opcode(), obexstream, blockCalling);
-								}
-							} catch {
-								throw;
+							if(rdr != null) {
+								CheckReply(rdr.Opcode(), obexstream, blockCalling);
 							}
 						}
 						OnPutFileProgress(position, length < position ? position : length, source);							
@@ -1710,59 +1702,47 @@ namespace Privitix.Protocols.Obex.FTPClient {
 		}
 
 		private void CreateFileList(string xml) {
-			try {
-				if(xml.Length > 0) {
-					XmlDocument doc = new XmlDocument();
-					doc.XmlResolver = null;
+			if(xml.Length > 0) {
+				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
 
-					int p1, p2;
-					p1 = xml.IndexOf(StringDecoder.Decode("PgA="));
-					p2 = xml.IndexOf(StringDecoder.Decode("PABmAG8AbABkAGUAcgAtAGwAaQBzAHQAaQBuAGcAIAB2AGUAcgBzAGkAbwBuAD0AIgAxAC4AMAAiAD4A"));
-					if(p2 == -1)
-						p2 = xml.IndexOf("");
-					if(p1 != -1 && p2 != -1 && p2 > p1)
-						xml = xml.Remove(p1+1, p2-(p1+1));
-					p2 = xml.IndexOf(StringDecoder.Decode("PAAvAGYAbwBsAGQAZQByAC0AbABpAHMAdABpAG4AZwA+AA==")) + StringDecoder.Decode("PAAvAGYAbwBsAGQAZQByAC0AbABpAHMAdABpAG4AZwA+AA==").Length;
-					xml = xml.Remove(p2, xml.Length - (p2));
-					doc.LoadXml(xml);
-					
-					XmlNodeList folder = doc.GetElementsByTagName("folder");
-					XmlNodeList file = doc.GetElementsByTagName("file");
-					lock(threadlock) {
-						items.Clear();
+				int p1, p2;
+				p1 = xml.IndexOf(StringDecoder.Decode("PgA="));
+				p2 = xml.IndexOf(StringDecoder.Decode("PABmAG8AbABkAGUAcgAtAGwAaQBzAHQAaQBuAGcAIAB2AGUAcgBzAGkAbwBuAD0AIgAxAC4AMAAiAD4A"));
+				if(p2 == -1)
+					p2 = xml.IndexOf("");
+				if(p1 != -1 && p2 != -1 && p2 > p1)
+					xml = xml.Remove(p1+1, p2-(p1+1));
+				p2 = xml.IndexOf(StringDecoder.Decode("PAAvAGYAbwBsAGQAZQByAC0AbABpAHMAdABpAG4AZwA+AA==")) + StringDecoder.Decode("PAAvAGYAbwBsAGQAZQByAC0AbABpAHMAdABpAG4AZwA+AA==").Length;
+				xml = xml.Remove(p2, xml.Length - (p2));
+				doc.LoadXml(xml);
+				
+				XmlNodeList folder = doc.GetElementsByTagName("folder");
+				XmlNodeList file = doc.GetElementsByTagName("file");
+				lock(threadlock) {
+					items.Clear();
 
-						for(int i = 0; i < folder.Count; i++) {
-							if(folder.Count > 0) {
-								XmlNode node = folder.Item(i);
-								FileFolder item = new FileFolder(node);
-								items.Add(item);
-							}
+					for(int i = 0; i < folder.Count; i++) {
+						if(folder.Count > 0) {
+							XmlNode node = folder.Item(i);
+							FileFolder item = new FileFolder(node);
+							items.Add(item);
 						}
-						for(int i = 0; i < file.Count; i++) {
-							if(file.Count > 0) {
-								XmlNode node = file.Item(i);
-								FileFolder item = new FileFolder(node);
-								items.Add(item);
-							}
+					}
+					for(int i = 0; i < file.Count; i++) {
+						if(file.Count > 0) {
+							XmlNode node = file.Item(i);
+							FileFolder item = new FileFolder(node);
+							items.Add(item);
 						}
 					}
 				}
-			} catch(XmlException) {
-				throw;
 			}
 		}
 		
 		internal void WriteAll(System.IO.Stream Stream, byte[] buf) {
-			try {
-				Stream.Write(buf, 0, buf.Length);
-				Stream.Flush();
-			}
-			catch (System.ObjectDisposedException) {
-				throw;
-			}
-			catch (System.IO.IOException) {
-				throw;
-			} 
+			Stream.Write(buf, 0, buf.Length);
+			Stream.Flush();
 		}
 		#endregion		
 	}
